@@ -1,0 +1,2 @@
+namespace Windows.Win32.Graphics.Gdi {
+}
