@@ -76,7 +76,7 @@ namespace SolvoZo.Localisation
 			String returnString = base.GetString(name, culture);
 
 #if DEBUG
-			Debug.WriteLineIf(returnString == null, "Trying to get resource: " + name + "_ for culture: " + culture.TwoLetterISOLanguageName);
+			Debug.WriteLineIf(returnString == null, "Trying to get resource: " + name + "_ for culture: " + (culture ?? CultureInfo.CurrentUICulture).TwoLetterISOLanguageName);
 #endif
 
 			return returnString;
