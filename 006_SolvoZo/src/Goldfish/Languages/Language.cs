@@ -337,5 +337,7 @@ namespace SolvoZo.Goldfish.Languages
         public static string ConnectionClosed => Get("ConnectionClosed");
         public static string ConnectionCloud => Get("ConnectionCloud");
         public static string ConnectionDirect => Get("ConnectionDirect");
+        public static string PasswordDisallowed_Banned => Get("PasswordDisallowed_Banned");
+        public static string PasswordDisallowed_Pwned => Get("PasswordDisallowed_Pwned");
     }
 }
