@@ -28,8 +28,8 @@ namespace SolvoZo.GUILibrary
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
 			// Button captions come from Language when the window loads, not in the constructor.
-			this.btnOk.Content = Language.OK;
-			this.btnCancel.Content = Language.Cancel;
+			this.btnOk.Content = Languages.Language.OK;
+			this.btnCancel.Content = Languages.Language.Cancel;
 		}
 
 		/// <summary>

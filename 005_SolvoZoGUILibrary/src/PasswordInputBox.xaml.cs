@@ -31,8 +31,8 @@ namespace SolvoZo.GUILibrary
 			this.Password = "";
 			this.MinLength = 0;
 			this.LengthWarning = "";
-			this.btnOk.Content = Language.OK;
-			this.btnCancel.Content = Language.Cancel;
+			this.btnOk.Content = Languages.Language.OK;
+			this.btnCancel.Content = Languages.Language.Cancel;
 			this.txtValue.Focus();
 		}
 

@@ -41,17 +41,17 @@ namespace SolvoZo.GUILibrary.Graphs
         {
             InitializeComponent();
             this.chart = chart;
-            Title = Language.ViewSettings;
+            Title = Languages.Language.ViewSettings;
             ShowHighest = showHighest;
             ShowTone = showTone;
 
-            chkShowHighest.Content = Language.ShowHighest;
-            chkShowTone.Content = Language.ShowTone;
-            grpAxis.Header = Language.AxisSettings;
-            grpHighlighting.Header = Language.Highlighting;
-            lblMax.Content = Language.Maximum;
-            lblMin.Content = Language.Minimum;
-            btnOK.Content = Language.OK;
+            chkShowHighest.Content = Languages.Language.ShowHighest;
+            chkShowTone.Content = Languages.Language.ShowTone;
+            grpAxis.Header = Languages.Language.AxisSettings;
+            grpHighlighting.Header = Languages.Language.Highlighting;
+            lblMax.Content = Languages.Language.Maximum;
+            lblMin.Content = Languages.Language.Minimum;
+            btnOK.Content = Languages.Language.OK;
 
             chkShowHighest.IsChecked = ShowHighest;
             chkShowTone.IsChecked = ShowTone;

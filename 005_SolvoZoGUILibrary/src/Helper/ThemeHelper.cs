@@ -1,5 +1,5 @@
 using System.Windows.Media;
-using Telerik.Windows.Controls.FluentPalette;
+using static Telerik.Windows.Controls.FluentPalette;
 
 namespace SolvoZo.GUILibrary.Helper
 {
