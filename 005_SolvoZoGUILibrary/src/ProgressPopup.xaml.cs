@@ -26,8 +26,9 @@ namespace SolvoZo.GUILibrary;
 		{
 			// This runs on Loaded, once the window exists, and keeps the popup off the taskbar.
 			RadWindowInteropHelper.SetShowInTaskbar(this, false);
-			// Topmost is set on the window WindowHelper.GetParent returns, not on this one.
-			WindowHelper.GetParent(this).Topmost = true;
+			// Topmost is set on the window WindowHelper.GetParent returns, or on this one when it
+			// stands alone (a BasicWindow has no parent window).
+			(WindowHelper.GetParent(this) ?? this).Topmost = true;
 		}
 
 		/// <summary>
