@@ -93,12 +93,12 @@ namespace Telerik.Windows.Controls
 
         internal void DataChanged()
         {
-            emptyPresenter.Visibility = Points().Any() ? Visibility.Collapsed : Visibility.Visible;
+            emptyPresenter.Visibility = Values().Any() ? Visibility.Collapsed : Visibility.Visible;
             InvalidateVisual();
         }
 
         /// <summary>The values of every point, for the automatic range of a LinearAxis.</summary>
-        internal IEnumerable<double> Values() => Points().Select(p => p.Value);
+        internal IEnumerable<double> Values() => Points().Select(p => p.Value).Concat(LineValues());
 
         /// <summary>The series made from the provider's Source are remade whenever it changes.</summary>
         internal void RebuildProvidedSeries()
@@ -182,6 +182,8 @@ namespace Telerik.Windows.Controls
                 }
             }
 
+            RenderLines(dc, plot, Y, showX, labelHeight, pixelsPerDip);
+
             Pen axisPen = new Pen(Brushes.Gray, 1);
             if (showY)
             {
@@ -228,6 +230,7 @@ namespace Telerik.Windows.Controls
                 series.Owner = null;
             foreach (CartesianSeries series in e.NewItems ?? Array.Empty<CartesianSeries>())
                 series.Owner = this;
+            SeriesChanged(e);
             DataChanged();
         }
     }

@@ -12,7 +12,9 @@ namespace Telerik.Windows.Controls
     /// <summary>Shows each LegendItem of Items as a marker square followed by its title.</summary>
     public partial class RadLegend : ItemsControl
     {
-        private LegendItemCollection items;
+        public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register(
+            nameof(Items), typeof(LegendItemCollection), typeof(RadLegend),
+            new PropertyMetadata(null, (d, e) => ((RadLegend)d).ItemsSource = (LegendItemCollection)e.NewValue));
 
         public RadLegend()
         {
@@ -32,14 +34,11 @@ namespace Telerik.Windows.Controls
             ItemTemplate = new DataTemplate { VisualTree = row };
         }
 
+        /// <summary>A dependency property, so that XAML can bind it to a chart's LegendItems.</summary>
         public new LegendItemCollection Items
         {
-            get => items;
-            set
-            {
-                items = value;
-                ItemsSource = value;
-            }
+            get => (LegendItemCollection)GetValue(ItemsProperty);
+            set => SetValue(ItemsProperty, value);
         }
     }
 }
