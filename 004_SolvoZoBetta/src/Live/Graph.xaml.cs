@@ -150,10 +150,8 @@ namespace SolvoZo.Betta.Live
                     {
                         if (value[i].ParameterData != null)
                         {
-                            // The match here is "OverLoad", while the base class checks
-                            // "Overload"; string.Contains is case-sensitive. Once set, the flag is
-                            // never cleared.
-                            if (value[i].ParameterData.Contains("OverLoad"))
+                            // Once set, the flag is never cleared.
+                            if (value[i].ParameterData.Contains("Overload"))
                             {
                                 this.overload = true;
                             }

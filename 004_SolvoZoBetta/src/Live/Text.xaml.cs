@@ -39,7 +39,7 @@ namespace SolvoZo.Betta.Live {
 
                     if (Overload)
                     {
-                        sVal += " "+Language.OverloadOL;
+                        sVal += " "+SolvoZo.Squid.Languages.Language.OverloadOL;
                     }
 					lblValue.Text = sVal;
                 });
