@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 
 using SolvoZo.Goldfish.Languages;
-using SolvoZo.Data.Schema;
 using SolvoZo.SMS.Error;
 
 using Telerik.Reporting;
