@@ -92,7 +92,7 @@ namespace SolvoZo.SMS.Data
         /// Gets the current channel as a string.
         /// </summary>
         [XmlIgnore]
-        public string ChannelString { get { return UpdateChannel == Channel.Production ? "" : UpdateChannel.ToString(); } }
+        public string ChannelString { get { return UpdateChannel == Channel.Release ? "" : UpdateChannel.ToString(); } }
 
         /// <summary>
         /// Creates a new <c>SoftwareInfo</c>.
@@ -113,7 +113,7 @@ namespace SolvoZo.SMS.Data
             sb.Append(Name);
             sb.Append(" v");
             sb.Append(Version);
-            if (UpdateChannel != Channel.Production)
+            if (UpdateChannel != Channel.Release)
             {
                 sb.Append(' ');
                 sb.Append(UpdateChannel);

@@ -57,7 +57,7 @@ namespace SolvoZo.SMS.Update
             hashErrorCount = 0;
         }
 
-        public async Task<bool> CheckForUpdates(bool force)
+        public async Task<bool> CheckForUpdates(bool force = false)
         {
             progress = 0;
 
