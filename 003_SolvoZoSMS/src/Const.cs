@@ -18,7 +18,9 @@ public static class Const
     public const string SERVICE_NAME = "QuanoVia";
     public const string PIPE_NAME = "SolvoZo_SMS_Pipe";
 
-    public const string UPDATE_SERVER = "https://sms.example";
+    // Settings: the environment can point these at other folders and servers (see README.md).
+    public static readonly string PROGRAM_DATA = Environment.GetEnvironmentVariable("SMS_PROGRAM_DATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+    public static readonly string UPDATE_SERVER = Environment.GetEnvironmentVariable("SMS_UPDATE_SERVER") ?? "https://sms.example";
 
     #endregion
 
@@ -27,7 +29,7 @@ public static class Const
         SMS_INSTALL_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + Path.DirectorySeparatorChar +
                             "Northwind Instruments" + Path.DirectorySeparatorChar + "SMS" + Path.DirectorySeparatorChar;
 
-        SMS_PATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Path.DirectorySeparatorChar +
+        SMS_PATH = PROGRAM_DATA + Path.DirectorySeparatorChar +
                     "Northwind Instruments" + Path.DirectorySeparatorChar + "SMS" + Path.DirectorySeparatorChar;
 
         SMS_ID = Guid.Parse("e17208ea-ed5d-452d-8b03-cad2d3bbf270");

@@ -17,8 +17,8 @@ namespace SolvoZo.SMS
 
     public class UpdateService : BackgroundService
     {
-        private const string AZURE_SAS_TOKEN = "<AZURE_SAS_TOKEN>";
-        private const string AZURE_URL = "https://storageaccount.example/analytics";
+        private static readonly string AZURE_SAS_TOKEN = Environment.GetEnvironmentVariable("SMS_AZURE_SAS_TOKEN") ?? "<AZURE_SAS_TOKEN>";
+        private static readonly string AZURE_URL = Environment.GetEnvironmentVariable("SMS_AZURE_URL") ?? "https://storageaccount.example/analytics";
 
         private const string LOGGER_CATEGORY_ERROR = "Error.SMS";
         private const string LOGGER_CATEGORY_INFO = "Information.SMS";

@@ -12,7 +12,7 @@ namespace SolvoZo.SMS.Update
 {
     public class FirmwareUpdater
     {
-        internal static readonly string FIRMWARE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Path.DirectorySeparatorChar + "Contoso Instruments" + Path.DirectorySeparatorChar + "Firmware" + Path.DirectorySeparatorChar;
+        internal static readonly string FIRMWARE_PATH = Const.PROGRAM_DATA + Path.DirectorySeparatorChar + "Contoso Instruments" + Path.DirectorySeparatorChar + "Firmware" + Path.DirectorySeparatorChar;
 
         internal const string FILE_NAME = "*.cup7";
 
@@ -63,7 +63,7 @@ namespace SolvoZo.SMS.Update
                 downloadFiles = new List<Tuple<string, string>>();
 
                 HttpClient web = new HttpClient();
-                web.BaseAddress = new Uri("https://sms.solvozo.co.uk/Firmware/");
+                web.BaseAddress = new Uri(Const.UPDATE_SERVER + "/Firmware/");
 
                 JObject fwInfo = JObject.Parse(await web.GetStringAsync("groups.json"));
 

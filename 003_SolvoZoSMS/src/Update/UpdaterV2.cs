@@ -45,7 +45,7 @@ namespace SolvoZo.SMS.Update
             status = "";
         }
 
-        public UpdaterV2(SoftwareInfo software) : this("https://sms.solvozo.co.uk", software)
+        public UpdaterV2(SoftwareInfo software) : this(Const.UPDATE_SERVER, software)
         { }
 
         public UpdaterV2(string updateServer, SoftwareInfo software) : this()
@@ -385,7 +385,7 @@ namespace SolvoZo.SMS.Update
             {
                 using (HttpClient web = new HttpClient())
                 {
-                    web.BaseAddress = new Uri("https://sms.solvozo.co.uk/" + software.UpdateChannel + "/");
+                    web.BaseAddress = new Uri(Const.UPDATE_SERVER + "/" + software.UpdateChannel + "/");
 
                     InstallerInfo installerInfo = JsonConvert.DeserializeObject<InstallerInfo>(
                         await web.GetStringAsync(software.Name + ".json"));
