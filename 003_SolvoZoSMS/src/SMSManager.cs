@@ -158,6 +158,8 @@ namespace SolvoZo.SMS
                             continue;
                         }
                         info.Id = Guid.Parse(Path.GetFileNameWithoutExtension(file));
+                        // A removed installation stays listed, without a version, so that Cleanup unregisters it.
+                        if (Directory.Exists(info.InstallPath))
                         info.Version = AssemblyHelper.GetVersion(info.InstallPath + Path.DirectorySeparatorChar + info.Executable).ToString();
                         results.Add(info);
                     }

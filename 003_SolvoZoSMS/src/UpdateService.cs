@@ -75,7 +75,8 @@ namespace SolvoZo.SMS
                 StartTasks();
 
                 taskServer = new SMSTaskServer();
-                taskServer.Listen();
+                taskServer.Listen().ContinueWith(t => Logger.Exception(t.Exception.GetBaseException(), LOGGER_CATEGORY_ERROR),
+                    TaskContinuationOptions.OnlyOnFaulted);
 
                 while (!stoppingToken.IsCancellationRequested)
                 {
@@ -153,7 +154,7 @@ namespace SolvoZo.SMS
                     if (software.SendUsageStatistics)
                     {
                         uploadTasks.Add(PackageSessions(software.Name)
-                            .ContinueWith(_ => UploadPackages(software.Name)));
+                            .ContinueWith(_ => UploadPackages(software.Name)).Unwrap());
                     }
                 }
 
@@ -287,9 +288,9 @@ namespace SolvoZo.SMS
                     Directory.Delete(Const.UPDATE_PATH + software.Name, true);
                 }
 
-                if (File.Exists(Const.UPDATE_PATH + software.Name + ".xml"))
+                if (File.Exists(Const.UPDATE_PATH + software.Id + ".xml"))
                 {
-                    File.Delete(Const.UPDATE_PATH + software.Name + ".xml");
+                    File.Delete(Const.UPDATE_PATH + software.Id + ".xml");
                 }
             }
         }
