@@ -41,7 +41,7 @@ namespace Gibraltar.Agent
         public DateTime EndDateTime => Info.End ?? File.GetLastWriteTime(FilePath);
 
         public static string Folder(string product) =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Loupe", product);
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Loupe", product);
 
         public static SessionFile Create(string product, string application)
         {
