@@ -86,11 +86,12 @@ namespace Gibraltar.Agent
             File.AppendAllText(FilePath, text.ReplaceLineEndings("\n\t") + "\n");
         }
 
-        /// <summary>Writes the header back in front of the messages the file holds now.</summary>
+        /// <summary>Writes the header back in front of the messages the file holds now, replacing the file at once for its readers.</summary>
         public void SaveHeader()
         {
             string text = ReadShared(FilePath);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(Info) + text.Substring(text.IndexOf('\n')));
+            File.WriteAllText(FilePath + ".tmp", JsonSerializer.Serialize(Info) + text.Substring(text.IndexOf('\n')));
+            File.Move(FilePath + ".tmp", FilePath, true);
         }
 
         private static string ReadShared(string path)

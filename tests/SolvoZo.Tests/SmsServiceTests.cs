@@ -147,8 +147,9 @@ public class SmsServiceTests : IClassFixture<SmsTick>
     [Fact]
     public void SelfUpdateRunsTheExeInServiceModeWhichInstallsThroughUpdaterV2()
     {
-        SmsTestEnv.WaitFor(() => !File.Exists(tick.Sms + "Updates/" + Const.SMS_ID + ".xml"));
+        SmsTestEnv.WaitFor(() => SmsTestEnv.Log("CirrusSMS", "Updater").Contains("Session ended"));
 
+        Assert.False(File.Exists(tick.Sms + "Updates/" + Const.SMS_ID + ".xml"));
         Assert.True(File.Exists(Path.Combine(tick.SmsInstall, "backup.zip")));
         Assert.False(File.Exists(tick.Sms + "Updates/SMS_2.0.exe"));
         Assert.False(File.Exists(Path.Combine(tick.SmsInstall, "installer ran")));
