@@ -17,8 +17,8 @@ namespace SolvoZo.SMS
 
     public class UpdateService : BackgroundService
     {
-        private const string AZURE_SAS_TOKEN = "<AZURE_SAS_TOKEN>";
-        private const string AZURE_URL = "https://storageaccount.example/analytics";
+        private static readonly string AZURE_SAS_TOKEN = Environment.GetEnvironmentVariable("SMS_AZURE_SAS_TOKEN") ?? "<AZURE_SAS_TOKEN>";
+        private static readonly string AZURE_URL = Environment.GetEnvironmentVariable("SMS_AZURE_URL") ?? "https://storageaccount.example/analytics";
 
         private const string LOGGER_CATEGORY_ERROR = "Error.SMS";
         private const string LOGGER_CATEGORY_INFO = "Information.SMS";
@@ -75,7 +75,8 @@ namespace SolvoZo.SMS
                 StartTasks();
 
                 taskServer = new SMSTaskServer();
-                taskServer.Listen();
+                taskServer.Listen().ContinueWith(t => Logger.Exception(t.Exception.GetBaseException(), LOGGER_CATEGORY_ERROR),
+                    TaskContinuationOptions.OnlyOnFaulted);
 
                 while (!stoppingToken.IsCancellationRequested)
                 {
@@ -153,7 +154,7 @@ namespace SolvoZo.SMS
                     if (software.SendUsageStatistics)
                     {
                         uploadTasks.Add(PackageSessions(software.Name)
-                            .ContinueWith(_ => UploadPackages(software.Name)));
+                            .ContinueWith(_ => UploadPackages(software.Name)).Unwrap());
                     }
                 }
 
@@ -287,9 +288,9 @@ namespace SolvoZo.SMS
                     Directory.Delete(Const.UPDATE_PATH + software.Name, true);
                 }
 
-                if (File.Exists(Const.UPDATE_PATH + software.Name + ".xml"))
+                if (File.Exists(Const.UPDATE_PATH + software.Id + ".xml"))
                 {
-                    File.Delete(Const.UPDATE_PATH + software.Name + ".xml");
+                    File.Delete(Const.UPDATE_PATH + software.Id + ".xml");
                 }
             }
         }
