@@ -21,11 +21,11 @@ namespace SolvoZo.SMS.Error
         {
             InitializeComponent();
 
-			this.Title = Language.ErrorReport;
+			this.Title = Squid.Languages.Language.ErrorReport;
 			// The exception is kept before unwrapping and passed to the fatal report.
 			exception = ex;
 
-			btnOk.Content = Language.OK;
+			btnOk.Content = Squid.Languages.Language.OK;
 
 			// Only one level of TargetInvocationException is unwrapped to choose the message.
 			if (ex is TargetInvocationException && ex.InnerException != null)
@@ -38,32 +38,32 @@ namespace SolvoZo.SMS.Error
 			}
 			else if (ex is TimeoutException)
 			{
-				lblTitle.Text = Language.CommunicationError;
-				lblDescription.Text = StringManager.GetString(ex.Message) + "\n" + Language.CommunicationErrorAdvice;
+				lblTitle.Text = Squid.Languages.Language.CommunicationError;
+				lblDescription.Text = StringManager.GetString(ex.Message) + "\n" + Squid.Languages.Language.CommunicationErrorAdvice;
 			}
 			else if (ex is FileNotFoundException)
 			{
-				lblTitle.Text = Language.FileNotFoundError;
-				lblDescription.Text = string.Format(Language.FileNotFoundErrorAdvice, ((FileNotFoundException)ex).FileName);
+				lblTitle.Text = Squid.Languages.Language.FileNotFoundError;
+				lblDescription.Text = string.Format(Squid.Languages.Language.FileNotFoundErrorAdvice, ((FileNotFoundException)ex).FileName);
 			}
 			else if (ex is DirectoryNotFoundException)
 			{
-				lblTitle.Text = Language.FileNotFoundError;
+				lblTitle.Text = Squid.Languages.Language.FileNotFoundError;
 				// DirectoryNotFoundException has no path property, so its message fills the
 				// placeholder.
-				lblDescription.Text = string.Format(Language.FileNotFoundErrorAdvice, ((DirectoryNotFoundException)ex).Message);
+				lblDescription.Text = string.Format(Squid.Languages.Language.FileNotFoundErrorAdvice, ((DirectoryNotFoundException)ex).Message);
 			}
 			else if (ex is UnauthorizedAccessException)
 			{
-				lblTitle.Text = Language.UnauthorisedAccessError;
-				lblDescription.Text = Language.UnauthorisedAccessErrorAdvice;
+				lblTitle.Text = Squid.Languages.Language.UnauthorisedAccessError;
+				lblDescription.Text = Squid.Languages.Language.UnauthorisedAccessErrorAdvice;
 			}
 			else
 			{
 				// Unknown types also open FatalErrorDisplay once this window closes.
 				isUnknown = true;
-				lblTitle.Text = Language.UnknownError;
-				lblDescription.Text = string.Format(Language.UnknownErrorDescription, ex.GetType().Name);
+				lblTitle.Text = Squid.Languages.Language.UnknownError;
+				lblDescription.Text = string.Format(Squid.Languages.Language.UnknownErrorDescription, ex.GetType().Name);
             }
         }
 

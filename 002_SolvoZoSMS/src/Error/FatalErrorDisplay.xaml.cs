@@ -69,13 +69,13 @@ namespace SolvoZo.SMS.Error
 		/// </summary>
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			Title = Language.ErrorReport;
+			Title = Squid.Languages.Language.ErrorReport;
 			// A null exception means the form was opened from Report a problem rather than after
 			// an error.
 			if (exception != null)
 			{
-				lblTitle.Text = exception.GetType().Name + " " + Language.Error;
-				lblErrorDescription.Text = Language.FatalError;
+				lblTitle.Text = exception.GetType().Name + " " + Squid.Languages.Language.Error;
+				lblErrorDescription.Text = Squid.Languages.Language.FatalError;
 			}
 			else
 			{
@@ -84,11 +84,11 @@ namespace SolvoZo.SMS.Error
 				Logger.Information("Error.SMS", "User click Report Problem button", null);
 			}
 
-			lblNotify.Text = Language.ErrorReportMessage1;
-			lblName.Text = Language.Name;
-			lblEmail.Text = Language.Email;
-			lblAdditionalInfo.Text = Language.ErrorReportMessage3;
-			btnOk.Content = Language.OK;
+			lblNotify.Text = Squid.Languages.Language.ErrorReportMessage1;
+			lblName.Text = Squid.Languages.Language.Name;
+			lblEmail.Text = Squid.Languages.Language.Email;
+			lblAdditionalInfo.Text = Squid.Languages.Language.ErrorReportMessage3;
+			btnOk.Content = Squid.Languages.Language.OK;
 			btnOk.IsEnabled = false;
 
 			txtName.Focus();
@@ -97,6 +97,11 @@ namespace SolvoZo.SMS.Error
 			timer.Elapsed += Timer_Elapsed;
 			timer.Start();
 		}
+
+		/// <summary>
+		/// Opens the form from Report a problem, with no exception.
+		/// </summary>
+		public static new void Show() => Show(null);
 
 		public static void Show(Exception ex)
 		{
@@ -127,7 +132,7 @@ namespace SolvoZo.SMS.Error
 				Id = id,
                 Name = (string.IsNullOrEmpty(UserName)==true? "Unknown":UserName),
 				Email = (string.IsNullOrEmpty(Email)==true? "Unknown":Email),
-				Application = software!=null ? software.Product+" "+software.RawVersion : "QuanoVia", 
+				Application = software!=null ? software.Name+" "+software.Version : "QuanoVia", 
 				Time = date, 
 				Message = exception?.Message, 
 				Type = exception?.GetType().FullName, 

@@ -54,8 +54,8 @@ namespace SolvoZo.SMS.Error {
             // While busy is set, PreviewClosed blocks closing the window.
             busy = true;
 
-            btnUpload.Content = AutoUpdate.StartUpload;
-            btnCancel.Content = AutoUpdate.Cancel;
+            btnUpload.Content = AutoUpdate.Languages.AutoUpdate.StartUpload;
+            btnCancel.Content = AutoUpdate.Languages.AutoUpdate.Cancel;
 
             lblCTime.Text = "";
             lblCRemain.Text = "";
@@ -163,7 +163,7 @@ namespace SolvoZo.SMS.Error {
             }
             catch (Exception) { }
 
-            btnCancel.Content = AutoUpdate.Close;
+            btnCancel.Content = AutoUpdate.Languages.AutoUpdate.Close;
             busy = false;
         }
 

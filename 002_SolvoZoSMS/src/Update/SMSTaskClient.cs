@@ -274,7 +274,7 @@ namespace SolvoZo.SMS.Update
 			{
 			}
 
-			_ = MessageBox.Show(AutoUpdate.StartFailed, AutoUpdate.NewTitle);
+			_ = MessageBox.Show(AutoUpdate.Languages.AutoUpdate.StartFailed, AutoUpdate.Languages.AutoUpdate.NewTitle);
 		}
 
 		/// <summary>

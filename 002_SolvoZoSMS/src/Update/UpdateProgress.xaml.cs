@@ -16,10 +16,10 @@ namespace SolvoZo.SMS.Update
         internal UpdateProgress(SoftwareInfo software)
         {
             InitializeComponent();
-			Title = AutoUpdate.NewTitle;
+			Title = AutoUpdate.Languages.AutoUpdate.NewTitle;
 			lblStatus.Text = "";
-			btnCancel.Content = AutoUpdate.Cancel;
-			btnFinish.Content = AutoUpdate.Finish;
+			btnCancel.Content = AutoUpdate.Languages.AutoUpdate.Cancel;
+			btnFinish.Content = AutoUpdate.Languages.AutoUpdate.Finish;
         }
 
         private void UpdateProgress_Load(object sender, RoutedEventArgs e)

@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using System.Windows;
 
 using SolvoZo.SMS.Error;
@@ -19,14 +21,14 @@ namespace SolvoZo.Goldfish.Client {
             Logger.Exception(e.Exception, LOGGER_CATEGORY_ERROR);
             System.Diagnostics.Debugger.Break();
             Dispatcher.Invoke(() => {
-                _ = FatalErrorDisplay.Show(e.Exception);
+                FatalErrorDisplay.Show(e.Exception);
             });
         }
 
         private void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e) {
             Logger.Exception(e.Exception, LOGGER_CATEGORY_ERROR);
             System.Diagnostics.Debugger.Break();
-            _ = FatalErrorDisplay.Show(e.Exception);
+            FatalErrorDisplay.Show(e.Exception);
         }
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e) {
