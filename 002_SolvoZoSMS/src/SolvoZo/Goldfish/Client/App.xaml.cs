@@ -2,6 +2,8 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 
+using SolvoZo.SMS;
+using SolvoZo.SMS.Data;
 using SolvoZo.SMS.Error;
 using SolvoZo.SMS.Update;
 
@@ -16,6 +18,35 @@ namespace SolvoZo.Goldfish.Client {
 
         private const string LOGGER_CATEGORY_ERROR = "Error.App";
 
+        /// <summary>
+        /// "Update &lt;id&gt;", as SMSTaskClient.LaunchUpdater starts this program: asks the SMS service
+        /// to install the downloaded update of that software and shows its progress. The exit code
+        /// is 0 when the install succeeded.
+        /// </summary>
+        protected override void OnStartup(StartupEventArgs e) {
+            base.OnStartup(e);
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            DispatcherUnhandledException += Current_DispatcherUnhandledException;
+            TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+            if (e.Args.Length != 2 || e.Args[0] != "Update" || !Guid.TryParse(e.Args[1], out Guid id)) {
+                Shutdown(1);
+                return;
+            }
+
+            SoftwareInfo software = SMSManager.GetSoftwareInfo(id);
+            var progress = new UpdateProgress(software);
+            using (var client = new SMSTaskClient()) {
+                client.StatusChanged += (s, a) => progress.SetStatus(a.Status);
+                client.InstallComplete += (s, a) => progress.Finished(a.Successful);
+                progress.Loaded += async (s, a) => {
+                    if (software == null || !await client.Connect() || !await client.Install(software))
+                        progress.Finished(false);
+                };
+                Shutdown(progress.ShowDialog() == true ? 0 : 1);
+            }
+        }
 
         private void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e) {
             Logger.Exception(e.Exception, LOGGER_CATEGORY_ERROR);
