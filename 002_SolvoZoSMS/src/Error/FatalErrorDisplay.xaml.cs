@@ -19,7 +19,8 @@ namespace SolvoZo.SMS.Error
     /// </summary>
     public partial class FatalErrorDisplay : SmsWindow, INotifyPropertyChanged
     {
-        private const string ERROR_URL = "https://crashreports.example/api/CrashReport";
+        // Setting: SMS_CRASH_REPORT_URL points the crash report at another server (see README.md).
+        private static readonly string ERROR_URL = Environment.GetEnvironmentVariable("SMS_CRASH_REPORT_URL") ?? "https://crashreports.example/api/CrashReport";
 
 		Exception exception;
         SoftwareInfo software;

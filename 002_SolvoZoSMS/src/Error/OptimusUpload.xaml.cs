@@ -16,8 +16,9 @@ namespace SolvoZo.SMS.Error {
     /// Interaction logic for OptimusUpload.xaml
     /// </summary>
     public partial class OptimusUpload : SmsWindow {
-        private const string AZURE_SAS_TOKEN = "YOUR_SAS_TOKEN";
-        private const string AZURE_URL = "https://storage.example/sms-upload";
+        // Settings: SMS_METER_UPLOAD_URL and SMS_METER_UPLOAD_SAS_TOKEN point the upload at another container (see README.md).
+        private static readonly string AZURE_SAS_TOKEN = Environment.GetEnvironmentVariable("SMS_METER_UPLOAD_SAS_TOKEN") ?? "YOUR_SAS_TOKEN";
+        private static readonly string AZURE_URL = Environment.GetEnvironmentVariable("SMS_METER_UPLOAD_URL") ?? "https://storage.example/sms-upload";
 
         /// <summary>
         /// A drive letter with its root path, plus the instrument identity if its settings file
