@@ -150,7 +150,8 @@ namespace SolvoZo.SMS.Error
 			}
 			catch (HttpRequestException ex)
 			{
-				FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+				// No package is written when no session ended in the last two days.
+				FileStream stream = File.Exists(path) ? new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read) : null;
 				VerintCasesService.CasesClient.Send(id, UserName, Email, notes, exception, stream);
 
 				Local.AddUser();
