@@ -2,7 +2,6 @@ using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Extra;
-using SolvoZo.Squid.Properties;
 using SolvoZo.Squid.Languages;
 
 using SolvoZo.SMS.Error;
@@ -17,7 +16,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-using TimeProvider = SolvoZo.Betta.Data.TimeProvider;
 
 namespace SolvoZo.Betta
 {

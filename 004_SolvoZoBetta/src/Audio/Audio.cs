@@ -1,10 +1,7 @@
 using System.Runtime.InteropServices;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.Helpers;
-using Betta.Packets.File;
 using NAudio.Wave;
-using Localisation;
 
 namespace SolvoZo.Betta.Audio
 {

@@ -1,11 +1,11 @@
-using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.Azure.Storage.Blob;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using OptimusCloud;
+using static SolvoZo.Betta.Cloud.OptimusCloud;
 using Convert = System.Convert;
 
 namespace SolvoZo.Betta.Cloud

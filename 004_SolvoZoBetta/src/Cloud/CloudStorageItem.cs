@@ -1,6 +1,6 @@
-using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.Azure.Storage.Blob;
 using Newtonsoft.Json.Linq;
-using OptimusCloud;
+using static SolvoZo.Betta.Cloud.OptimusCloud;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

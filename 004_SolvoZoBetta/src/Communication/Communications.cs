@@ -1,5 +1,4 @@
 using System;
-using Betta.GuiPlugins;
 
 namespace SolvoZo.Betta.Communication
 {

@@ -1,4 +1,3 @@
-using SolvoZo.Betta.Data.CustomControls;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

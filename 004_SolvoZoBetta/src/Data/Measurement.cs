@@ -1,4 +1,3 @@
-using SolvoZo.Betta.Data.Marshaling;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;

@@ -4,7 +4,6 @@ using VistaDB;
 using VistaDB.DDA;
 using VistaDB.Provider;
 
-using Betta.AppCore.References;
 using SolvoZo.Betta.Data;
 using System.Security.Principal;
 using System.Security.Cryptography.X509Certificates;

@@ -8,7 +8,6 @@ using SolvoZo.Betta.Extra;
 using SolvoZo.Localisation;
 using SolvoZo.SMS.Error;
 using SolvoZo.Squid.Languages;
-using SolvoZo.Squid.Licensing;
 
 namespace SolvoZo.Betta.Database
 {

@@ -1,11 +1,3 @@
-using Betta.Packets.Command;
-using Betta.Packets.File;
-using Betta.Packets.Message;
-using Betta.Packets.Run;
-using Betta.Packets.Status;
-using SolvoZo.Betta.Helpers;
-using Localisation;
-
 namespace SolvoZo.Betta.GFData
 {
     /// <summary>
@@ -53,6 +45,7 @@ namespace SolvoZo.Betta.GFData
         /// Has a higher code than DEVICE_USB_RECONNECT, which follows it in this listing.
         /// </summary>
         DEVICE_REAL_SETTINGS_FORCED_ENABLED = 1525,   // Device calibration and status
+        OVERRIDE_INPUT_DEVICE_SETTINGS = DEVICE_REAL_SETTINGS_FORCED_ENABLED,
 
         /// <summary>
         /// These codes fall in the 2304 to 2311 block, with gaps between them.

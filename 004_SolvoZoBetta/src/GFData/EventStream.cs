@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using SolvoZo.Betta.Audio;
-using SolvoZo.SMS.Communication;
 
 namespace SolvoZo.Betta.GFData
 {

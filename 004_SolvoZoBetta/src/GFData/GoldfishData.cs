@@ -1,11 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Betta.Packets.Command;
-using Betta.Packets.File;
-using Betta.Packets.Message;
-using Betta.Packets.Run;
-using Betta.Packets.Status;
 
 namespace SolvoZo.Betta.GFData
 {

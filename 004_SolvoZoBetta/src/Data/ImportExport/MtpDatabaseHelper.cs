@@ -3,7 +3,6 @@ using SolvoZo.Betta.Database;
 using SolvoZo.Betta.Extra;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.SMS.Error;
-using SolvoZo.SMS.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
