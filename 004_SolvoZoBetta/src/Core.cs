@@ -1070,7 +1070,7 @@ namespace SolvoZo.Betta
         /// </summary>
         /// <param name="measurement">The measurement</param>
         /// <returns>A list of names and time histories</returns>
-        public abstract Task<(IList<(string, double)>, string tableName, string typeNameColumn)> GetAvailableTimeHistory(MeasurementBase measurement);
+        public abstract Task<(IList<(string displayName, double samplesPerSec)> availableTimeHistory, string neededTimeHistory, string alternativeTimeHistory)> GetAvailableTimeHistory(MeasurementBase measurement);
 
         /// <summary>
         /// Gets the octave time history from a measurement
@@ -1086,7 +1086,7 @@ namespace SolvoZo.Betta
         /// <param name="measurements">The measurements</param>
         /// <param name="paramFilter">The parameter filter</param>
         /// <returns>The octave time history, in the order of the measurements where the key is the measurement id</returns>
-        public abstract Task<Dictionary<long, (IList<Tuple<DateTime, byte[]>> data, double sampleRate, string unit)>> GetOctaveTimeHistory(IList<MeasurementBase> measurements, string paramFilter);
+        public abstract Task<Dictionary<long, (IList<Tuple<DateTime, byte[]>> Data, double SampleRate, string TimeHistoryDescription)>> GetOctaveTimeHistory(IList<MeasurementBase> measurements, string paramFilter);
 
         /// <summary>
         /// Gets the time history from a measurement

@@ -20,7 +20,7 @@ namespace SolvoZo.Betta.Data.ImportExport
         DBConnection connection;
         Core core;
         string audioPath;
-        List<Instrument> instruments;
+        List<MtpInfo.Instrument> instruments;
         List<OrganisationObject> organisationObjects;
         List<Group> groups;
         List<long> calibrationIds;
@@ -45,7 +45,7 @@ namespace SolvoZo.Betta.Data.ImportExport
         {
             this.connection = connection;
             this.audioPath = audioPath;
-            instruments = new List<Instrument>();
+            instruments = new List<MtpInfo.Instrument>();
             organisationObjects = new List<OrganisationObject>();
             groups = new List<Group>();
             calibrationIds = new List<long>();
@@ -193,14 +193,14 @@ namespace SolvoZo.Betta.Data.ImportExport
         /// row keeps its Type. The list is also kept for calibration linking, which uses its first
         /// entry.
         /// </summary>
-        async Task StoreInstruments_NoiseTools(IList<Instrument> instruments)
+        async Task StoreInstruments_NoiseTools(IList<MtpInfo.Instrument> instruments)
         {
             this.instruments = instruments.ToList();
             try
             {
                 await connection.Open();
 
-                foreach (Instrument instrument in instruments)
+                foreach (MtpInfo.Instrument instrument in instruments)
                 {
                     try
                     {
@@ -827,7 +827,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                                         {
                                             meas.Add(new BasicValue(name, inst));
                                             if (!instruments.Any(x => x.Serial == inst))
-                                                instruments.Add(new Instrument() { Serial = inst });
+                                                instruments.Add(new MtpInfo.Instrument() { Serial = inst });
                                         }
                                     }
                                     else if (name == "Place" || name == "Person" || name == "Project")
@@ -1144,7 +1144,7 @@ namespace SolvoZo.Betta.Data.ImportExport
             try
             {
                 await connection.Open();
-                foreach (Instrument inst in instruments)
+                foreach (MtpInfo.Instrument inst in instruments)
                 {
                     try
                     {

@@ -5,6 +5,23 @@ using System.Linq;
 namespace SolvoZo.Ics.Data
 {
     /// <summary>
+    /// A download of one kind of record (Type, e.g. "Measurement") from one instrument (Serial).
+    /// </summary>
+    public class DownloadJob
+    {
+        public string Serial { get; set; }
+        public string Type { get; set; }
+
+        /// <summary>
+        /// True when the job asks for the same download as this one.
+        /// </summary>
+        public virtual bool CompareDownload(DownloadJob job)
+        {
+            return job != null && Serial == job.Serial && Type == job.Type;
+        }
+    }
+
+    /// <summary>
     /// Download job limited to a time window; equal to another job only when both bounds and the
     /// base fields match.
     /// </summary>
