@@ -223,6 +223,8 @@ namespace SolvoZo.Betta
             measurementQueueSemaphore = new(1, 1);
 
             this.plugins = plugins;
+            instrumentPlugins = plugins.InstrumentPlugins;
+            connectionPlugins = plugins.ConnectionPlugins;
 
             return Task.CompletedTask;
         }

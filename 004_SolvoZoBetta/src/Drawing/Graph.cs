@@ -1306,7 +1306,7 @@ namespace SolvoZo.Betta.Drawing
                     else if (series.SupportedRecalculation == GraphRecalculationType.Leq)
                     {
                         // Calculate LEQ values using converter code
-                        results.Add(Converter.RecalculateLeq(block.Values, drawSampleCount, drawStartIndex, drawSampleCount, false, series.Integrator!, true, emptyValue: emptyValue)[0]);
+                        results.Add(Converter.RecalculateLeq(block.Values, drawSampleCount, drawStartIndex, drawSampleCount, false, series.Integrator!, true, InputEmptyValue: emptyValue, OutputEmptyValue: emptyValue)[0]);
                         durations.Add(drawSampleCount);
                     }
                     else if (series.SupportedRecalculation == GraphRecalculationType.MinMax)

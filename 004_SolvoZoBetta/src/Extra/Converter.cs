@@ -14,7 +14,7 @@ namespace SolvoZo.Betta.Extra
     public static class Converter
     {
         public static readonly CultureInfo INTERNAL_CULTURE = new CultureInfo("en-GB", false);
-        public static readonly System.Text.Encoding ENCODING = System.Text.Encoding.GetEncoding(1252);
+        public static readonly System.Text.Encoding ENCODING = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252);
         public const int OVERLOAD_INDICATOR_VALUE = 1000;
         public const int OVERLOAD_INDICATOR_VALUE_SMALL = 256;
 
@@ -395,7 +395,7 @@ namespace SolvoZo.Betta.Extra
             int logmul = 10;
             if (integrator is not null)
             {
-                if (integrator.exchangeRate != ExchangeRate.Db || integrator.timeWeighting != TimeWeighting.Linear)
+                if (integrator.exchangeRate != ExchangeRate.Q3 || integrator.timeWeighting != TimeWeighting.None)
                 {
                     pow = 2;
                     logmul = integrator.exchangeRate.ToBigQ();
@@ -462,7 +462,7 @@ namespace SolvoZo.Betta.Extra
             int logmul = 10;
             if (integrator != null)
             {
-                if (integrator.exchangeRate != ExchangeRate.Db || integrator.timeWeighting != TimeWeighting.Linear)
+                if (integrator.exchangeRate != ExchangeRate.Q3 || integrator.timeWeighting != TimeWeighting.None)
                 {
                     pow = 2;
                     logmul = integrator.exchangeRate.ToBigQ();

@@ -407,7 +407,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
             if (storageRate == samplesPerSec)
             {
                 double secondsFromStart = currentEndTime.Subtract(start).TotalSeconds;
-                if (markerUsage == MarkerUsage.None)
+                if (markerUsage == MarkerUsage.Default)
                 {
                     for (int k = 0; k < thData.Count; k++)
                     {
@@ -570,7 +570,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
                                       IList<MeasurementBase> measurements)
         {
             List<Marker> markers = new List<Marker>();
-            if (markerUsage != MarkerUsage.None)
+            if (markerUsage != MarkerUsage.Default)
             {
                 foreach (MeasurementBase measurement in measurements)
                 {
@@ -647,7 +647,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
                         j++;
                 }
             }
-            else if (periodType == PeriodType.Whole)
+            else if (periodType == PeriodType.Single)
             {
                 periods.Add(totalLength);
             }

@@ -64,6 +64,19 @@ namespace SolvoZo.Betta.Data.ImportExport
 			}
 		}
 
+		public int CmdLineImportMaxArguments
+		{
+			get
+			{
+				return ImportProperties.Length;
+			}
+		}
+
+		/// <summary>
+		/// Set once the file has been read and stored.
+		/// </summary>
+		public bool Complete { get; private set; }
+
 		#endregion
 
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -318,6 +331,7 @@ namespace SolvoZo.Betta.Data.ImportExport
 			// The end is leqCount / leqDuration seconds after the start, e.g. 3600 readings at 1.0
 			// gives one hour; a leqDuration of zero gives an infinite result.
 			await SaveToDatabase(time, time.AddSeconds(Header.leqCount * (1.0 / Header.leqDuration)), channel.weighting, markers, measurements);
+			Complete = true;
 		}
 
 		#endregion
