@@ -2340,11 +2340,8 @@ namespace SolvoZo.Betta.Drawing
                     return LoadTypeface("SolvoZo.Blazor.GraphUI.Resources.Roboto-Regular.ttf");
                 throw new NotSupportedException("Font style not available!");
             }
-            else if (OperatingSystem.IsWindows())
-            {
-                return SKTypeface.FromFamilyName("Segoe UI", style);
-            }
-            throw new NotSupportedException("Fonts not supported!");
+            // Elsewhere the system font manager stands in the nearest font where Segoe UI is missing.
+            return SKTypeface.FromFamilyName("Segoe UI", style);
         }
 
         /// <summary>

@@ -98,9 +98,8 @@ namespace SolvoZo.Betta.GFData
             get
             {
                 RecAChunk recA;
-                // Falls back to 1000 when no rec chunk exists; only the lowercase "rec" key is
-                // checked, not "Rec".
-                return chunks.TryGetValueAs("rec", out recA) ? recA.StorageInterval : 1000;
+                // Falls back to 1000 when no rec chunk exists; "Reca"/"Recb" are kept under "Rec".
+                return chunks.TryGetValueAs("rec", out recA) || chunks.TryGetValueAs("Rec", out recA) ? recA.StorageInterval : 1000;
             }
         }
         #endregion
