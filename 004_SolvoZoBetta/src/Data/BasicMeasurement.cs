@@ -12,6 +12,7 @@ namespace SolvoZo.Betta.Data
 	/// a name may appear once in each.
 	/// </summary>
 	[DebuggerDisplay("{DebuggerDisplay(),nq}")]
+	[Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.OptOut)] // its values too, as in the XML form
 	public class BasicMeasurement : Measurement
 	{
 		private const int DEFAULT_CAPACITY = 10;

@@ -31,7 +31,7 @@ namespace SolvoZo.Betta.Communication.Live
 
         public override LivePacket Decode(byte[] data)
         {
-            LiveRegisterPacket p = new LiveRegisterPacket();
+            LiveRegisterPacket p = (LiveRegisterPacket)Activator.CreateInstance(GetType());
             int idx = 0;
             p.Instrument = Decode<int>(data, ref idx);
             p.Type = (RegistrationType)Decode<UInt32>(data, ref idx);

@@ -14,14 +14,13 @@ namespace SolvoZo.Betta.Communication.Live
 
         public int Instrument { get => instrument; set => instrument = value; }
         /// <summary>
-        /// Longer text is cut to STATUS_MAX_LENGTH characters rather than rejected.
+        /// Longer text is cut to fit STATUS_MAX_LENGTH bytes of UTF-8 rather than rejected.
         /// </summary>
         public string Status { get => status; set {
-                if (value.Length > STATUS_MAX_LENGTH) {
-                    status = value.Substring(0, STATUS_MAX_LENGTH);            
-                }
-                else {
-                    status = value;
+                status = value;
+                // Cut by characters until the UTF-8 text fits the fixed field.
+                while (Encoding.UTF8.GetByteCount(status) > STATUS_MAX_LENGTH) {
+                    status = status.Substring(0, status.Length - 1);
                 }
             }
         }

@@ -15,11 +15,10 @@ namespace SolvoZo.Betta.Communication.Live
 
         public float Progress { get => progress; set => progress = value; }
         public string Status { get => status; set {
-                if (value.Length > STATUS_MAX_LENGTH) {
-                    status = value.Substring(0, STATUS_MAX_LENGTH);            
-                }
-                else {
-                    status = value;
+                status = value;
+                // Cut by characters until the UTF-8 text fits the fixed field.
+                while (Encoding.UTF8.GetByteCount(status) > STATUS_MAX_LENGTH) {
+                    status = status.Substring(0, status.Length - 1);
                 }
             }
         }

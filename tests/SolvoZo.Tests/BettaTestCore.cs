@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using SolvoZo.Betta;
+using SolvoZo.Betta.Data;
+
+/// <summary>
+/// The host application's part of Core, for tests: time histories are not stored anywhere.
+/// </summary>
+public class BettaTestCore : Core
+{
+    public override Task<(IList<(string displayName, double samplesPerSec)> availableTimeHistory, string neededTimeHistory, string alternativeTimeHistory)> GetAvailableTimeHistory(MeasurementBase measurement) => throw new NotSupportedException();
+    public override Task<(IList<Tuple<DateTime, byte[]>> data, double sampleRate, string unit)> GetOctaveTimeHistory(MeasurementBase meas, string paramFilter) => throw new NotSupportedException();
+    public override Task<Dictionary<long, (IList<Tuple<DateTime, byte[]>> Data, double SampleRate, string TimeHistoryDescription)>> GetOctaveTimeHistory(IList<MeasurementBase> measurements, string paramFilter) => throw new NotSupportedException();
+    public override Task<(IList<Tuple<DateTime, IList<float>>> data, double sampleRate, string unit)> GetTimeHistory(MeasurementBase meas, string type, IList<Marker> markers) => throw new NotSupportedException();
+    public override Task<(IList<Tuple<string, DateTime, IList<float>>> data, double sampleRate, string unit)> GetTimeHistory(MeasurementBase meas, IList<string> types, IList<Marker> markers) => throw new NotSupportedException();
+    public override Task<Dictionary<long, (IList<Tuple<DateTime, IList<float>>> data, double sampleRate, string unit)>> GetTimeHistory(IList<MeasurementBase> measurements, string type, IList<Marker> markers) => throw new NotSupportedException();
+}
