@@ -126,6 +126,25 @@ public class BettaDataTests
     }
 
     [Fact]
+    public void OctaveHistoriesDecodeByBandWithTheirWeighting()
+    {
+        var bands = OctaveHelper.GetThirdOctaveBands();
+        int khz = OctaveHelper.GetBandIndex(b => b.FullName3 == "1kHz3", bands);
+        Assert.Equal((22, "1k"), (khz, bands[khz].StorageName));
+        Assert.Equal(-26.2, OctaveHelper.GetWeightingOffset(FrequencyWeighting.A, OctaveHelper.GetBand(b => b.FullName == "63Hz", OctaveHelper.GetOctaveBands())));
+        Assert.Equal(-0.8, OctaveHelper.GetWeightingOffset(FrequencyWeighting.C, bands[OctaveHelper.GetBandIndex(b => b.FullName3 == "63Hz3", bands)]));
+
+        // two records of ten octave bands, as the instrument's file holds them (floats) or packed
+        float[] record = Enumerable.Range(0, 20).Select(i => 40f + i).ToArray();
+        byte[] floats = record.SelectMany(BitConverter.GetBytes).ToArray();
+        Assert.Equal(new[] { 45f, 55f }, SolvoZo.Betta.GFData.OctaveStream.ReadLevels(5, floats, null));
+        byte[] packed = record.SelectMany(x => BitConverter.GetBytes((ushort)(x * 100))).ToArray();
+        var all = OctaveTHHelper.ReadLevels(packed, "ushort*100");
+        Assert.Equal(10, all.Count);
+        Assert.Equal(new[] { 49f, 59f }, all[9]);
+    }
+
+    [Fact]
     public void FftFindsTheToneFrequency()
     {
         var fft = new FFT { SamplingRate = 8000, WindowType = SolvoZo.Betta.Audio.WindowType.Hann };
