@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Xunit;
 using SolvoZo.Betta;
+using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.Data;
 
 /// <summary>
@@ -15,4 +17,30 @@ public class BettaTestCore : Core
     public override Task<(IList<Tuple<DateTime, IList<float>>> data, double sampleRate, string unit)> GetTimeHistory(MeasurementBase meas, string type, IList<Marker> markers) => throw new NotSupportedException();
     public override Task<(IList<Tuple<string, DateTime, IList<float>>> data, double sampleRate, string unit)> GetTimeHistory(MeasurementBase meas, IList<string> types, IList<Marker> markers) => throw new NotSupportedException();
     public override Task<Dictionary<long, (IList<Tuple<DateTime, IList<float>>> data, double sampleRate, string unit)>> GetTimeHistory(IList<MeasurementBase> measurements, string type, IList<Marker> markers) => throw new NotSupportedException();
+}
+
+public class BettaCoreTests
+{
+    class SerialConnection : Connection
+    {
+        public SerialConnection() { type = "Serial"; }
+        public override Connection Create(ConnectionInfo connInfo) => new SerialConnection();
+        public override void Abort() { }
+        public override IList<ConnectionInfo> ListDevices() => new[] { new ConnectionInfo("COM3", 9600, System.IO.Ports.Handshake.None) };
+        public override int Send(byte[] data) => data.Length;
+        public override ConnectionMethod Method => default;
+        public override bool SupportsAutoDetect => false;
+        public override int Priority => 0;
+    }
+
+    [Fact]
+    public async Task CoreListsThePluginsItIsGiven()
+    {
+        var core = new BettaTestCore();
+        await core.Initialise(new PluginLoader { ConnectionPlugins = { new SerialConnection() } });
+        Assert.Equal(new[] { "Serial" }, core.SupportedConnections);
+        Assert.Empty(core.SupportedInstruments);
+        Assert.Single(core.ConnectionListDevices("Serial"));
+        Assert.Empty(core.ConnectionListDevices("USB"));
+    }
 }
