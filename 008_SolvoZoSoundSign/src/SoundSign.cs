@@ -278,7 +278,7 @@ namespace SolvoZo.SoundSign
 						float level = float.Parse(parts2[1]);
 						data.Add(level);
 					}
-					TimeHistorySeries series = new TimeHistorySeries(Language.LASdB, GraphLineStyle.LineExpand, 2f, System.Drawing.Color.DarkBlue, GraphApproximationType.RMS, GraphRecalculationType.RMS, null);
+					TimeHistorySeries series = new TimeHistorySeries(Language.LASdB, GraphLineStyle.SolidLine, 2f, System.Drawing.Color.DarkBlue, GraphApproximationType.Leq, GraphRecalculationType.Leq, null);
 					series.AddBlock(start, 1.0 / samplesPerSecond, data);
 					graph.Clear();
 					graph.Series.Add(series);

@@ -36,7 +36,7 @@ namespace SolvoZo.Betta.GUI.Drawing
 
             grpAxis.Header = Squid.Languages.Language.YAxisSettings;
             lblAutoAxis.Content = Squid.Languages.Language.AxisScalingMode;
-            cmbAutoAxis.ItemsSource = new[] { AxisScalingMode.Auto, AxisScalingMode.Time, AxisScalingMode.Fixed };
+            cmbAutoAxis.ItemsSource = new[] { AxisScalingMode.AutoData, AxisScalingMode.AutoView, AxisScalingMode.Manual };
 
             lblMax.Content = Squid.Languages.Language.MaximumLevel;
             lblMin.Content = Squid.Languages.Language.MinimumLevel;
@@ -103,13 +103,13 @@ namespace SolvoZo.Betta.GUI.Drawing
 
             switch (mode)
             {
-                case AxisScalingMode.Auto:
-                case AxisScalingMode.Time:
+                case AxisScalingMode.AutoData:
+                case AxisScalingMode.AutoView:
                     gridMax.IsEnabled = false;
                     gridMin.IsEnabled = false;
                     break;
 
-                case AxisScalingMode.Fixed:                    
+                case AxisScalingMode.Manual:                    
                     gridMax.IsEnabled = true;
                     gridMin.IsEnabled = true;
                     break;
@@ -145,7 +145,7 @@ namespace SolvoZo.Betta.GUI.Drawing
 
             AxisScalingMode mode = (AxisScalingMode)cmbAutoAxis.SelectedItem;
             graph.graph.AxisScaling = mode;
-            if (mode == AxisScalingMode.Fixed)
+            if (mode == AxisScalingMode.Manual)
             {
                 // Value is nullable; an empty numeric box would throw here.
                 float min = (float)numMin.Value.Value;

@@ -335,7 +335,7 @@ namespace SolvoZo.Betta.GUI.Drawing
 
         public void OverrideAxis(float min, float max)
         {
-            this.graph.AxisScaling = Graph.AxisScalingMode.Override;
+            this.graph.AxisScaling = Graph.AxisScalingMode.Manual;
             this.graph.MinimumLevel = min;
             this.graph.MaximumLevel = max;
         }

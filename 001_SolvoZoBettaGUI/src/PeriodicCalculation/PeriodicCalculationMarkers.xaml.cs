@@ -75,7 +75,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
 					radAuto.IsChecked = true;
 					break;
 
-				case SolvoZo.Betta.PeriodicCalculation.MarkerUsage.User:
+				case SolvoZo.Betta.PeriodicCalculation.MarkerUsage.Custom:
 					radCustom.IsChecked = true;
 					break;
 			}
@@ -131,7 +131,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
 
 		private void radCustom_Checked(object sender, RoutedEventArgs e)
 		{
-			data.markerUse = SolvoZo.Betta.PeriodicCalculation.MarkerUsage.User;
+			data.markerUse = SolvoZo.Betta.PeriodicCalculation.MarkerUsage.Custom;
 			grpOptions.Visibility = Visibility.Visible;
 
 			// The list is built only on the first switch to the custom choice; later switches keep

@@ -179,11 +179,11 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                     double stepSeconds = periodSeconds - (start.TimeOfDay.TotalSeconds % periodSeconds);
                     historyStart = historyStart.AddSeconds(stepSeconds);
                 }
-                PeriodType type = PeriodType.CustomPeriod;
+                PeriodType type = PeriodType.Repeat;
                 if (data.useFixed)
-                    type = PeriodType.FixedTimes;
+                    type = PeriodType.Fixed;
                 else if (data.useSingle)
-                    type = PeriodType.SingleValue;
+                    type = PeriodType.Single;
                 
                 // isBusy tells the delayed check in Page_Loaded to leave the busy indicator on
                 // while the engine runs.
