@@ -1306,7 +1306,7 @@ namespace SolvoZo.Betta.Drawing
                     else if (series.SupportedRecalculation == GraphRecalculationType.Leq)
                     {
                         // Calculate LEQ values using converter code
-                        results.Add(Converter.RecalculateLeq(block.Values, drawSampleCount, drawStartIndex, drawSampleCount, false, series.Integrator!, true, emptyValue: emptyValue)[0]);
+                        results.Add(Converter.RecalculateLeq(block.Values, drawSampleCount, drawStartIndex, drawSampleCount, false, series.Integrator!, true, InputEmptyValue: emptyValue, OutputEmptyValue: emptyValue)[0]);
                         durations.Add(drawSampleCount);
                     }
                     else if (series.SupportedRecalculation == GraphRecalculationType.MinMax)
@@ -2340,11 +2340,8 @@ namespace SolvoZo.Betta.Drawing
                     return LoadTypeface("SolvoZo.Blazor.GraphUI.Resources.Roboto-Regular.ttf");
                 throw new NotSupportedException("Font style not available!");
             }
-            else if (OperatingSystem.IsWindows())
-            {
-                return SKTypeface.FromFamilyName("Segoe UI", style);
-            }
-            throw new NotSupportedException("Fonts not supported!");
+            // Elsewhere the system font manager stands in the nearest font where Segoe UI is missing.
+            return SKTypeface.FromFamilyName("Segoe UI", style);
         }
 
         /// <summary>
