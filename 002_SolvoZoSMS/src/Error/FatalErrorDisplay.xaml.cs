@@ -150,8 +150,7 @@ namespace SolvoZo.SMS.Error
 			}
 			catch (HttpRequestException ex)
 			{
-				// No package is written when no session ended in the last two days.
-				FileStream stream = File.Exists(path) ? new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read) : null;
+				FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 				VerintCasesService.CasesClient.Send(id, UserName, Email, notes, exception, stream);
 
 				Local.AddUser();
