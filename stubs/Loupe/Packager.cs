@@ -23,7 +23,7 @@ namespace Gibraltar.Agent
 
         /// <summary>
         /// Writes the product's sessions that the predicate keeps into a zip package; a name without an
-        /// extension gets <c>.glp</c>. No session kept, no file. With markAsRead the packed sessions are no longer new.
+        /// extension gets <c>.glp</c>; with no session kept the package is empty. With markAsRead the packed sessions are no longer new.
         /// </summary>
         public void SendToFile(Predicate<SessionSummary> sessionMatchPredicate, bool markAsRead, string fullFileNamePath)
         {
@@ -32,11 +32,6 @@ namespace Gibraltar.Agent
                 ? Directory.GetFiles(folder, "*.glf").Select(SessionFile.Load)
                     .Where(s => s != null && sessionMatchPredicate(new SessionSummary(s))).ToList()
                 : new List<SessionFile>();
-            if (sessions.Count == 0)
-            {
-                return;
-            }
-
             string file = Path.HasExtension(fullFileNamePath) ? fullFileNamePath : fullFileNamePath + ".glp";
             using (ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Create))
             {
