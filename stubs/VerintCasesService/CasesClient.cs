@@ -31,12 +31,9 @@ namespace VerintCasesService
                 StackTrace = exception?.StackTrace
             };
             File.WriteAllText(Path.Combine(Folder, id + ".json"), JsonSerializer.Serialize(report));
-            if (attachment != null)
+            using (FileStream file = File.Create(Path.Combine(Folder, id + ".sessionz")))
             {
-                using (FileStream file = File.Create(Path.Combine(Folder, id + ".sessionz")))
-                {
-                    attachment.CopyTo(file);
-                }
+                attachment.CopyTo(file);
             }
         }
     }
