@@ -103,7 +103,8 @@ public class SmsServiceTests : IClassFixture<SmsTick>
 
         Assert.DoesNotContain(-1, at);
         Assert.Equal(at.Order(), at);
-        Assert.True(File.Exists(Path.Combine(tick.Data, "Contoso Instruments", "Firmware", "CUP7", "CUP7_2000234_1.2.cup7")));
+        // The firmware file is written by a download the tick starts and does not wait for.
+        SmsTestEnv.WaitFor(() => File.Exists(Path.Combine(tick.Data, "Contoso Instruments", "Firmware", "CUP7", "CUP7_2000234_1.2.cup7")));
         // The pipe server needs Windows ACLs: its failure is logged and the tick ran all the same.
         Assert.Contains("PlatformNotSupportedException", log);
     }
@@ -138,8 +139,9 @@ public class SmsServiceTests : IClassFixture<SmsTick>
     [Fact]
     public void ProductUpdateIsDownloadedAndStopsAtTheSignatureCheck()
     {
+        // The download too finishes after the tick, which does not wait for it.
+        SmsTestEnv.WaitFor(() => ServiceLog.Contains("problem downloading updates - Invalid Signiture"));
         Assert.Equal("installer 2.0", File.ReadAllText(tick.Sms + "Updates/SafeEar_2.0.0.0.exe"));
-        Assert.Contains("problem downloading updates - Invalid Signiture", ServiceLog);
         Assert.False(File.Exists(tick.Sms + "Updates/" + tick.SafeEar + ".xml"));
         Assert.False(File.Exists(Path.Combine(tick.SafeEarFolder, "backup.zip")));
     }
