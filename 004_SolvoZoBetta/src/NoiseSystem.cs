@@ -8,6 +8,7 @@ namespace SolvoZo.Betta
     {
         NoiseHub,
         NoiseTools,
-        CommsAPI
+        CommsAPI,
+        CustomCalculation
     }
 }

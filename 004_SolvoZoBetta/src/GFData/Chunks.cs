@@ -155,36 +155,6 @@ namespace SolvoZo.Betta.GFData
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class RulAChunk
-    {
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class ATAChunk
-    {
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class TgRAChunk
-    {
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class TgRBChunk : TgRAChunk
-    {
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class ETAChunk
-    {
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public class ETBChunk : ETAChunk
-    {
-    }
-
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class GuiAChunk
     {
     }

@@ -240,7 +240,8 @@ namespace SolvoZo.Betta.GFData
         Audio = 0x00000010,
         AuditStore = 0x00000020,
         Pause = 0x00000040,
-        SingleTimer = 0x00000080
+        SingleTimer = 0x00000080,
+        LdEq = 0x00000100
     }
 
     [Flags]
@@ -258,7 +259,8 @@ namespace SolvoZo.Betta.GFData
         WeatherStation = 0x00000200,
         NoiseEvents = 0x00000400,
         WindFarm = 0x00000800,
-        BLE = 0x00001000
+        BLE = 0x00001000,
+        TriggerCombining = 0x00002000
     }
 
     [Flags]
