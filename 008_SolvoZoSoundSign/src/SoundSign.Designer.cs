@@ -434,6 +434,8 @@ namespace SolvoZo.SoundSign
 			txtNotes.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
 			txtNotes.Size = new System.Drawing.Size(607, 38);
 			txtNotes.TabIndex = 11;
+			txtNotes.TextChanged += txtNotes_TextChanged;
+			txtNotes.KeyPress += txtNotes_KeyPress;
 			// 
 			// lblNotes
 			// 
@@ -454,6 +456,8 @@ namespace SolvoZo.SoundSign
 			txtLocation.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
 			txtLocation.Size = new System.Drawing.Size(256, 38);
 			txtLocation.TabIndex = 9;
+			txtLocation.TextChanged += txtLocation_TextChanged;
+			txtLocation.KeyPress += txtLocation_KeyPress;
 			// 
 			// lblLocation
 			// 
