@@ -25,3 +25,10 @@ namespace Telerik.Windows.Controls
         }
     }
 }
+
+namespace Telerik.Windows.Controls
+{
+    public partial class RadToggleButton : System.Windows.Controls.Primitives.ToggleButton
+    {
+    }
+}

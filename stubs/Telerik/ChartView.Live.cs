@@ -32,7 +32,7 @@ namespace Telerik.Windows.Controls
         /// </summary>
         public LegendItemCollection LegendItems { get; } = new LegendItemCollection();
 
-        /// <summary>Kept for the callers: the stand-in has no pan and zoom, so it always shows the whole range.</summary>
+        /// <summary>How many times the line series' horizontal range is magnified (Width; Height is kept).</summary>
         public Size Zoom { get; set; } = new Size(1, 1);
 
         private void SeriesChanged(NotifyCollectionChangedEventArgs e)
@@ -60,13 +60,15 @@ namespace Telerik.Windows.Controls
             double first = categories.Min(Position);
             double last = categories.Max(Position);
             double span = Math.Max(last - first, byTime ? TimeSpan.TicksPerSecond : 1);
+            (first, span) = VisibleWindow(first, span);
             double inset = (timeAxis?.PlotMode ?? AxisPlotMode.BetweenTicks) == AxisPlotMode.BetweenTicks ? plot.Width / Math.Max(2, categories.Count) / 2 : 0;
             double X(object category) => plot.Left + inset + (Position(category) - first) / span * (plot.Width - 2 * inset);
+            lineFrame = (plot, inset, first, span, byTime);
 
             dc.PushClip(new RectangleGeometry(plot));
             for (int k = 0; k < lines.Count; k++)
             {
-                Pen pen = new Pen(lines[k].Stroke ?? DefaultFills[k % DefaultFills.Length], 2);
+                Pen pen = new Pen(lines[k].Stroke ?? DefaultFills[k % DefaultFills.Length], lines[k].StrokeThickness);
                 StreamGeometry geometry = new StreamGeometry();
                 using (StreamGeometryContext context = geometry.Open())
                 {
@@ -139,11 +141,6 @@ namespace Telerik.Windows.Controls.ChartView
         }
     }
 
-    /// <summary>What the legend says of a series.</summary>
-    public partial class SeriesLegendSettings
-    {
-        public string Title { get; set; }
-    }
 
     /// <summary>A line through the series' points, drawn with Stroke.</summary>
     public partial class LineSeries : CartesianSeries
@@ -181,8 +178,6 @@ namespace Telerik.Windows.Controls.ChartView
                 Owner?.DataChanged();
             }
         }
-
-        public SeriesLegendSettings LegendSettings { get; set; }
 
         /// <summary>The points in order; null where an item is null or has no category or numeric value.</summary>
         internal IEnumerable<(object Category, double Value)?> Points()

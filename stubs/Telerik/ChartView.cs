@@ -466,19 +466,37 @@ namespace Telerik.Windows.Controls.ChartView
             string.IsNullOrEmpty(path) || item == null ? item : item.GetType().GetProperty(path)?.GetValue(item);
     }
 
-    /// <summary>Makes a bar series whose points give their category and value at the given property paths.</summary>
+    /// <summary>
+    /// Makes a series whose points give their category and value at the given property paths: of
+    /// the line series type its Style targets (styled by it, the item as data context), else bars.
+    /// </summary>
     public partial class CategoricalSeriesDescriptor : ChartSeriesDescriptor
     {
         public string CategoryPath { get; set; }
 
         public string ValuePath { get; set; }
 
-        internal override CartesianSeries CreateSeries(object item) => new BarSeries
+        public Style Style { get; set; }
+
+        internal override CartesianSeries CreateSeries(object item)
         {
-            ItemsSource = GetPath(item, ItemsSourcePath) as IEnumerable,
-            CategoryPath = CategoryPath,
-            ValuePath = ValuePath,
-        };
+            if (Style?.TargetType != null && typeof(LineSeries).IsAssignableFrom(Style.TargetType))
+            {
+                LineSeries line = (LineSeries)Activator.CreateInstance(Style.TargetType);
+                line.DataContext = item;
+                line.Style = Style;
+                line.CategoryBinding = new PropertyNameDataPointBinding { PropertyName = CategoryPath };
+                line.ValueBinding = new PropertyNameDataPointBinding { PropertyName = ValuePath };
+                line.ItemsSource = GetPath(item, ItemsSourcePath) as IEnumerable;
+                return line;
+            }
+            return new BarSeries
+            {
+                ItemsSource = GetPath(item, ItemsSourcePath) as IEnumerable,
+                CategoryPath = CategoryPath,
+                ValuePath = ValuePath,
+            };
+        }
     }
 
     public abstract partial class CartesianSeries : Control

@@ -150,7 +150,7 @@ namespace Telerik.Reporting
     /// <summary>A report object already made.</summary>
     public partial class InstanceReportSource : ReportSource
     {
-        public Report ReportDocument { get; set; }
+        public IReportDocument ReportDocument { get; set; }
 
         public override string ToString() => ReportDocument?.Name ?? base.ToString();
     }
