@@ -8,11 +8,11 @@ namespace SolvoZo.Betta.GUI
         public AddFeed()
         {
             InitializeComponent();
-            this.Title = Language.AddCustomFeed;
+            this.Title = Goldfish.Languages.Language.AddCustomFeed;
             // Shared labels come from the Squid language table and feed-specific ones from
             // Goldfish.
             this.label1.Content = SolvoZo.Squid.Languages.Language.Name;
-            this.label2.Content = Language.RSSFeedURL;
+            this.label2.Content = Goldfish.Languages.Language.RSSFeedURL;
             this.button1.Content = SolvoZo.Squid.Languages.Language.OK;
             this.button2.Content = SolvoZo.Squid.Languages.Language.Cancel;
         }

@@ -418,7 +418,7 @@ namespace SolvoZo.Betta.GUI
                 dataEntry.Add(date.ToShortDateString());
                 // sampleRate is the highest rate seen in any block. It sets how finely the time of
                 // day is printed.
-                dataEntry.Add(date.TimeOfDay.TimeSpanToString(sampleRate, true));
+                dataEntry.Add(Converter.TimeSpanToString(date.TimeOfDay, sampleRate, true));
                 exportData.Add(dataEntry);
                 rowIndex++;
                 progress?.Invoke(min + ((double)rowIndex / (count * 2)) * 100 * range);
@@ -503,14 +503,14 @@ namespace SolvoZo.Betta.GUI
                 var time = dates[index];
                 // Only Start markers whose range includes the row time count; both ends are
                 // inclusive. Several markers can apply to one row.
-                foreach (var marker in markers.Where(m => m.MarkerType == Marker.Type.Start && m.Start <= time && m.End >= time))
+                foreach (var marker in markers.Where(m => m.MarkerType == Marker.Type.Data && m.Start <= time && m.End >= time))
                 {
                     if (marker.MarkerSubType == Marker.SubType.Pause)
                     {
                         sb.Append(Goldfish.Languages.Language.Pause);
                         sb.Append('|');
                     }
-                    else if (marker.MarkerSubType == Marker.SubType.Erase)
+                    else if (marker.MarkerSubType == Marker.SubType.BackErase)
                     {
                         sb.Append(Goldfish.Languages.Language.BackErase);
                         sb.Append('|');

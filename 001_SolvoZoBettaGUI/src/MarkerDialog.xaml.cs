@@ -115,6 +115,10 @@ namespace SolvoZo.Betta.GUI
             // Must run after the dates are set, because it reads SelectedDate.Value on both date
             // pickers.
             SetTimeLimits();
+            radDatePicker.SelectionChanged += radDatePicker_SelectionChanged;
+            radDatePicker1.SelectionChanged += radDatePicker1_SelectionChanged;
+            radTimePicker.SelectionChanged += radTimePicker_SelectionChanged;
+            radTimePicker1.SelectionChanged += radTimePicker1_SelectionChanged;
         }
 
         /// <summary>
@@ -125,7 +129,7 @@ namespace SolvoZo.Betta.GUI
         {
             get
             {
-                Marker marker = new Marker() { MarkerType = Marker.Type.Generic };
+                Marker marker = new Marker() { MarkerType = Marker.Type.User };
                 marker.Start = radDatePicker.SelectedDate.Value.Add(radTimePicker.SelectedTime.Value);
                 marker.End = radDatePicker1.SelectedDate.Value.Add(radTimePicker1.SelectedTime.Value);
                 marker.Name = txtName.Text.Trim(' ', '\t', '\r', '\n');

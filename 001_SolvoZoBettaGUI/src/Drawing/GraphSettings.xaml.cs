@@ -3,12 +3,10 @@ using System.Windows;
 using System.Windows.Controls;
 using SolvoZo.Betta.Drawing;
 using static SolvoZo.Betta.Drawing.Graph;
-using SolvoZo.Betta.GUI.Document;
 using SolvoZo.Goldfish.Languages;
 using SolvoZo.GUILibrary;
 using SolvoZo.Squid.Languages;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Chart;
 
 namespace SolvoZo.Betta.GUI.Drawing
 {

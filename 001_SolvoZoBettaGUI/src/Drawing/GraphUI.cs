@@ -10,6 +10,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Telerik.Windows;
 using Telerik.Windows.Controls;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -20,19 +21,9 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Drawing;
 using SolvoZo.Betta.GUI;
 using SolvoZo.Squid.Languages;
-using SolvoZo.Betta.Data.ViewModel;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.Charts;
-using SolvoZo.GUILibrary.Helpers;
 using SolvoZo.GUILibrary.Helper;
 using SolvoZo.GUILibrary.Resources;
-using SolvoZo.GUILibrary.ViewModel;
-using SolvoZo.Betta.Data.Maps;
-using SolvoZo.Betta.Log;
-using SolvoZo.Betta.Control;
-using SolvoZo.Squid.Database;
-using SolvoZo.Squid.Helper;
-using SolvoZo.Squid.ServiceBus;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
 
@@ -341,7 +332,7 @@ namespace SolvoZo.Betta.GUI.Drawing
         }
 
         
-        public System.Drawing.Color GetNextPalletteColour()
+        public Colour GetNextPalletteColour()
         {
             return this.graph.GetNextPalletteColour();
         }
@@ -574,7 +565,7 @@ namespace SolvoZo.Betta.GUI.Drawing
                         {
                             if (marker.End.AddSeconds(MARKER_DETECT_TOLERANCE) >= pointTime)
                             {
-                                if (marker.MarkerType == Marker.Type.FlightSound)
+                                if (marker.MarkerType == Marker.Type.Audio)
                                 {
                                     audioHere = true;
                                 }
@@ -866,10 +857,10 @@ namespace SolvoZo.Betta.GUI.Drawing
             List<Marker> allMarkers = new List<Marker>();
             foreach (Marker marker in this.Markers)
             {
-                if (marker.MarkerType == Marker.Type.Calibration || marker.MarkerType == Marker.Type.Estimated || 
+                if (marker.MarkerType == Marker.Type.Data || marker.MarkerType == Marker.Type.Other || 
                     marker.MarkerType == Marker.Type.Event && this.ShowEventMarkers || marker.MarkerType == Marker.Type.User && this.ShowUserMarkers || 
-                    marker.MarkerType == Marker.Type.FlightNoise && this.ShowFlightMarkers || marker.MarkerType == Marker.Type.Trigger && this.ShowTriggerMarkers || 
-                    marker.MarkerType == Marker.Type.FlightSound && this.ShowAudioMarkers)
+                    marker.MarkerType == Marker.Type.Flight && this.ShowFlightMarkers || marker.MarkerType == Marker.Type.Trigger && this.ShowTriggerMarkers || 
+                    marker.MarkerType == Marker.Type.Audio && this.ShowAudioMarkers)
                 {
                     if (marker.Start <= time && marker.End >= time)
                     {
@@ -1002,10 +993,10 @@ namespace SolvoZo.Betta.GUI.Drawing
 
                         foreach (var marker in this.Markers) // BETTA-192
                         {
-                            if (marker.MarkerType == Marker.Type.Calibration || marker.MarkerType == Marker.Type.Estimated ||
+                            if (marker.MarkerType == Marker.Type.Data || marker.MarkerType == Marker.Type.Other ||
                                 marker.MarkerType == Marker.Type.Event && this.ShowEventMarkers || marker.MarkerType == Marker.Type.User && this.ShowUserMarkers ||
-                                marker.MarkerType == Marker.Type.FlightNoise && this.ShowFlightMarkers || marker.MarkerType == Marker.Type.Trigger && this.ShowTriggerMarkers ||
-                                marker.MarkerType == Marker.Type.FlightSound && this.ShowAudioMarkers)
+                                marker.MarkerType == Marker.Type.Flight && this.ShowFlightMarkers || marker.MarkerType == Marker.Type.Trigger && this.ShowTriggerMarkers ||
+                                marker.MarkerType == Marker.Type.Audio && this.ShowAudioMarkers)
                             {
                                 if ((marker.Start <= dt1 && marker.End >= dt1) ||
                                     (marker.Start <= dt2 && marker.End >= dt2) ||
@@ -1217,7 +1208,7 @@ namespace SolvoZo.Betta.GUI.Drawing
                     {
                         if (marker.End.AddSeconds(MARKER_DETECT_TOLERANCE) >= pointTime)
                         {
-                            if (marker.MarkerType == Marker.Type.FlightSound)
+                            if (marker.MarkerType == Marker.Type.Audio)
                             {
                                 // The new user marker copies the span of the first audio marker
                                 // found under the click. The break stops duplicates when audio

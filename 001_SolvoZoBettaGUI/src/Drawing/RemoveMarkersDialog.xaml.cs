@@ -57,9 +57,9 @@ namespace SolvoZo.Betta.GUI.Drawing
 			}
 			this.lstMarkers.ItemsSource = items;
 
-			this.Title = Language.RemoveMarker;
+			this.Title = Squid.Languages.Language.RemoveMarker;
 			this.btnRemove.Content = Goldfish.Languages.Language.Remove;
-			this.btnCancel.Content = Language.Cancel;
+			this.btnCancel.Content = Squid.Languages.Language.Cancel;
 		}
 
 		private async void btnRemove_Click(object sender, RoutedEventArgs e)

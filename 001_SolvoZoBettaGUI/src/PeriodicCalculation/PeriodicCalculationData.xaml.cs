@@ -1,12 +1,9 @@
 using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.Betta.PeriodicCalculation;
-using SolvoZo.Betta.Properties;
 using SolvoZo.GUILibrary;
-using SolvoZo.GUILibrary.Extensions;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Squid.Languages;
-using GUILibraryWPF.Controls;
 using Telerik.Windows.Controls;
 using System;
 using System.Collections.Generic;
@@ -16,6 +13,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using RadTreeViewItem = Telerik.Windows.Controls.RadTreeViewItem;
+using TimeWeighting = SolvoZo.Betta.PeriodicCalculation.TimeWeighting;
+using FrequencyWeighting = SolvoZo.Betta.PeriodicCalculation.FrequencyWeighting;
 
 namespace SolvoZo.Betta.GUI.PeriodicCalculation
 {
@@ -188,7 +187,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             // is non-empty. Octave types are then split from the rest by the substring "octave".
             if (thTypes == null || thOctTypes == null)
             {
-                (IList<(string, double)> names, string THDataType, string OctTHDataType) type = await core.GetAvailableTimeHistory(measurements[0]);
+                (IList<(string, double)> names, string neededTimeHistory, string alternativeTimeHistory) type = await core.GetAvailableTimeHistory(measurements[0]);
 
                 thTypes = type.names.Where(x => !x.Item1.Contains("octave")).Select(x => x.Item1).ToList();
                 thOctTypes = type.names.Where(x => x.Item1.Contains("octave")).Select(x => x.Item1).ToList();

@@ -2,7 +2,7 @@ using SolvoZo.Goldfish;
 
 using SolvoZo.Squid;
 using Language = SolvoZo.Goldfish.Languages.Language;
-using Core    = SolvoZo.Squid.Core;
+using Core    = SolvoZo.Betta.Core;
 
 using SolvoZo.Betta.Data;
 
@@ -25,7 +25,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
 	{
 		private PeriodicCalculationWizard.PCWData data;
 		
-		private Squid.Core core;
+		private Core core;
 		private PeriodicCalculationWizard wizard;
 
 		private bool loaded;
@@ -112,7 +112,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
 				lblNoData.Visibility = Visibility.Visible;
 
 			lstMarkers.ItemsSource = markerGroups;
-			// The wizard data holds the same list the grid shows, so each group's Include tick set
+			// The wizard data holds the same list the grid shows, so each group's Exclude tick set
 			// in the grid is seen directly through data.markers.
 			data.markers = markerGroups;
 		}

@@ -20,7 +20,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Threading.Tasks;
 using SolvoZo.Betta.PeriodicCalculation;
-using Telerik.Windows.Shapes;
 
 namespace SolvoZo.Betta.GUI.PeriodicCalculation
 {

@@ -2,7 +2,6 @@ using SolvoZo.Betta.Data;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Squid.Languages;
-using SolvoZo.Squid.Utils;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -10,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using static SolvoZo.Betta.GUI.PeriodicCalculationWizard;
+using static SolvoZo.Betta.GUI.PeriodicCalculation.PeriodicCalculationWizard;
 
 namespace SolvoZo.Betta.GUI.PeriodicCalculation
 {
@@ -381,6 +380,11 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             }
             
             UpdateDataFixedTimes();
+        }
+
+        private void RadTimePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            RadTimePicker_DataContextChanged(sender, default);
         }
 
         /// <summary>

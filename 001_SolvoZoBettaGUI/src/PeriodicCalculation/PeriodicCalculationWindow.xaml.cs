@@ -17,7 +17,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         {
             this.InitializeComponent();
 
-            Title = Language.PeriodicCalculationWizard;
+            Title = Goldfish.Languages.Language.PeriodicCalculationWizard;
             //set header icon
             Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(GUILibrary.Resources.ImageManager.GetPath("window")));
         }

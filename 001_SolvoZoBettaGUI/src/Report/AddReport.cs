@@ -1,4 +1,3 @@
-using SolvoZo.Betta.BasicFunctions;
 using SolvoZo.Betta.Database;
 using SolvoZo.GUILibrary;
 using SolvoZo.Squid.Languages;
@@ -38,13 +37,13 @@ namespace SolvoZo.Betta.GUI.Report
             InitializeComponent();
             this.connection = connection;
             this.filename = filename;
-            Title = Language.Report;
-            btnOK.Content = Language.OK;
-            btnCancel.Content = Language.Cancel;
-            label1.Content = Language.Name;
-            label2.Content = Language.Description;
-            label3.Content = Language.Category;
-            lblDetails.Text = Language.DetailedInformation;
+            Title = Squid.Languages.Language.Report;
+            btnOK.Content = Squid.Languages.Language.OK;
+            btnCancel.Content = Squid.Languages.Language.Cancel;
+            label1.Content = Squid.Languages.Language.Name;
+            label2.Content = Squid.Languages.Language.Description;
+            label3.Content = Squid.Languages.Language.Category;
+            lblDetails.Text = Squid.Languages.Language.DetailedInformation;
             txtDetails.IsEnabled = true;
         }
         /// <summary>
@@ -242,7 +241,7 @@ namespace SolvoZo.Betta.GUI.Report
             return Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void Window_Closed(object sender, WindowClosedEventArgs e)
+        private void Window_Closed(object sender, EventArgs e)
         {
             // The connection is opened and closed per operation, and only disposed here.
             connection?.Dispose();

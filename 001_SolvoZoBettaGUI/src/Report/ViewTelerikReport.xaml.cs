@@ -18,24 +18,24 @@ namespace SolvoZo.Betta.GUI.Report
         {
             InitializeComponent();
             this.report = report;
-            Title = Language.Report + " - " + reportName;
+            Title = Squid.Languages.Language.Report + " - " + reportName;
 
             // The keys are the viewer's resource names, so each toolbar label and tooltip shows
             // the translated text.
-            Resources.Add("PrintLabel", Language.Print);
-            Resources.Add("PrintToolTip", Language.Print);
-            Resources.Add("SaveLabel", Language.Save);
-            Resources.Add("ExportToolTip", Language.Save);
-            Resources.Add("CancelButtonText", Language.Cancel);
-            Resources.Add("FirstPageToolTip", Language.FirstPage);
-            Resources.Add("PreviousPageToolTip", Language.PreviousPage);
-            Resources.Add("CurrentPageToolTip", Language.CurrentPage);
-            Resources.Add("LabelOf", Language.Of);
-            Resources.Add("TotalPagesToolTip", Language.TotalPages);
-            Resources.Add("NextPageToolTip", Language.NextPage);
-            Resources.Add("LastPageToolTip", Language.LastPage);
-            Resources.Add("PageSetupToolTip", Language.PageSetup);
-            Resources.Add("ZoomToolTip", Language.Zoom);
+            Resources.Add("PrintLabel", Squid.Languages.Language.Print);
+            Resources.Add("PrintToolTip", Squid.Languages.Language.Print);
+            Resources.Add("SaveLabel", Squid.Languages.Language.Save);
+            Resources.Add("ExportToolTip", Squid.Languages.Language.Save);
+            Resources.Add("CancelButtonText", Squid.Languages.Language.Cancel);
+            Resources.Add("FirstPageToolTip", Squid.Languages.Language.FirstPage);
+            Resources.Add("PreviousPageToolTip", Squid.Languages.Language.PreviousPage);
+            Resources.Add("CurrentPageToolTip", Squid.Languages.Language.CurrentPage);
+            Resources.Add("LabelOf", Squid.Languages.Language.Of);
+            Resources.Add("TotalPagesToolTip", Squid.Languages.Language.TotalPages);
+            Resources.Add("NextPageToolTip", Squid.Languages.Language.NextPage);
+            Resources.Add("LastPageToolTip", Squid.Languages.Language.LastPage);
+            Resources.Add("PageSetupToolTip", Squid.Languages.Language.PageSetup);
+            Resources.Add("ZoomToolTip", Squid.Languages.Language.Zoom);
 
 
 
