@@ -485,7 +485,7 @@ namespace SolvoZo.Betta.GUI
                     }
 
                     // Right pad
-                    for (int c = columnIndex; c < exportData.Count - 1; c++)
+                    for (int c = columnIndex; c < exportData.Count; c++)
                     {
                         exportData[c].Add("");
                         currentCount++;

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+using SolvoZo.Betta.Data;
+using SolvoZo.Betta.Database;
+using SolvoZo.Betta.Drawing;
+using SolvoZo.Betta.GUI;
+using SolvoZo.Betta.GUI.Report;
+using SolvoZo.Localisation;
+using Squid = SolvoZo.Squid.Languages.Language;
+using Goldfish = SolvoZo.Goldfish.Languages.Language;
+using Xunit;
+
+public class GuiExportTests
+{
+    static readonly DateTime T0 = new DateTime(2024, 3, 1, 10, 0, 0);
+
+    static TimeHistorySeries Series(string label, DateTime start, params float[] levels)
+    {
+        var series = new TimeHistorySeries(label, GraphLineStyle.Stepped, 1, System.Drawing.Color.DarkBlue, GraphApproximationType.Both, GraphRecalculationType.Leq, null);
+        series.AddBlock(start, 1, levels.ToList());
+        return series;
+    }
+
+    [Fact]
+    public void TimeHistoryExportMergesTwoSeriesOnOneTimelineWithStatus()
+    {
+        // LAeq covers seconds 0-4, LAFMax seconds 2-7; a pause covers 3-4 and an overload 7
+        var series = new List<SeriesBase> { Series("LAeq", T0, 60, 61, 62, 63, 64), Series("LAFMax", T0.AddSeconds(2), 70, 71, 72, 73, 74, 75) };
+        var markers = new List<Marker>
+        {
+            new Marker(T0.AddSeconds(3), T0.AddSeconds(4), "Pause", Marker.Type.Data, Marker.SubType.Pause),
+            new Marker(T0.AddSeconds(7), T0.AddSeconds(7), "Overload", Marker.Type.Data, Marker.SubType.Overload),
+        };
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+        ExportHelper.WriteTimeHistoryFile(file, ExportHelper.GetTimeHistoryExportData(series, markers, T0, T0.AddSeconds(8)));
+
+        string separator = LocalisationHelper.GetCurrentCulture().NumberFormat.NumberDecimalSeparator == "," ? ";" : ",";
+        var rows = File.ReadAllLines(file).Select(l => l.Split(separator)).ToList();
+        File.Delete(file);
+        Assert.Equal(new[] { Squid.Date, Squid.Time, "LAeq", "LAFMax", Squid.Status, "" }, rows[0]);
+        Assert.Equal(T0.AddSeconds(7).ToShortDateString(), rows[8][0]);
+        Assert.Equal(new[]
+        {
+            "60,,", "61,,", "62,70,", "63,71," + Goldfish.Pause, "64,72," + Goldfish.Pause, ",73,", ",74,", ",75," + Squid.Overload,
+        }, rows.Skip(1).Select(r => string.Join(",", r.Skip(2).SkipLast(1))));
+    }
+}
+
+public class GuiReportTests
+{
+    static string Package(int category, params (string Name, string Text)[] files)
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+        using var zip = ZipFile.Open(file, ZipArchiveMode.Create);
+        using (var info = new StreamWriter(zip.CreateEntry("info.json").Open()))
+            info.Write($"{{\"Name\":\"Noise\",\"Description\":\"Daily\",\"Details\":\"L90\",\"Category\":{category},\"FileName\":\"noise.trdx\"}}");
+        foreach (var (name, text) in files)
+            using (var entry = new StreamWriter(zip.CreateEntry(name).Open()))
+                entry.Write(text);
+        return file;
+    }
+
+    [Fact]
+    public async Task ImportPackageStoresTheReportAndRefusesAnotherCategory()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + Path.DirectorySeparatorChar;
+        Directory.CreateDirectory(folder);
+        var db = new DBConnection(folder + "reports.vdb");
+        await db.Open();
+        await db.Execute(new DBCommand("CREATE TABLE Report (ID INTEGER PRIMARY KEY, Name TEXT, Description TEXT, Details TEXT, Filename TEXT, Category INTEGER)"));
+        db.Close();
+
+        var result = await AddReport.ImportPackage(db, 2, Package(2, ("noise.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);
+        Assert.Equal((true, "Noise", "Daily", "L90", folder + "reports" + Path.DirectorySeparatorChar + "noise.trdx"), result);
+        Assert.Equal("<Report />", File.ReadAllText(result.Item5));
+        Assert.False(File.Exists(folder + "reports" + Path.DirectorySeparatorChar + "info.json"));
+
+        var refused = await AddReport.ImportPackage(db, 3, Package(2, ("other.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);
+        Assert.False(refused.Item1);
+        Assert.False(File.Exists(folder + "reports" + Path.DirectorySeparatorChar + "other.trdx"));
+
+        await db.Open();
+        var reader = await db.ExecuteReader(new DBCommand("SELECT Name, Description, Details, Filename, Category FROM Report"));
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add($"{reader.GetString(0)}|{reader.GetString(1)}|{reader.GetString(2)}|{Path.GetFileName(reader.GetString(3))}|{reader.GetInt(4)}");
+        db.Close();
+        Assert.Equal(new[] { "Noise|Daily|L90|noise.trdx|2" }, rows);
+    }
+}
