@@ -235,6 +235,10 @@ namespace Telerik.Windows.Controls
             SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent, removed, added));
         }
 
+        protected override DependencyObject GetContainerForItemOverride() => new RadTreeViewItem();
+
+        protected override bool IsItemItsOwnContainerOverride(object item) => item is RadTreeViewItem;
+
         private void Select(object item, bool selected)
         {
             if (item != null && FindContainer(this, item) is TreeViewItem container)
@@ -251,5 +255,13 @@ namespace Telerik.Windows.Controls
                     return found;
             return null;
         }
+    }
+
+    /// <summary>The items under an item are shown in items of this type too.</summary>
+    public partial class RadTreeViewItem
+    {
+        protected override DependencyObject GetContainerForItemOverride() => new RadTreeViewItem();
+
+        protected override bool IsItemItsOwnContainerOverride(object item) => item is RadTreeViewItem;
     }
 }
