@@ -97,7 +97,7 @@ namespace Telerik.Windows.Controls
 
             if (!showX)
                 return;
-            int labels = byTime ? 5 : categories.Count;
+            int labels = byTime ? Math.Max(2, timeAxis.MaximumTicks) : categories.Count;
             for (int i = 0; i < labels; i++)
             {
                 object category = byTime ? new DateTime((long)(first + span * i / (labels - 1))) : categories[i];
@@ -199,11 +199,22 @@ namespace Telerik.Windows.Controls.ChartView
     {
     }
 
-    /// <summary>A horizontal axis of time, its labels in LabelFormat.</summary>
+    /// <summary>A horizontal axis of time, MaximumTicks labels in LabelFormat.</summary>
     public partial class DateTimeContinuousAxis : CartesianAxis
     {
         private string labelFormat;
         private AxisPlotMode plotMode;
+        private int maximumTicks = 5;
+
+        public int MaximumTicks
+        {
+            get => maximumTicks;
+            set
+            {
+                maximumTicks = value;
+                Owner?.DataChanged();
+            }
+        }
 
         public string LabelFormat
         {
