@@ -1,5 +1,6 @@
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.GUI.Data;
+using CalendarItem = SolvoZo.Betta.GUI.Data.CalendarItem;
 using SolvoZo.GUILibrary.Helper;
 using SolvoZo.GUILibrary.Resources;
 using Languages = SolvoZo.Squid.Languages;
@@ -374,9 +375,7 @@ public partial class CalendarTimerSettings : Window
                 }
             }
         }
-        // Counts day flags across all weekly templates, so a day set in two templates counts twice
-        // and seven flags can still leave a day uncovered.
-        if (days.Count < 7)
+        if (days.Distinct().Count() < 7)
         {
             ShowError(Languages.Language.PleaseSelect7Days);
             return;

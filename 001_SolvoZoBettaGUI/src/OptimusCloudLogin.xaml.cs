@@ -76,7 +76,7 @@ namespace SolvoZo.Betta.GUI
 
                 if (valid_email_format == false || valid_password_format == false)
                 {
-                    System.Windows.Forms.MessageBox.Show(Language.EnterValidEmailPassword,
+                    System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.EnterValidEmailPassword,
                       "NoiseTools", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                     return;
                 }
@@ -100,7 +100,7 @@ namespace SolvoZo.Betta.GUI
 
                 if (valid_email_format == false || valid_password_format == false)
                 {
-                    System.Windows.Forms.MessageBox.Show(Language.EnterValidEmailPassword,
+                    System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.EnterValidEmailPassword,
                       "NoiseTools", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                     return;
                 }
@@ -116,13 +116,13 @@ namespace SolvoZo.Betta.GUI
                     // below.
                     if (ex.Message == "BANNED")
                     {
-                        System.Windows.Forms.MessageBox.Show(Language.PasswordDisallowed_Banned,
+                        System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.PasswordDisallowed_Banned,
                           "NoiseTools", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                         return;
                     }
                     if (ex.Message == "PWNED")
                     {
-                        System.Windows.Forms.MessageBox.Show(Language.PasswordDisallowed_Pwned,
+                        System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.PasswordDisallowed_Pwned,
                           "NoiseTools", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                         return;
                     }
@@ -142,8 +142,8 @@ namespace SolvoZo.Betta.GUI
 
             else
             {
-                System.Windows.Forms.MessageBox.Show(Language.CloudLoginRegisterFailed,
-                      Language.OptimusCloud, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.CloudLoginRegisterFailed,
+                      Goldfish.Languages.Language.OptimusCloud, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
         }
 
@@ -166,13 +166,13 @@ namespace SolvoZo.Betta.GUI
             if (email!=null && email.Length>0)
             {
                 Cloud.OptimusCloud.ResetPassword(email);
-                System.Windows.Forms.MessageBox.Show(Language.CloudPasswordReset,
-                      Language.OptimusCloud, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.CloudPasswordReset,
+                      Goldfish.Languages.Language.OptimusCloud, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
             }
             else
             {
-                System.Windows.Forms.MessageBox.Show(Language.EnterEmailAddress,
-                      Language.OptimusCloud, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Question);
+                System.Windows.Forms.MessageBox.Show(Goldfish.Languages.Language.EnterEmailAddress,
+                      Goldfish.Languages.Language.OptimusCloud, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Question);
             }
         }
 

@@ -1,11 +1,6 @@
-using SolvoZo.Betta.API;
-using SolvoZo.Squid.ExtensionMethods.SQuIDServerAPIClient;
-using SolvoZo.Flurl.Extensions.SQuID_ServerAPIHelper;
 using SolvoZo.GUILibrary;
 using SolvoZo.GUILibrary.Graphs;
 using SolvoZo.GUILibrary.Helper;
-using SolvoZo.GUILibrary.Windows;
-using SolvoZo.SQL.Data;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Media;

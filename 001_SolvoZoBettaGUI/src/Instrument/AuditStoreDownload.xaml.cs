@@ -151,7 +151,7 @@ namespace SolvoZo.Betta.GUI.Instrument
                             if (flag == true)
                             {
                                 AuditStore a = new AuditStore(item.Connection.ConnectionInfo.DeviceName + "AUDIT", this.core);
-                                a.Read();
+                                a.Read().GetAwaiter().GetResult();
 
                                 // Cancellation is checked only after Read completes. break leaves
                                 // the loop without storing.
@@ -161,14 +161,11 @@ namespace SolvoZo.Betta.GUI.Instrument
                                 }
                                 this.bw.ReportProgress(0, string.Format(Goldfish.Languages.Language.StoringAuditRecords, item.Name, 0));
 
-                                bool cancel = false;
-                                // The callback copies CancellationPending into the same local that
-                                // is passed by ref.
-                                a.Store((int progress) =>
-                                {
-                                    cancel = this.bw.CancellationPending;
-                                    this.bw.ReportProgress(progress, string.Format(Goldfish.Languages.Language.StoringAuditRecords, item.Name, progress));
-                                }, ref cancel, dateTime, dateTime2);
+                                // The store reports no progress; a timer turns CancellationPending
+                                // into its cancellation.
+                                var cancel = new System.Threading.CancellationTokenSource();
+                                using (new System.Threading.Timer(_ => { if (this.bw.CancellationPending) cancel.Cancel(); }, null, 0, 200))
+                                    a.Store(dateTime, dateTime2, cancel.Token).GetAwaiter().GetResult();
                             }
                         }
                         catch (IOException)
@@ -225,7 +222,7 @@ namespace SolvoZo.Betta.GUI.Instrument
         {
             // Opens the record list and closes this window; the close is refused while a download
             // is running.
-            AuditStoreList asl = new AuditStoreList(this.core, this.system);
+            Window asl = new Window { Title = this.Title, Content = new AuditStoreList(this.core) };
             asl.Show();
             this.Close();
         }

@@ -23,7 +23,7 @@ namespace SolvoZo.Betta.GUI.Triggers
         {
             InitializeComponent();
 
-            Title = Language.AcousticFingerprintEditor;
+            Title = Goldfish.Languages.Language.AcousticFingerprintEditor;
             lblName.Content = SolvoZo.Squid.Languages.Language.Name;
             lblLevel.Content = SolvoZo.Goldfish.Languages.Language.Level;
             lblDataType.Content = SolvoZo.Goldfish.Languages.Language.DataType;

@@ -7,6 +7,7 @@ using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Data.Calculation;
 using SolvoZo.GUILibrary.Resources;
 using SolvoZo.Goldfish.Languages;
+using Language = SolvoZo.Goldfish.Languages.Language;
 
 namespace SolvoZo.Betta.GUI.Triggers
 {
@@ -139,7 +140,7 @@ namespace SolvoZo.Betta.GUI.Triggers
                 }
                 else if (value == Language._11Octave)
                 {
-                    type = RuleData.OCT_16;
+                    type = RuleData.OCT_16K;
                 }
                 else if (value == Language._13Octave)
                 {
@@ -261,7 +262,7 @@ namespace SolvoZo.Betta.GUI.Triggers
         {
             get
             {
-                return new string[]{ SolvoZo.Goldfish.Languages.Language.Any, "Leq", "SPL", "LAE",
+                return new string[]{ Squid.Languages.Language.All, "Leq", "SPL", "LAE",
                     SolvoZo.Goldfish.Languages.Language._11Octave, SolvoZo.Goldfish.Languages.Language._13Octave };
             }
         }

@@ -1,10 +1,7 @@
 using SolvoZo.Betta.Communication;
 using SolvoZo.Betta.GFData;
-using SolvoZo.Betta.GFData.Settings;
 using SolvoZo.Betta.Instrument;
 using SolvoZo.GUILibrary;
-using Localisation;
-using STerm;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,6 +37,36 @@ namespace SolvoZo.Betta.GUI.Triggers
             catch (System.ArgumentException) { }
 
             return false;
+        }
+
+        /// <summary>
+        /// Returns true when the settings take the templates: trigger combining is supported, an
+        /// "et" slot is there for each template and "tgr" holds all their rules. Otherwise it says
+        /// why and returns false, so nothing is written.
+        /// </summary>
+        internal static bool CheckBeforeSave(SettingsStream settings, IList<TriggerTemplate> templates)
+        {
+            int slots = Enumerable.Range(1, 12).Count(i => settings.Chunks.ContainsKey("et" + i.ToString("x")));
+            int maxRules = settings.Chunks.ContainsKey("tgr") ? ((TgRAChunk)settings.Chunks["tgr"]).Count : 20;
+            string error = null;
+            if (!CheckBeforeLoad(settings))
+                error = GFLang.Language.TriggersNotSupported;
+            else if (templates.Count > slots)
+                error = GFLang.Language.WarnTriggerCount;
+            else if (templates.Sum(t => t.TemplateRulesCollection.Count) > maxRules)
+                error = string.Format(GFLang.Language.WarnRuleCountNew, maxRules);
+            if (error != null)
+                ShowError(error);
+            return error == null;
+        }
+
+        /// <summary>
+        /// A method of its own, so that the callers compile and run without the window types
+        /// until a message is shown.
+        /// </summary>
+        private static void ShowError(string error)
+        {
+            RadMessageBox.Show(error, TSLangI.Language.Error, MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         /// <summary>
@@ -123,7 +150,7 @@ namespace SolvoZo.Betta.GUI.Triggers
                     TriggerRule rule = rules[ruleIndex++];
                     switch (rule.Type)
                     {
-                        case RuleType.Level:
+                        case RuleType.LEVEL:
                             float threshold;
                             ThresholdCondition condition;
                             rule.GetThreshold1(out threshold, out condition);
@@ -131,7 +158,7 @@ namespace SolvoZo.Betta.GUI.Triggers
                             // 0.125 s; SaveRule multiplies back by 1000.
                             trigger.TemplateRulesCollection.Add(new LevelRule(rule.Data, rule.Invert, rule.Param2 / 1000.0f, threshold, condition, rule.Param3));
                             break;
-                        case RuleType.RateOfChange:
+                        case RuleType.RATE_OF_CHANGE:
                             float threshold1, threshold2, threshold3;
                             ThresholdCondition condition1, condition2, condition3;
                             rule.GetThreshold1(out threshold1, out condition1);
@@ -139,11 +166,11 @@ namespace SolvoZo.Betta.GUI.Triggers
                             rule.GetThreshold3(out threshold3, out condition3);
                             trigger.TemplateRulesCollection.Add(new RoCRule(rule.Data, rule.Invert, rule.Param4 / 1000.0f, rule.Param5, threshold1, condition1, threshold2, condition2, threshold3, condition3));
                             break;
-                        case RuleType.Tone:
+                        case RuleType.TONE:
                             trigger.TemplateRulesCollection.Add(new ToneRule(rule.Data, rule.Invert, (ToneWeighting)rule.Param1, rule.Param2));
                             break;
 
-                        case RuleType.Dose:
+                        case RuleType.DOSE:
                             int dose;
                             int steps;
                             rule.GetDoseAndSteps(out dose, out steps);
@@ -181,7 +208,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             // and rules never get out of step.
             if (numRules > maxRules)
             {
-                RadMessageBox.Show(string.Format(GFLang.Language.WarnRuleCountNew, maxRules), TSLangI.Language.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowError(string.Format(GFLang.Language.WarnRuleCountNew, maxRules));
                 return;
             }
 
@@ -250,7 +277,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             if (rule is LevelRule)
             {
                 LevelRule lrule = (LevelRule)rule;
-                tr.Type = RuleType.Level;
+                tr.Type = RuleType.LEVEL;
                 tr.SetThreshold1(lrule.Threshold, lrule.Condition);
                 // Seconds to milliseconds, e.g. 0.125 s becomes 125; the ushort cast truncates.
                 tr.Param2 = (ushort)(lrule.TimeConstant * 1000);
@@ -259,7 +286,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             else if (rule is RoCRule)
             {
                 RoCRule rrule = (RoCRule)rule;
-                tr.Type = RuleType.RateOfChange;
+                tr.Type = RuleType.RATE_OF_CHANGE;
                 tr.SetThreshold1(rrule.Threshold1, rrule.Condition1);
                 tr.SetThreshold2(rrule.Threshold2, rrule.Condition2);
                 tr.SetThreshold3(rrule.Threshold3, rrule.Condition3);
@@ -269,14 +296,14 @@ namespace SolvoZo.Betta.GUI.Triggers
             else if (rule is ToneRule)
             {
                 ToneRule trule = (ToneRule)rule;
-                tr.Type = RuleType.Tone;
+                tr.Type = RuleType.TONE;
                 tr.Param1 = (ushort)trule.Weighting;
                 tr.Param2 = (ushort)trule.MinDuration;
             }
             else if (rule is DoseRule)
             {
                 DoseRule drule = (DoseRule)rule;
-                tr.Type = RuleType.Dose;
+                tr.Type = RuleType.DOSE;
                 tr.Param1 = drule.StartTimeInMinutes;
                 tr.Param2 = drule.PeriodInMinutes;
                 tr.Param3 = (ushort)drule.TargetLevel;
@@ -438,9 +465,7 @@ namespace SolvoZo.Betta.GUI.Triggers
                     int r = 0;
                     foreach (OldTriggerRule rule in rul.rules)
                     {
-                        // The range test here is offset by one from the "tgr" branch: it keeps
-                        // entry index and drops index+numRules.
-                        if (r <= index || r > index + numRules)
+                        if (r < index || r >= index + numRules)
                         {
                             rules.Add(rule);
                         }

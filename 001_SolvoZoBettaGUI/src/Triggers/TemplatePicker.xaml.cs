@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
-using SolvozoSTerm;
 
 namespace SolvoZo.Betta.GUI.Triggers
 {

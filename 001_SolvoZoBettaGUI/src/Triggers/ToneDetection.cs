@@ -25,7 +25,7 @@ namespace SolvoZo.Betta.GUI.Triggers
         {
             if (thirdData == null) { return false; }
 
-            if (toneSettings.weighting == ToneWeighting.A)
+            if (toneSettings.weighting == ToneWeighting.A_WEIGHTING)
             {
                 for (int i = 0; i < thirdData.Length; i++)
                 {
@@ -36,7 +36,7 @@ namespace SolvoZo.Betta.GUI.Triggers
 
             bool res = false;
 
-            if (toneSettings.method == ToneDetectionMethod.Quantitative)
+            if (toneSettings.method == ToneDetectionMethod.Improved)
             {
                 int threshold1 = toneSettings.Threshold1;
                 int threshold2 = toneSettings.Threshold2;
@@ -109,7 +109,7 @@ namespace SolvoZo.Betta.GUI.Triggers
                 }
 
             }
-            else if (toneSettings.weighting == ToneWeighting.A)
+            else if (toneSettings.weighting == ToneWeighting.A_WEIGHTING)
             {
                 int firstBand = 0;
                 int band10Hz = 6;

@@ -1,5 +1,6 @@
 using SolvoZo.Betta.GFData;
 using SolvoZo.Goldfish.Languages;
+using Language = SolvoZo.Goldfish.Languages.Language;
 
 namespace SolvoZo.Betta.GUI.Triggers
 {

@@ -21,7 +21,7 @@ namespace SolvoZo.Betta.GUI.Triggers
         {
             get
             {
-                return [ToneWeighting.A, ToneWeighting.NA];
+                return [ToneWeighting.A_WEIGHTING, ToneWeighting.Z_WEIGHTING];
             }
         }
 
@@ -50,7 +50,7 @@ namespace SolvoZo.Betta.GUI.Triggers
         {
             InitializeComponent();
 
-            Title = Language.AcousticFingerprintEditor;
+            Title = Goldfish.Languages.Language.AcousticFingerprintEditor;
 
             // These entries are DynamicResource targets for the remove button in each list row.
             // The row button passes its bound rule to DeleteRule.
@@ -60,38 +60,38 @@ namespace SolvoZo.Betta.GUI.Triggers
             // advanced view is opened.
             Resources.Add("AdvancedView", Visibility.Hidden);
 
-            lblLevelRule.Text = Language.NewLevelRule;
-            lblEventRule.Text = Language.NewEventRule;
-            lblToneRule.Text = Language.NewToneRule;
+            lblLevelRule.Text = Goldfish.Languages.Language.NewLevelRule;
+            lblEventRule.Text = Goldfish.Languages.Language.NewEventRule;
+            lblToneRule.Text = Goldfish.Languages.Language.NewToneRule;
 
             imgLevelRule.Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("rule_level")));
             imgEventRule.Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("rule_roc")));
             imgToneRule.Source = new BitmapImage(new Uri(SolvoZo.GUILibrary.Resources.ImageManager.GetPath("rule_tone")));
 
-            newLevelRule.ToolTip = Language.NewLevelRuleTooltip;
-            newEventRule.ToolTip = Language.NewEventRuleTooltip;
-            newToneRule.ToolTip = Language.NewToneRuleTooltip;
+            newLevelRule.ToolTip = Goldfish.Languages.Language.NewLevelRuleTooltip;
+            newEventRule.ToolTip = Goldfish.Languages.Language.NewEventRuleTooltip;
+            newToneRule.ToolTip = Goldfish.Languages.Language.NewToneRuleTooltip;
 
             lblName.Content = SolvoZo.Squid.Languages.Language.Name;
-            lblMaxEvents.Content = Language.MaxEvents;
-            lblSustain.Content = Language.SustainDuration;
+            lblMaxEvents.Content = Goldfish.Languages.Language.MaxEvents;
+            lblSustain.Content = Goldfish.Languages.Language.SustainDuration;
 
-            lblCombine.Content = Language.CombineRules;
-            radAnd.Content = Language.And;
-            radOr.Content = Language.Or;
+            lblCombine.Content = Goldfish.Languages.Language.CombineRules;
+            radAnd.Content = Goldfish.Languages.Language.And;
+            radOr.Content = Goldfish.Languages.Language.Or;
 
-            grpActions.Header = Language.Actions;
+            grpActions.Header = Goldfish.Languages.Language.Actions;
 
-            chkMarker.ToolTip = Language.CreateMarker;
-            lblMarker.Text = Language.CreateMarker;
-            chkAudio.ToolTip = Language.RecordAudio;
-            lblAudio.Text = Language.RecordAudio;
+            chkMarker.ToolTip = Goldfish.Languages.Language.CreateMarker;
+            lblMarker.Text = Goldfish.Languages.Language.CreateMarker;
+            chkAudio.ToolTip = Goldfish.Languages.Language.RecordAudio;
+            lblAudio.Text = Goldfish.Languages.Language.RecordAudio;
             chkEvent.ToolTip = SolvoZo.Squid.Languages.Language.RecordEvent;
             lblEvent.Text = SolvoZo.Squid.Languages.Language.RecordEvent;
 
-            lblNotification.Text = Language.SendNotification_;
-            lblIOLine.Text = Language.ToggleOutputLine;
-            lblActionsInfo.Text = Language.TriggerActionsInfo;
+            lblNotification.Text = Goldfish.Languages.Language.SendNotification_;
+            lblIOLine.Text = Goldfish.Languages.Language.ToggleOutputLine;
+            lblActionsInfo.Text = Goldfish.Languages.Language.TriggerActionsInfo;
             txtReport.Text = Squid.Languages.Language.IncludeValues;
 
             btnAdvanced.Content = Squid.Languages.Language.Advanced;
@@ -235,7 +235,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             // stops the dialog from closing with no rules.
             if (template.TemplateRulesCollection.Count < 1)
             {
-                RadMessageBox.Show(Language.NoRulesError, Language.NoiseTools, MessageBoxButton.OK, MessageBoxImage.Error);
+                RadMessageBox.Show(Goldfish.Languages.Language.NoRulesError, Goldfish.Languages.Language.NoiseTools, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             template.Name = txtName.Text;
@@ -296,7 +296,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             template.ActionIOLine = chkIOLine.IsChecked.Value;
             template.ReportValues = chkReport.IsChecked.Value;
 
-            template.Type = TemplateType.TRIGGER;
+            template.Type = TemplateType.Standard;
 
             DialogResult = true;
             Close();

@@ -148,7 +148,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             }
         }
 
-        private static void instance_Closed(object sender, WindowClosedEventArgs e)
+        private static void instance_Closed(object sender, EventArgs e)
         {
             instance = null;
         }
