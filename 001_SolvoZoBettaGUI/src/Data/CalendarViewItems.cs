@@ -47,6 +47,21 @@ namespace SolvoZo.Betta.GUI.Data
         {
             return days.Contains(day);
         }
+
+        /// <summary>
+        /// Whether the template is used on day; the ticks of the week list bind to it.
+        /// </summary>
+        public bool this[DayOfWeek day]
+        {
+            get { return days.Contains(day); }
+            set
+            {
+                if (value)
+                    days.Add(day);
+                else
+                    days.Remove(day);
+            }
+        }
     }
 
     /// <summary>
