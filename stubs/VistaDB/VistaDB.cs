@@ -1,12 +1,15 @@
 // Stand-in for the VistaDB embedded database provider (a paid library that no registry serves).
 // It has only the members that 004's Database/ calls and hands the work on to Microsoft.Data.Sqlite:
-// the database stays one file, "SELECT @@IDENTITY" reads SQLite's last row id, and packing the
-// database runs VACUUM. SQLite keeps no password, so the Password key is accepted and not used.
+// the database stays one file, "SELECT @@IDENTITY" reads SQLite's last row id, an IDENTITY column
+// of a CREATE TABLE is SQLite's own row number, a column is read back with the type its table
+// declares, and packing the database runs VACUUM. SQLite keeps no password, so the Password key is
+// accepted and not used.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
@@ -242,11 +245,17 @@ namespace VistaDB.Provider
 
         protected override DbParameter CreateDbParameter() => new VistaDBParameter(null, null);
 
-        /// <summary>The SQLite command that runs this one: same text, with @@IDENTITY read as SQLite's last row id.</summary>
+        /// <summary>"INT IDENTITY(1,1)": a key column that the database numbers.</summary>
+        private static readonly Regex IdentityColumn = new(@"\b(TINYINT|SMALLINT|INT|BIGINT)\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The SQLite command that runs this one: same text, with @@IDENTITY read as SQLite's last row
+        /// id and an IDENTITY column made an INTEGER key, which SQLite numbers from 1.
+        /// </summary>
         private SqliteCommand Build()
         {
             var command = connection.Inner.CreateCommand();
-            command.CommandText = CommandText.Replace("@@IDENTITY", "last_insert_rowid()", StringComparison.OrdinalIgnoreCase);
+            command.CommandText = IdentityColumn.Replace(CommandText.Replace("@@IDENTITY", "last_insert_rowid()", StringComparison.OrdinalIgnoreCase), "INTEGER");
             command.CommandTimeout = CommandTimeout;
             command.Transaction = (DbTransaction as VistaDBTransaction)?.Inner;
             foreach (DbParameter p in parameters)
@@ -258,13 +267,106 @@ namespace VistaDB.Provider
 
         public override object ExecuteScalar() => VistaDBException.Wrap(() => { using var c = Build(); return c.ExecuteScalar(); });
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => VistaDBException.Wrap(() => Build().ExecuteReader(behavior));
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => VistaDBException.Wrap(() => new VistaDBDataReader(Build().ExecuteReader(behavior)));
 
         public override Task<int> ExecuteNonQueryAsync(CancellationToken cancellationToken) =>
             VistaDBException.WrapAsync(async () => { using var c = Build(); return await c.ExecuteNonQueryAsync(cancellationToken); });
 
         protected override Task<DbDataReader> ExecuteDbDataReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken) =>
-            VistaDBException.WrapAsync(async () => (DbDataReader)await Build().ExecuteReaderAsync(behavior, cancellationToken));
+            VistaDBException.WrapAsync(async () => (DbDataReader)new VistaDBDataReader(await Build().ExecuteReaderAsync(behavior, cancellationToken)));
+    }
+
+    /// <summary>
+    /// The rows of a query as VistaDB gives them: each column has the type its table declares
+    /// (DATETIME a DateTime, BIT a bool, INT an int, UNIQUEIDENTIFIER a Guid...), where SQLite keeps
+    /// only text, integers, reals and blobs; a value that is not text is read as text in its own
+    /// ToString form, as DBReader reads one from SQL Server.
+    /// </summary>
+    public class VistaDBDataReader : DbDataReader
+    {
+        private readonly SqliteDataReader inner;
+
+        internal VistaDBDataReader(SqliteDataReader inner)
+        {
+            this.inner = inner;
+        }
+
+        public override Type GetFieldType(int ordinal) => inner.GetDataTypeName(ordinal).Split('(')[0].Trim().ToUpperInvariant() switch
+        {
+            "DATETIME" or "DATE" => typeof(DateTime),
+            "BIT" => typeof(bool),
+            "TINYINT" => typeof(byte),
+            "SMALLINT" or "INT" => typeof(int),
+            "BIGINT" or "INTEGER" => typeof(long),
+            "REAL" => typeof(float),
+            "FLOAT" => typeof(double),
+            "UNIQUEIDENTIFIER" => typeof(Guid),
+            "IMAGE" or "VARBINARY" => typeof(byte[]),
+            "NVARCHAR" or "VARCHAR" or "NCHAR" or "CHAR" or "NTEXT" or "TEXT" => typeof(string),
+            _ => inner.GetFieldType(ordinal),
+        };
+
+        public override object GetValue(int ordinal)
+        {
+            if (inner.IsDBNull(ordinal))
+                return DBNull.Value;
+            Type type = GetFieldType(ordinal);
+            if (type == typeof(DateTime)) return inner.GetDateTime(ordinal);
+            if (type == typeof(bool)) return inner.GetBoolean(ordinal);
+            if (type == typeof(byte)) return inner.GetByte(ordinal);
+            if (type == typeof(int)) return inner.GetInt32(ordinal);
+            if (type == typeof(long)) return inner.GetInt64(ordinal);
+            if (type == typeof(float)) return inner.GetFloat(ordinal);
+            if (type == typeof(double)) return inner.GetDouble(ordinal);
+            if (type == typeof(Guid)) return inner.GetGuid(ordinal);
+            return inner.GetValue(ordinal);
+        }
+
+        public override string GetString(int ordinal) => GetFieldType(ordinal) == typeof(string) ? inner.GetString(ordinal) : Convert.ToString(GetValue(ordinal));
+
+        public override object this[int ordinal] => GetValue(ordinal);
+        public override object this[string name] => GetValue(GetOrdinal(name));
+        public override int Depth => inner.Depth;
+        public override int FieldCount => inner.FieldCount;
+        public override bool HasRows => inner.HasRows;
+        public override bool IsClosed => inner.IsClosed;
+        public override int RecordsAffected => inner.RecordsAffected;
+        public override bool GetBoolean(int ordinal) => inner.GetBoolean(ordinal);
+        public override byte GetByte(int ordinal) => inner.GetByte(ordinal);
+        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => inner.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override char GetChar(int ordinal) => inner.GetChar(ordinal);
+        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => inner.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override string GetDataTypeName(int ordinal) => inner.GetDataTypeName(ordinal);
+        public override DateTime GetDateTime(int ordinal) => inner.GetDateTime(ordinal);
+        public override decimal GetDecimal(int ordinal) => inner.GetDecimal(ordinal);
+        public override double GetDouble(int ordinal) => inner.GetDouble(ordinal);
+        public override float GetFloat(int ordinal) => inner.GetFloat(ordinal);
+        public override Guid GetGuid(int ordinal) => inner.GetGuid(ordinal);
+        public override short GetInt16(int ordinal) => inner.GetInt16(ordinal);
+        public override int GetInt32(int ordinal) => inner.GetInt32(ordinal);
+        public override long GetInt64(int ordinal) => inner.GetInt64(ordinal);
+        public override string GetName(int ordinal) => inner.GetName(ordinal);
+        public override int GetOrdinal(string name) => inner.GetOrdinal(name);
+        public override bool IsDBNull(int ordinal) => inner.IsDBNull(ordinal);
+        public override bool NextResult() => VistaDBException.Wrap(inner.NextResult);
+        public override bool Read() => VistaDBException.Wrap(inner.Read);
+        public override IEnumerator GetEnumerator() => new DbEnumerator(this);
+        public override void Close() => inner.Close();
+
+        public override int GetValues(object[] values)
+        {
+            int count = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < count; i++)
+                values[i] = GetValue(i);
+            return count;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
 
