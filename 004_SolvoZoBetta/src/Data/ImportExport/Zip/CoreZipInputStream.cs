@@ -43,8 +43,13 @@ internal class CoreZipInputStream : ZipInputStreamBase {
 
     public override Stream ReadEntry() {
         // Throws if no entry is current, for example before GetNextEntry or after a failed
-        // FindEntry.
-        return currentEntry!.Open();
+        // FindEntry. The entry is read into memory (unlike ReadEntry_Direct), so a reader such as
+        // a CryptoStream may flush it when disposed.
+        MemoryStream memory = new MemoryStream();
+        using (Stream entry = currentEntry!.Open())
+            entry.CopyTo(memory);
+        memory.Position = 0;
+        return memory;
     }
 
     public override Stream ReadEntry_Direct() {
