@@ -2,8 +2,8 @@
 // It has only the members that 004's Database/ calls and hands the work on to Microsoft.Data.Sqlite:
 // the database stays one file, "SELECT @@IDENTITY" reads SQLite's last row id, an IDENTITY column
 // of a CREATE TABLE is SQLite's own row number, a column is read back with the type its table
-// declares, and packing the database runs VACUUM. SQLite keeps no password, so the Password key is
-// accepted and not used.
+// declares, a NaN is kept (as text), and packing the database runs VACUUM. SQLite keeps no
+// password, so the Password key is accepted and not used.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -258,8 +258,9 @@ namespace VistaDB.Provider
             command.CommandText = IdentityColumn.Replace(CommandText.Replace("@@IDENTITY", "last_insert_rowid()", StringComparison.OrdinalIgnoreCase), "INTEGER");
             command.CommandTimeout = CommandTimeout;
             command.Transaction = (DbTransaction as VistaDBTransaction)?.Inner;
+            // SQLite keeps no NaN ("no level"), so it is stored as the text NaN, which reads back as NaN.
             foreach (DbParameter p in parameters)
-                command.Parameters.AddWithValue(p.ParameterName, p.Value ?? DBNull.Value);
+                command.Parameters.AddWithValue(p.ParameterName, p.Value is double.NaN or float.NaN ? "NaN" : p.Value ?? DBNull.Value);
             return command;
         }
 
@@ -316,8 +317,8 @@ namespace VistaDB.Provider
             if (type == typeof(byte)) return inner.GetByte(ordinal);
             if (type == typeof(int)) return inner.GetInt32(ordinal);
             if (type == typeof(long)) return inner.GetInt64(ordinal);
-            if (type == typeof(float)) return inner.GetFloat(ordinal);
-            if (type == typeof(double)) return inner.GetDouble(ordinal);
+            if (type == typeof(float)) return GetFloat(ordinal);
+            if (type == typeof(double)) return GetDouble(ordinal);
             if (type == typeof(Guid)) return inner.GetGuid(ordinal);
             return inner.GetValue(ordinal);
         }
@@ -339,8 +340,9 @@ namespace VistaDB.Provider
         public override string GetDataTypeName(int ordinal) => inner.GetDataTypeName(ordinal);
         public override DateTime GetDateTime(int ordinal) => inner.GetDateTime(ordinal);
         public override decimal GetDecimal(int ordinal) => inner.GetDecimal(ordinal);
-        public override double GetDouble(int ordinal) => inner.GetDouble(ordinal);
-        public override float GetFloat(int ordinal) => inner.GetFloat(ordinal);
+        public override double GetDouble(int ordinal) => IsNaN(ordinal) ? double.NaN : inner.GetDouble(ordinal);
+        public override float GetFloat(int ordinal) => IsNaN(ordinal) ? float.NaN : inner.GetFloat(ordinal);
+        private bool IsNaN(int ordinal) => inner.GetFieldType(ordinal) == typeof(string) && inner.GetString(ordinal) == "NaN";
         public override Guid GetGuid(int ordinal) => inner.GetGuid(ordinal);
         public override short GetInt16(int ordinal) => inner.GetInt16(ordinal);
         public override int GetInt32(int ordinal) => inner.GetInt32(ordinal);
