@@ -358,7 +358,7 @@ public class BettaStorageTests
         // block 0: two measurements (time, duration with the overload flag in its top byte, levels as (dB + 10) * 100) and a calibration
         Bytes((ushort)0,
             (byte)0xF1, Seconds(measured), 3600u, (ushort)9400, (ushort)13050, (ushort)10525, (ushort)9600, (ushort)9000,
-            (byte)0xF1, Seconds(measured.AddHours(1)), 0x80000708u, (ushort)9500, (ushort)13100, (ushort)10600, (ushort)9700, (ushort)9100,
+            (byte)0xF1, Seconds(measured.AddHours(1)), 0x80000708u, (ushort)9500, (ushort)13100, (ushort)10600, (ushort)9700, (ushort)0,
             (byte)0xF2, Seconds(calibrated), (ushort)10400, (ushort)20500, (byte)98).CopyTo(file, 0x10000);
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "AUDIT");
         File.WriteAllBytes(path, file);
@@ -374,8 +374,9 @@ public class BettaStorageTests
         Assert.Equal(new[] { "SN-A" }, await AuditStore.LoadInstruments(core));
         Assert.Equal(new[] { "1|SV 971|0102030405060708090A0B0C0D0E0F10|1.2.3" }, await Rows(db, "SELECT ID, Type, CPU, Version FROM Instrument"));
         var measurements = await AuditStore.LoadMeasurements(core, "SN-A", measured, measured.AddDays(1));
-        Assert.Equal(new[] { (measured, 3600.0, 84f, 120.5f, false), (measured.AddHours(1), 1800.0, 85f, 121f, true) },
-            measurements.Select(m => (m.Time, m.Duration.TotalSeconds, m.LAeq, m.LCPeak, m.Overload)));
+        // a level of 0 is no level (NaN)
+        Assert.Equal(new[] { (measured, 3600.0, 84f, 120.5f, 80f, false), (measured.AddHours(1), 1800.0, 85f, 121f, float.NaN, true) },
+            measurements.Select(m => (m.Time, m.Duration.TotalSeconds, m.LAeq, m.LCPeak, m.L90, m.Overload)));
         Assert.Empty(await AuditStore.LoadMeasurements(core, "SN-B", measured, measured.AddDays(1)));
         var calibration = Assert.Single(await AuditStore.LoadCalibrations(core, "SN-A", measured.AddDays(-1), measured));
         Assert.Equal((calibrated, 94f, 0.5f), (calibration.Time, calibration.Level, calibration.Offset));
