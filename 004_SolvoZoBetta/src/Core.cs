@@ -91,7 +91,7 @@ namespace SolvoZo.Betta
         /// <summary>
         /// The url for the cloud end points
         /// </summary>
-        public const string MYCIRRUS_URL = "https://portal.example";
+        public static readonly string MYCIRRUS_URL = Cloud.OptimusCloud.WEBSITE_URL;
         #endregion
 
         #region Private Fields

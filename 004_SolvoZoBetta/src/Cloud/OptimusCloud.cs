@@ -24,8 +24,9 @@ using RestSharp.Authenticators;
 namespace SolvoZo.Betta.Cloud {
     public static class OptimusCloud {
 
-        public const String WEBSITE_URL        = "https://portal.example";
-        public const String AZURE_FUNCTIONS_URL = "https://functions.example";
+        public static readonly String WEBSITE_URL        = Environment.GetEnvironmentVariable("OPTIMUS_PORTAL_URL") ?? "https://portal.example";
+        public static readonly String AZURE_FUNCTIONS_URL = Environment.GetEnvironmentVariable("OPTIMUS_FUNCTIONS_URL") ?? "https://functions.example";
+        public static readonly String BLOB_URL           = Environment.GetEnvironmentVariable("OPTIMUS_BLOB_URL") ?? "https://optimusclouddata.blob.core.windows.net";
 
         #region Account Tasks
 
@@ -190,7 +191,7 @@ namespace SolvoZo.Betta.Cloud {
             client.Authenticator = new OAuth2AuthorizationRequestHeaderAuthenticator(account.Token.AccessToken, account.Token.TokenType);
 
             var request = new RestRequest("/GetStorageKey", Method.GET);
-            request.AddParameter("b", blobNames, ParameterType.QueryString);
+            foreach (var blobName in blobNames) request.AddParameter("b", blobName, ParameterType.QueryString);
             var response = await client.ExecuteTaskAsync(request);
             if (response.ErrorException != null) {
                 Logger.Warning(response.ErrorException, "OptimusCloud", "Azure SAS Token Request Failed");
@@ -348,6 +349,7 @@ namespace SolvoZo.Betta.Cloud {
             try {
                 var blob = account.StorageContainer.GetBlockBlobReference(file.Key);
                 if (await blob.ExistsAsync()) {
+                    var length = blob.Properties.Length;
                     if (leaveMarker) {
                         blob.Metadata.Add("Deleted", DateTime.Now.ToString("yyyyMMddHHmmss"));
                         await blob.UploadTextAsync("");
@@ -356,8 +358,8 @@ namespace SolvoZo.Betta.Cloud {
                     }
 
                     // The subtracted length comes from the blob properties that ExistsAsync filled
-                    // in.
-                    await UpdateFileSize(account, file.Type, -blob.Properties.Length);
+                    // in, read before the marker upload sets them to its own length of 0.
+                    await UpdateFileSize(account, file.Type, -length);
                 }
                 return true;
             } catch (Exception e) {
@@ -526,7 +528,7 @@ namespace SolvoZo.Betta.Cloud {
         }
 
         public static async Task<Uri> GetShareLink(OptimusCloudAccount account, IList<ShareInfo> measurements) {
-            var baseUri = account.StorageContainer.Uri.Host;
+            var baseUri = account.StorageContainer.ServiceClient.BaseUri.GetComponents(UriComponents.HostAndPort | UriComponents.Path, UriFormat.UriEscaped).TrimEnd('/');
             var containerUri = "/" + account.StorageContainerName + "/";
 
             // Get the blob URL and SAS token for all blobs.
@@ -552,7 +554,7 @@ namespace SolvoZo.Betta.Cloud {
             // The share payload is JSON, gzip-compressed, Base64-encoded and then URL-escaped.
             // GetSharedFiles undoes these steps in the reverse order.
             var query = Convert.ToBase64String(GZipStream.CompressString(JsonConvert.SerializeObject(jObj)));
-            var url = new Uri("https://portal.example/share/" + Uri.EscapeDataString(query));
+            var url = new Uri(WEBSITE_URL + "/share/" + Uri.EscapeDataString(query));
             return url;
         }
 
@@ -577,7 +579,7 @@ namespace SolvoZo.Betta.Cloud {
             // out of the list. Other exceptions are not caught and end the whole call.
             foreach (var measurement in measurements) {
                 try {
-                    var sasUri = new Uri("https://" + measurement);
+                    var sasUri = new Uri(new Uri(BLOB_URL).Scheme + "://" + measurement);
                     var blob = new CloudBlockBlob(sasUri);
                     if (await blob.ExistsAsync()) {
                         Progress<StorageProgress> storageProgress = null;

@@ -24,6 +24,8 @@ namespace SolvoZo.Betta.Cloud
 
 		private const string TOKEN_ENCRYPTION_PASSWORD = "TOKEN_ENCRYPTION_PASSWORD_PLACEHOLDER";
 
+		private static readonly string CLOUD_SERVICE_URL = Environment.GetEnvironmentVariable("OPTIMUS_CLOUD_SERVICE_URL") ?? "https://cloud-service.example";
+
 		public int Id { get; private set; }
 		public string Email { get; private set; }
 		public OptimusCloudToken Token { get; private set; }
@@ -81,7 +83,7 @@ namespace SolvoZo.Betta.Cloud
 
 				if (credentials != null)
 				{
-					CloudStorageAccount storage = new CloudStorageAccount(credentials, "optimusclouddata", endpointSuffix: null, useHttps: true);
+					CloudStorageAccount storage = new CloudStorageAccount(credentials, new Uri(OptimusCloud.BLOB_URL), null, null, null);
 					CloudBlobClient client = storage.CreateCloudBlobClient();
 					return client.GetContainerReference(StorageContainerName);
 				}
@@ -110,7 +112,7 @@ namespace SolvoZo.Betta.Cloud
 
 		public static async Task<OptimusCloudAccount> OAuth_Login(string code, string codeVerifier)
 		{
-			RestClient client = new RestClient("https://cloud-service.example") { UserAgent = "NoiseTools" };
+			RestClient client = new RestClient(CLOUD_SERVICE_URL) { UserAgent = "NoiseTools" };
 			RestRequest request = new RestRequest("/oauth/access_token", Method.POST);
 
 			request.AddParameter("grant_type", "authorization_code");
@@ -202,7 +204,7 @@ namespace SolvoZo.Betta.Cloud
 				return IsValid;
 			}
 
-			RestClient client = new RestClient("https://cloud-service.example");
+			RestClient client = new RestClient(CLOUD_SERVICE_URL);
 			client.UserAgent = "NoiseTools";
 			client.Authenticator = new OAuth2AuthorizationRequestHeaderAuthenticator(Token.AccessToken, Token.TokenType);
 			RestRequest request = new RestRequest("/nth");
@@ -261,7 +263,7 @@ namespace SolvoZo.Betta.Cloud
 
 			if (Token.RefreshToken != null)
 			{
-				RestClient client = new RestClient("https://cloud-service.example");
+				RestClient client = new RestClient(CLOUD_SERVICE_URL);
 				client.UserAgent = "NoiseTools";
 				RestRequest request = new RestRequest("/oauth/access_token", Method.POST);
 
