@@ -676,8 +676,8 @@ namespace SolvoZo.Betta.Instrument
         /// <summary>
         /// Returns a control which may be used to inspect/modify the current instrument's settings.
         /// </summary>
-        /// <returns>Control to manage the instrument's settings.</returns>
-        public abstract UserControl GetSettingsControl();
+        /// <returns>Control to manage the instrument's settings, or null when it has none.</returns>
+        public virtual UserControl GetSettingsControl() => null;
 
         /// <summary>
         /// Retrieves the list of currently recorded alarms, and breaks them down into strings.
