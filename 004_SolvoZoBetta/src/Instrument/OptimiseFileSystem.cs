@@ -440,9 +440,9 @@ namespace SolvoZo.Betta.Instrument
 			// zero duration.
 			var filesPerQuota = this.GetFilesPerQuota(quota, this.physicalFileSize[partition]) - 1;
 			var secPerFile = this.GetSecondsPerFile(this.SampleSize[partition], this.SampleRate[partition], this.realUserFileSize[partition]);
-			// A zero data rate (unused or unknown type) gives an infinite seconds-per-file; it is
-			// treated as zero so the duration stays finite.
-			if (float.IsInfinity(secPerFile)) secPerFile = 0;
+			// A zero data rate (unused or unknown type) gives an infinite seconds-per-file, or NaN
+			// with no file size; it is treated as zero so the duration stays finite.
+			if (!float.IsFinite(secPerFile)) secPerFile = 0;
 			return TimeSpan.FromSeconds(filesPerQuota * secPerFile);
 		}
 
