@@ -70,9 +70,7 @@ public class GuiReportTests
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(folder);
         var db = new DBConnection(folder + "reports.vdb");
-        await db.Open();
-        await db.Execute(new DBCommand("CREATE TABLE Report (ID INTEGER PRIMARY KEY, Name TEXT, Description TEXT, Details TEXT, Filename TEXT, Category INTEGER)"));
-        db.Close();
+        await db.ExecuteScript(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "data.sql")));
 
         var result = await AddReport.ImportPackage(db, 2, Package(2, ("noise.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);
         Assert.Equal((true, "Noise", "Daily", "L90", folder + "reports" + Path.DirectorySeparatorChar + "noise.trdx"), result);
