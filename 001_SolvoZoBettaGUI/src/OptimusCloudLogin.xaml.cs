@@ -129,9 +129,9 @@ namespace SolvoZo.Betta.GUI
                 }
             }
 
-            // Success means an account with a non-zero Token. Account stays readable by the caller
+            // Success means an account with a Token. Account stays readable by the caller
             // after DialogResult is set.
-            if (this.Account != null && this.Account.Token != 0)
+            if (this.Account != null && this.Account.Token != null)
             {
                 // login or registration success
 

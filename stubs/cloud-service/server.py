@@ -3,7 +3,9 @@
 service (OPTIMUS_CLOUD_SERVICE_URL), the portal (OPTIMUS_PORTAL_URL) and the Azure Functions
 (OPTIMUS_FUNCTIONS_URL) in one server. It keeps accounts, linked instruments and storage usage in
 memory and hands out SAS tokens for the azurite blob emulator (OPTIMUS_BLOB_URL), signed with the
-emulator's public dev key. The licence query always answers that no module is licensed.
+emulator's public dev key. The licence query always answers that no module is licensed. Accounts
+registered with a password (the account dialog's way) sign in with the password grant; a password
+reset is taken for a known email (the mail with its link is not sent).
 
     python3 stubs/cloud-service/server.py [port]      (default 7071, on 127.0.0.1)
 """
@@ -22,6 +24,9 @@ accounts = {}       # id -> {id, name, email, type, instruments: {serial: key}, 
 codes = {}          # authorisation code -> (account id, code challenge, redirect uri)
 access_tokens = {}  # access token -> (account id, expiry)
 refresh_tokens = {} # refresh token -> account id
+resets = {}         # email -> password reset token, as mailed to the user
+# Passwords known from breaches ("PWNED"); one holding the user's name or email is "BANNED".
+BREACHED = {"password", "password1", "12345678", "123456789", "1234567890", "qwertyui", "qwertyuiop", "iloveyou", "11111111", "abc12345"}
 
 
 def sign(string_to_sign):
@@ -50,6 +55,10 @@ def create_container(name):
     except urllib.error.HTTPError as e:
         if e.code != 409:  # 409: it exists already
             raise
+
+
+def hash_password(password):
+    return hashlib.sha256(password.encode()).hexdigest()
 
 
 def new_tokens(account_id):
@@ -83,6 +92,8 @@ class Handler(BaseHTTPRequestHandler):
         with lock:
             if url.path == "/oauth/authorize":
                 return self.authorize(arg)
+            if url.path == "/nth" and arg("a") == "pr":
+                return self.password_reset(arg("e"))
             if url.path.startswith("/share/"):
                 # The portal's share page hands the link on to the app's own scheme.
                 return self.answer(302, location="noisetools://share/" + url.path[len("/share/"):])
@@ -105,6 +116,8 @@ class Handler(BaseHTTPRequestHandler):
         with lock:
             if self.path == "/oauth/access_token":
                 return self.access_token(form)
+            if self.path == "/nth" and form.get("a") == "ru":
+                return self.register(form.get("e"), form.get("n"), form.get("p"))
         self.answer(404, {"error": "not found"})
 
     def do_PUT(self):
@@ -143,9 +156,31 @@ class Handler(BaseHTTPRequestHandler):
             if account_id is None or redirect != form.get("redirect_uri") or base64.urlsafe_b64encode(hashlib.sha256(verifier).digest()).decode().rstrip("=") != challenge:
                 return self.answer(400, {"error": "invalid_grant"})
             return self.answer(200, new_tokens(account_id))
+        if form.get("grant_type") == "password":
+            account = next((a for a in accounts.values() if a["email"] == form.get("username") and a.get("password") == hash_password(form.get("password", ""))), None)
+            return self.answer(200, new_tokens(account["id"])) if account else self.answer(400, {"error": "invalid_grant"})
         if form.get("grant_type") == "refresh_token" and form.get("refresh_token") in refresh_tokens:
             return self.answer(200, new_tokens(refresh_tokens.pop(form["refresh_token"])))
         self.answer(401, {"error": "invalid_grant"})
+
+    def register(self, email, name, password):
+        if not email or not password or any(a["email"] == email for a in accounts.values()):
+            return self.answer(200, "ERROR")
+        if password.lower() in BREACHED:
+            return self.answer(200, "PWNED")
+        if any(word and word.lower() in password.lower() for word in (name, email, email.split("@")[0])):
+            return self.answer(200, "BANNED")
+        account = {"id": len(accounts) + 1, "name": name or email.split("@")[0], "email": email, "type": 1,
+                   "instruments": {}, "usage": {}, "password": hash_password(password)}
+        accounts[account["id"]] = account
+        create_container(f"oca{account['id']}")
+        self.answer(200, "OK")
+
+    def password_reset(self, email):
+        if not any(a["email"] == email for a in accounts.values()):
+            return self.answer(200, "ERROR")
+        resets[email] = secrets.token_urlsafe(16)
+        self.answer(200, "OK")
 
     def nth(self, account, arg):
         action = arg("a")

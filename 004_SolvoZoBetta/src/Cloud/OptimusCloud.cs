@@ -22,7 +22,7 @@ using RestSharp;
 using RestSharp.Authenticators;
 
 namespace SolvoZo.Betta.Cloud {
-    public static class OptimusCloud {
+    public static partial class OptimusCloud {
 
         public static readonly String WEBSITE_URL        = Environment.GetEnvironmentVariable("OPTIMUS_PORTAL_URL") ?? "https://portal.example";
         public static readonly String AZURE_FUNCTIONS_URL = Environment.GetEnvironmentVariable("OPTIMUS_FUNCTIONS_URL") ?? "https://functions.example";

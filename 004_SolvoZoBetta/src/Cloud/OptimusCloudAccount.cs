@@ -24,7 +24,7 @@ namespace SolvoZo.Betta.Cloud
 
 		private const string TOKEN_ENCRYPTION_PASSWORD = "TOKEN_ENCRYPTION_PASSWORD_PLACEHOLDER";
 
-		private static readonly string CLOUD_SERVICE_URL = Environment.GetEnvironmentVariable("OPTIMUS_CLOUD_SERVICE_URL") ?? "https://cloud-service.example";
+		internal static readonly string CLOUD_SERVICE_URL = Environment.GetEnvironmentVariable("OPTIMUS_CLOUD_SERVICE_URL") ?? "https://cloud-service.example";
 
 		public int Id { get; private set; }
 		public string Email { get; private set; }
@@ -121,6 +121,15 @@ namespace SolvoZo.Betta.Cloud
 			request.AddParameter("code", code);
 			request.AddParameter("code_verifier", codeVerifier);
 
+			return await SignIn(client, request);
+		}
+
+		/// <summary>
+		/// Asks the service for a token with request (an OAuth grant), then for the user with that
+		/// token; returns the signed-in account, or null.
+		/// </summary>
+		internal static async Task<OptimusCloudAccount> SignIn(RestClient client, RestRequest request)
+		{
 			IRestResponse response = await client.ExecuteTaskAsync(request);
 
 			if (response.ErrorException != null)
