@@ -48,12 +48,14 @@ public sealed class SmsTick : IDisposable
         File.WriteAllText(Sms + "Updates/" + Const.SMS_ID + ".xml",
             $"<update><installer>SMS_2.0.exe</installer><installPath>{SmsInstall}/</installPath></update>");
         Script(Sms + "Updates/SMS_2.0.exe", $"touch '{SmsInstall}/installer ran'");
-        Script(Sms + "CirrusSMS.exe", $"exec dotnet '{AppContext.BaseDirectory}SolvoZoSMS.dll' \"$@\"");
+        Script(Sms + "CirrusSMS.exe", $"exec dotnet exec --runtimeconfig '{AppContext.BaseDirectory}SolvoZo.Tests.runtimeconfig.json' '{AppContext.BaseDirectory}SolvoZoSMS.dll' \"$@\"");
 
         File.WriteAllText(Sms + "state.json", "{\"Counter\":720}");
 
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SolvoZoSMS.dll"));
+        // The tests' runtime config: the test project takes Microsoft.Extensions.Hosting from the ASP.NET Core framework (for the SignalR hub), so its copy is not beside the service.
+        foreach (string arg in new[] { "exec", "--runtimeconfig", Path.Combine(AppContext.BaseDirectory, "SolvoZo.Tests.runtimeconfig.json"), Path.Combine(AppContext.BaseDirectory, "SolvoZoSMS.dll") })
+            info.ArgumentList.Add(arg);
         info.Environment["SMS_PROGRAM_DATA"] = Data;
         info.Environment["SMS_AZURE_URL"] = Container.Uri.ToString();
         info.Environment["SMS_AZURE_SAS_TOKEN"] = SmsTestEnv.Sas(Container);
