@@ -24,7 +24,6 @@ accounts = {}       # id -> {id, name, email, type, instruments: {serial: key}, 
 codes = {}          # authorisation code -> (account id, code challenge, redirect uri)
 access_tokens = {}  # access token -> (account id, expiry)
 refresh_tokens = {} # refresh token -> account id
-resets = {}         # email -> password reset token, as mailed to the user
 # Passwords known from breaches ("PWNED"); one holding the user's name or email is "BANNED".
 BREACHED = {"password", "password1", "12345678", "123456789", "1234567890", "qwertyui", "qwertyuiop", "iloveyou", "11111111", "abc12345"}
 
@@ -177,10 +176,7 @@ class Handler(BaseHTTPRequestHandler):
         self.answer(200, "OK")
 
     def password_reset(self, email):
-        if not any(a["email"] == email for a in accounts.values()):
-            return self.answer(200, "ERROR")
-        resets[email] = secrets.token_urlsafe(16)
-        self.answer(200, "OK")
+        self.answer(200, "OK" if any(a["email"] == email for a in accounts.values()) else "ERROR")
 
     def nth(self, account, arg):
         action = arg("a")
@@ -199,14 +195,13 @@ class Handler(BaseHTTPRequestHandler):
 
     def storage_key(self, account, blobs):
         """Without b: a SAS for the account's container (read, add, create, write, delete, list).
-        With b (blob names, comma separated or repeated): one read-only SAS per blob, in order."""
+        With b (blob names, one b each): one read-only SAS per blob, in order."""
         container = f"oca{account['id']}"
         if not blobs:
             until = expiry(timedelta(hours=1))
             return self.answer(200, {"Expiration": until, "SasToken": "?" + service_sas(container, "racwdl", until)})
-        names = [name for value in blobs for name in value.split(",")]
         until = expiry(timedelta(days=7))
-        self.answer(200, {"expiration": until, "sasTokens": ["?" + service_sas(f"{container}/{name}", "r", until) for name in names]})
+        self.answer(200, {"expiration": until, "sasTokens": ["?" + service_sas(f"{container}/{name}", "r", until) for name in blobs]})
 
     def log_message(self, *args):
         pass
