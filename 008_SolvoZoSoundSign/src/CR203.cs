@@ -30,7 +30,6 @@ namespace SolvoZo.SoundSign
 		}
 
 		private const int RECORD_SIZE = 388;
-		private const int READ_SIZE = 4096;
 
 		public LoggerState State { get; set; }
 		public bool UnreadData { get; private set; }
@@ -113,13 +112,13 @@ namespace SolvoZo.SoundSign
 		private byte[] Receive(int length)
 		{
 			byte[] data = new byte[length];
-			byte[] piece = new byte[READ_SIZE];
+			byte[] piece = new byte[SI_MAX_READ_SIZE];
 			int received = 0;
 			try
 			{
 				while (received < length)
 				{
-					uint count = DeviceRead(piece, (uint)Math.Min(READ_SIZE, length - received));
+					uint count = DeviceRead(piece, Math.Min(SI_MAX_READ_SIZE, (uint)(length - received)));
 					Array.Copy(piece, 0, data, received, count);
 					received += (int)count;
 				}

@@ -44,7 +44,7 @@ namespace SolvoZo.SoundSign
         private const uint SI_RX_OVERRUN = 0x01;
         private const uint SI_RX_READY = 0x02;
         private const uint SI_MAX_DEVICE_STRLEN = 256;
-        private const uint SI_MAX_READ_SIZE = 4096;
+        protected const uint SI_MAX_READ_SIZE = 4096;
         private const uint SI_MAX_WRITE_SIZE = 4096;
         private const uint DIF_PROPERTYCHANGE = 0x12;
         private const uint DICS_PROPCHANGE = 0x00000003;
