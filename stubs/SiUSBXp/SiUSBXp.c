@@ -77,8 +77,8 @@ uint32_t SI_GetProductString(uint32_t devId, void *devString, uint32_t flags)
 	if (!f)
 		return SI_DEVICE_NOT_FOUND;
 	fclose(f);
-	/* flags 1: the description, 0: the serial number */
-	snprintf(devString, 256, "%.16s", flags == 1 ? "CR203 logger" : r.serial);
+	/* the description, which SiUSBXP.cs asks for (flags 1) */
+	strcpy(devString, "CR203 logger");
 	return SI_SUCCESS;
 }
 
