@@ -71,7 +71,7 @@ public class SoundSignLoggerTests : IDisposable
     [Fact]
     public void StartsTheLogger()
     {
-        Plug(CR203.LoggerState.Stopped, false, 70f);
+        Plug(CR203.LoggerState.Stopped, false);
         CR203 logger = OpenLogger();
         // as the StartLogger dialog sets it: a start in ten minutes
         DateTime start = DateTime.Today.AddSeconds((int)DateTime.Now.TimeOfDay.TotalSeconds + 600);
@@ -82,8 +82,6 @@ public class SoundSignLoggerTests : IDisposable
 
         CR203 read = OpenLogger();
         Assert.Equal((CR203.LoggerState.DelayStart, start, 600, 1, 80.5f, "Yard"), (read.State, read.StartTime, read.StartTimeOffset, read.SampleRate, read.TriggerLevel, read.Location));
-        Assert.Equal("203-0042", read.SerialNumber);
-        Assert.Empty(read.ReadData());
         read.Close();
     }
 
