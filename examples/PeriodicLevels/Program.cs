@@ -1,6 +1,6 @@
-// Example host of 004 SolvoZoBetta: reads a time-history CSV (or makes up ten minutes of levels),
-// runs the periodic calculation, prints its results under 006's localised names and draws the
-// graph to a PNG in the temp folder.   dotnet run --project examples/PeriodicLevels -- [levels.csv [period seconds]]
+// Example host of 004 SolvoZoBetta: reads a time-history CSV, runs the periodic calculation, prints
+// its results under 006's localised names and draws the graph to a PNG in the temp folder.
+//   dotnet run --project examples/PeriodicLevels -- levels.csv [period seconds]
 using System.Globalization;
 using SolvoZo.Betta;
 using SolvoZo.Betta.Data;
@@ -10,27 +10,14 @@ using Goldfish = SolvoZo.Goldfish.Languages.Language;
 using Squid = SolvoZo.Squid.Languages.Language;
 
 // The CSV: a header "Time,<level type>", then one "yyyy-MM-dd HH:mm:ss,<dB>" row per sample at a steady rate.
-string label = "LAeq";
+var lines = File.ReadAllLines(args[0]);
+string label = lines[0].Split(',')[1];
 var times = new List<DateTime>();
 var levels = new List<float>();
-if (args.Length > 0)
+foreach (var parts in lines.Skip(1).Select(line => line.Split(',')))
 {
-    var lines = File.ReadAllLines(args[0]);
-    label = lines[0].Split(',')[1];
-    foreach (var parts in lines.Skip(1).Select(line => line.Split(',')))
-    {
-        times.Add(DateTime.Parse(parts[0], CultureInfo.InvariantCulture));
-        levels.Add(float.Parse(parts[1], CultureInfo.InvariantCulture));
-    }
-}
-else
-{
-    // one level a second: 50 dB rising and falling by 8 dB every 5 minutes, and a lorry passing at 10:04
-    for (int i = 0; i < 600; i++)
-    {
-        times.Add(new DateTime(2024, 3, 1, 10, 0, 0).AddSeconds(i));
-        levels.Add(50 + 8 * MathF.Sin(i * MathF.PI / 150) + (i is >= 240 and < 260 ? 25 : 0));
-    }
+    times.Add(DateTime.Parse(parts[0], CultureInfo.InvariantCulture));
+    levels.Add(float.Parse(parts[1], CultureInfo.InvariantCulture));
 }
 double samplesPerSec = 1 / (times[1] - times[0]).TotalSeconds;
 var period = TimeSpan.FromSeconds(args.Length > 1 ? double.Parse(args[1], CultureInfo.InvariantCulture) : 60);
@@ -60,7 +47,7 @@ foreach (var result in engine.Results)
 var graph = new Graph(640, 320);
 graph.Initialise(false);
 graph.Series.Add(series);
-string png = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(args.Length > 0 ? args[0] : "levels") + ".png");
+string png = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(args[0]) + ".png");
 graph.DrawTo(png);
 Console.WriteLine(png);
 
