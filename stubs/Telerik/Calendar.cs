@@ -23,7 +23,7 @@ namespace Telerik.Windows.Controls
         {
             Content = calendar;
             calendar.SelectedDatesChanged += (s, e) => { e.Handled = true; SelectionChanged?.Invoke(this, e); };
-            calendar.DisplayDateChanged += (s, e) => DisplayDateChanged?.Invoke(this, new CalendarDateChangedEventArgs(e.RemovedDate, e.AddedDate));
+            calendar.DisplayDateChanged += (s, e) => DisplayDateChanged?.Invoke(this, new CalendarDateChangedEventArgs());
         }
 
         public event SelectionChangedEventHandler SelectionChanged;
@@ -104,14 +104,5 @@ namespace Telerik.Windows.Controls.Calendar
 {
     public class CalendarDateChangedEventArgs : EventArgs
     {
-        public CalendarDateChangedEventArgs(DateTime? removedDate, DateTime? addedDate)
-        {
-            RemovedDate = removedDate;
-            AddedDate = addedDate;
-        }
-
-        public DateTime? RemovedDate { get; }
-
-        public DateTime? AddedDate { get; }
     }
 }

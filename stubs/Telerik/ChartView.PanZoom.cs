@@ -32,12 +32,10 @@ namespace Telerik.Charting
         public T Maximum { get; }
     }
 
-    /// <summary>The horizontal (FirstValue) and vertical (SecondValue) data values at a point.</summary>
+    /// <summary>The horizontal data value (FirstValue) at a point.</summary>
     public class DataTuple
     {
         public object FirstValue { get; set; }
-
-        public object SecondValue { get; set; }
     }
 }
 
@@ -58,16 +56,14 @@ namespace Telerik.Windows.Controls
         /// <summary>The visible range of the line series' horizontal axis, as last drawn.</summary>
         internal (double First, double Span) VisibleRange => (lineFrame.First, lineFrame.Span);
 
-        /// <summary>The horizontal value (a DateTime on a time axis) and the level at a point of the chart.</summary>
+        /// <summary>The horizontal value (a DateTime on a time axis) at a point of the chart.</summary>
         public DataTuple ConvertPointToData(Point point)
         {
             (Rect plot, double inset, double first, double span, bool byTime) = lineFrame;
             double position = first + (point.X - plot.Left - inset) / Math.Max(1, plot.Width - 2 * inset) * span;
-            (double min, double max, _) = (verticalAxis as LinearAxis ?? new LinearAxis()).Range(Values());
             return new DataTuple
             {
                 FirstValue = byTime ? new DateTime((long)Math.Clamp(position, DateTime.MinValue.Ticks, DateTime.MaxValue.Ticks)) : position,
-                SecondValue = min + (plot.Bottom - point.Y) / Math.Max(1, plot.Height) * (max - min),
             };
         }
 
@@ -179,7 +175,7 @@ namespace Telerik.Windows.Controls.ChartView
 
     public partial class DateTimeContinuousAxis
     {
-        /// <summary>Kept for the callers: the stand-in draws five labels, which fit without rotating.</summary>
+        /// <summary>Kept for the callers: the stand-in draws MaximumTicks labels, which fit without rotating.</summary>
         public AxisLabelFitMode LabelFitMode { get; set; }
 
         /// <summary>The time range in view, as the chart last drew it.</summary>

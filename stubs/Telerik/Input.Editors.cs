@@ -155,15 +155,6 @@ namespace Telerik.Windows.Controls
 
     public class RadRangeBaseValueChangedEventArgs : EventArgs
     {
-        public RadRangeBaseValueChangedEventArgs(double? oldValue, double? newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public double? OldValue { get; }
-
-        public double? NewValue { get; }
     }
 
     /// <summary>Value is kept within Minimum..Maximum (and whole when IsInteger); ValueChanged follows each change.</summary>
@@ -187,7 +178,7 @@ namespace Telerik.Windows.Controls
             if (allowed != value)
                 Value = allowed;
             else
-                ValueChanged?.Invoke(this, new RadRangeBaseValueChangedEventArgs((double?)e.OldValue, value));
+                ValueChanged?.Invoke(this, new RadRangeBaseValueChangedEventArgs());
         }
     }
 

@@ -131,39 +131,21 @@ namespace Telerik.Windows.Controls.ScheduleView
         Weekly
     }
 
-    /// <summary>Every Interval-th period of Frequency, on DaysOfWeekMask (weekly) or DayOfMonth.</summary>
+    /// <summary>
+    /// Every Interval-th period of Frequency, on DaysOfWeekMask (weekly) or DayOfMonth. Its callers
+    /// only hand it to a RecurrenceRule, and nothing reads a rule back, so neither keeps its values.
+    /// </summary>
     public class RecurrencePattern
     {
         public RecurrencePattern(int? dayOfMonth, RecurrenceDays daysOfWeekMask, RecurrenceFrequency frequency, int interval, int? monthOfYear, int? dayOrdinal)
         {
-            DayOfMonth = dayOfMonth;
-            DaysOfWeekMask = daysOfWeekMask;
-            Frequency = frequency;
-            Interval = interval;
-            MonthOfYear = monthOfYear;
-            DayOrdinal = dayOrdinal;
         }
-
-        public int? DayOfMonth { get; }
-
-        public RecurrenceDays DaysOfWeekMask { get; }
-
-        public RecurrenceFrequency Frequency { get; }
-
-        public int Interval { get; }
-
-        public int? MonthOfYear { get; }
-
-        public int? DayOrdinal { get; }
     }
 
     public class RecurrenceRule
     {
         public RecurrenceRule(RecurrencePattern pattern)
         {
-            Pattern = pattern;
         }
-
-        public RecurrencePattern Pattern { get; }
     }
 }
