@@ -1,5 +1,5 @@
 // Stand-in for Telerik UI for WPF (see README.md): the date-and-time picker, the colour editor,
-// the numeric box's range and change event, and the tree view's selection events.
+// the numeric box's range, rounding and change event, and the tree view's selection events.
 using System;
 using System.Collections;
 using System.Windows;
@@ -157,7 +157,10 @@ namespace Telerik.Windows.Controls
     {
     }
 
-    /// <summary>Value is kept within Minimum..Maximum (and whole when IsInteger); ValueChanged follows each change.</summary>
+    /// <summary>
+    /// Value is kept within Minimum..Maximum (and whole when IsInteger, else rounded to
+    /// NumberDecimalDigits when set); ValueChanged follows each change.
+    /// </summary>
     public partial class RadNumericUpDown
     {
         public double Minimum { get; set; } = double.MinValue;
@@ -165,6 +168,8 @@ namespace Telerik.Windows.Controls
         public double Maximum { get; set; } = double.MaxValue;
 
         public bool IsInteger { get; set; }
+
+        public int? NumberDecimalDigits { get; set; }
 
         public event EventHandler<RadRangeBaseValueChangedEventArgs> ValueChanged;
 
@@ -174,7 +179,8 @@ namespace Telerik.Windows.Controls
             if (e.Property != ValueProperty)
                 return;
             double? value = (double?)e.NewValue;
-            double? allowed = value.HasValue ? Math.Clamp(IsInteger ? Math.Round(value.Value) : value.Value, Minimum, Maximum) : null;
+            int? digits = IsInteger ? 0 : NumberDecimalDigits;
+            double? allowed = value.HasValue ? Math.Clamp(digits.HasValue ? Math.Round(value.Value, digits.Value) : value.Value, Minimum, Maximum) : null;
             if (allowed != value)
                 Value = allowed;
             else

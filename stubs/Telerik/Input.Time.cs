@@ -1,5 +1,5 @@
 // Stand-in for Telerik UI for WPF (see README.md): the date-and-time picker as a time picker,
-// the numeric box's decimal digits, the combo box item and the tool bar.
+// the combo box item and the tool bar.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -41,29 +41,6 @@ namespace Telerik.Windows.Controls
         {
             get => time.EndTime;
             set => time.EndTime = value;
-        }
-    }
-
-    /// <summary>Value is rounded to NumberDecimalDigits.</summary>
-    public partial class RadNumericUpDown
-    {
-        private int numberDecimalDigits;
-
-        public int NumberDecimalDigits
-        {
-            get => numberDecimalDigits;
-            set
-            {
-                numberDecimalDigits = value;
-                ValueChanged -= RoundValue;
-                ValueChanged += RoundValue;
-            }
-        }
-
-        private void RoundValue(object sender, RadRangeBaseValueChangedEventArgs e)
-        {
-            if (Value is double value && Math.Round(value, numberDecimalDigits) != value)
-                Value = Math.Round(value, numberDecimalDigits);
         }
     }
 
