@@ -6,10 +6,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using SolvoZo.Betta.Cloud;
+using SolvoZo.Tests;
 using Xunit;
 using static SolvoZo.Betta.Cloud.OptimusCloud;
 
@@ -60,15 +60,6 @@ public class BettaCloudTests
         return path;
     }
 
-    static void WaitFor(Func<bool> condition)
-    {
-        for (int i = 0; i < 100 && !condition(); i++)
-        {
-            Thread.Sleep(100);
-        }
-        Assert.True(condition(), "timed out");
-    }
-
     [Fact]
     public async Task CloudAccountSignsInChecksRefreshesAndComesBackFromItsCache()
     {
@@ -112,9 +103,9 @@ public class BettaCloudTests
 
         LinkInstrument(account, "SN100", "key100");
         LinkInstrument(account, "SN200", "key200");
-        WaitFor(() => GetLinkedInstruments(account).Result.Count == 2);
+        SmsTestEnv.WaitFor(() => GetLinkedInstruments(account).Result.Count == 2);
         UnlinkInstrument(account, "SN100");
-        WaitFor(() => GetLinkedInstruments(account).Result.SequenceEqual(new[] { "SN200" }));
+        SmsTestEnv.WaitFor(() => GetLinkedInstruments(account).Result.SequenceEqual(new[] { "SN200" }));
 
         var id = Guid.NewGuid();
         var time = new DateTime(2024, 5, 3, 10, 15, 0, DateTimeKind.Utc);
@@ -143,13 +134,13 @@ public class BettaCloudTests
         listed.Size = new FileInfo(listed.LocalFile).Length;
         Assert.True(await UploadFile(account, listed));
         UnlockFile(account, listed);
-        WaitFor(() => listed.LeaseId == null);
+        SmsTestEnv.WaitFor(() => listed.LeaseId == null);
         Assert.Equal(23L, (await GetUsedSpace(account)).sizeList.Single(x => x.Item1 == "Measurement").Item2);
 
         listed.Expires = time.AddDays(30);
         UpdateExpiry(account, listed);
         var check = new CloudMeasurementItem(listed.Key, FileType.Measurement);
-        WaitFor(() => CheckFile(account, check).Result && check.Expires == time.AddDays(30));
+        SmsTestEnv.WaitFor(() => CheckFile(account, check).Result && check.Expires == time.AddDays(30));
 
         check.LocalFile = null;
         Assert.True(await DownloadFile(account, check));

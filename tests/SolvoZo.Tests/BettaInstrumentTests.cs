@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Newtonsoft.Json.Linq;
@@ -15,6 +14,7 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Instrument;
+using SolvoZo.Tests;
 using Xunit;
 
 /// <summary>A connection a plug-in would hand in: it takes lines as a device would send them.</summary>
@@ -177,7 +177,7 @@ public class BettaInstrumentTests
         meter.Downloaded("Alarm", Alarm(1, "High"), Alarm(2, "Low"));
         meter.Downloaded("Alarm");
         core.StoreMeasurements(new[] { Alarm(3, "Cleared") });
-        for (int i = 0; i < 100 && (await StoredAlarms(core)).Count < 3; i++) await Task.Delay(100);
+        SmsTestEnv.WaitFor(() => StoredAlarms(core).Result.Count == 3);
         Assert.Equal(new[] { "High", "Low", "Cleared" }, await StoredAlarms(core));
         Assert.Equal(new[] { "Alarm - MeasurementsDownloaded;2", "Alarm - NoMeasurementsFound" }, summary);
         lock (statuses)
@@ -351,10 +351,9 @@ public class BettaInstrumentTests
         connection.Receive("$GPGGA,123520,4807.100,N,01131.100,W,1,09,0.9,,M,46.9,M,,*47");
         connection.Receive("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W*6A");
         connection.Receive("$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,1.3,2.1*39");
-        for (int i = 0; i < 100 && gps.Status != SolvoZo.Squid.Languages.Language.Acquiring3D; i++) Thread.Sleep(20);
+        SmsTestEnv.WaitFor(() => gps.Status == SolvoZo.Squid.Languages.Language.Acquiring3D);
         gps.Disconnect();
 
-        Assert.Equal(SolvoZo.Squid.Languages.Language.Acquiring3D, gps.Status);
         // the second fix has no altitude: its satellites are taken, its position is not
         Assert.Equal(9, gps.Satelites);
         Assert.Equal((48.1173, -11.516667, 545.4, 0.9f), (Math.Round(gps.Position.Latitude, 4), Math.Round(gps.Position.Longitude, 6), gps.Position.Altitude, gps.Position.HorizontalDop));

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using SolvoZo.AzureFunctions.OC.Helper;
 using SolvoZo.Betta.Transport;
+using SolvoZo.Tests;
 using Xunit;
 
 public interface IMeterServer
@@ -70,7 +71,7 @@ public class BettaTransportTests
         Assert.Equal(5, await server.Add(2, 3));
         await server.Start("SN1");
         server.Stop("SN1");
-        for (int i = 0; i < 100 && client.Events.Count < 2; i++) await Task.Delay(50);
+        SmsTestEnv.WaitFor(() => client.Events.Count == 2);
         Assert.Equal(new[] { "SN1:1", "SN1:0" }, client.Events.OrderByDescending(x => x));
         // a call the hub does not offer fails on the caller's task
         await Assert.ThrowsAsync<HubException>(() => server.Calibrate("SN1"));
