@@ -163,11 +163,6 @@ public class BettaInstrumentTests
         var connection = new LineConnection();
         var meter = new TestMeter(connection, core) { UniqueIdentifier = 7 };
         await core.Initialise(new PluginLoader { InstrumentPlugins = { meter }, ConnectionPlugins = { connection } });
-        Assert.Equal(new[] { "TestMeter" }, core.SupportedInstruments);
-        Assert.Equal(new[] { "Line" }, core.SupportedConnectionTypes("TestMeter"));
-        Assert.Empty(core.SupportedConnectionTypes("Other"));
-        Assert.Equal("/dev/ttyS0", core.ConnectionListDevices("Line").Single().PortName);
-
         var statuses = new List<string>();
         core.StorageStatusChanged += (status, progress) => { lock (statuses) statuses.Add(status); };
         var summary = core.ExpectDownloads(7);

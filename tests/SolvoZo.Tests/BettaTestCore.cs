@@ -29,26 +29,16 @@ public class BettaTestCore : Core
 
 public class BettaCoreTests
 {
-    class SerialConnection : Connection
-    {
-        public SerialConnection() { type = "Serial"; }
-        public override Connection Create(ConnectionInfo connInfo) => new SerialConnection();
-        public override void Abort() { }
-        public override IList<ConnectionInfo> ListDevices() => new[] { new ConnectionInfo("COM3", 9600, System.IO.Ports.Handshake.None) };
-        public override int Send(byte[] data) => data.Length;
-        public override ConnectionMethod Method => default;
-        public override bool SupportsAutoDetect => false;
-        public override int Priority => 0;
-    }
-
     [Fact]
     public async Task CoreListsThePluginsItIsGiven()
     {
         var core = new BettaTestCore();
-        await core.Initialise(new PluginLoader { ConnectionPlugins = { new SerialConnection() } });
-        Assert.Equal(new[] { "Serial" }, core.SupportedConnections);
-        Assert.Empty(core.SupportedInstruments);
-        Assert.Single(core.ConnectionListDevices("Serial"));
+        await core.Initialise(new PluginLoader { InstrumentPlugins = { new TestMeter(null, core) }, ConnectionPlugins = { new LineConnection() } });
+        Assert.Equal(new[] { "Line" }, core.SupportedConnections);
+        Assert.Equal(new[] { "TestMeter" }, core.SupportedInstruments);
+        Assert.Equal(new[] { "Line" }, core.SupportedConnectionTypes("TestMeter"));
+        Assert.Empty(core.SupportedConnectionTypes("Other"));
+        Assert.Single(core.ConnectionListDevices("Line"));
         Assert.Empty(core.ConnectionListDevices("USB"));
     }
 }
