@@ -119,7 +119,7 @@ public class BettaInstrumentTests
     /// <summary>The host's core with its main database, as the host hands it in.</summary>
     class StoringCore : BettaTestCore
     {
-        public StoringCore(string database) { dataDBConn = new DBConnection(database); }
+        public StoringCore(string database) : base(new DBConnection(database)) { }
         public List<string> ExpectDownloads(int instrument) => downloadSummary[instrument] = new List<string>();
     }
 
@@ -143,18 +143,7 @@ public class BettaInstrumentTests
         return alarm;
     }
 
-    static async Task<List<string>> StoredAlarms(Core core)
-    {
-        var rows = new List<string>();
-        using var connection = core.MainDatabase;
-        await connection.Open();
-        using var reader = await connection.ExecuteReader(new DBCommand("SELECT Status FROM Alarm ORDER BY [Time]"));
-        while (reader.Read())
-        {
-            rows.Add(reader.GetString(0));
-        }
-        return rows;
-    }
+    static Task<string[]> StoredAlarms(Core core) => BettaStorageTests.Rows(core.MainDatabase, "SELECT Status FROM Alarm ORDER BY [Time]");
 
     [Fact]
     public async Task CoreStoresWhatItsInstrumentsDownloadAndKeepsTheirRecentLevels()
@@ -172,7 +161,7 @@ public class BettaInstrumentTests
         meter.Downloaded("Alarm", Alarm(1, "High"), Alarm(2, "Low"));
         meter.Downloaded("Alarm");
         core.StoreMeasurements(new[] { Alarm(3, "Cleared") });
-        SmsTestEnv.WaitFor(() => StoredAlarms(core).Result.Count == 3);
+        SmsTestEnv.WaitFor(() => StoredAlarms(core).Result.Length == 3);
         Assert.Equal(new[] { "High", "Low", "Cleared" }, await StoredAlarms(core));
         Assert.Equal(new[] { "Alarm - MeasurementsDownloaded;2", "Alarm - NoMeasurementsFound" }, summary);
         lock (statuses)

@@ -28,7 +28,7 @@ public class BettaStorageTests
     static readonly DateTime T0 = new DateTime(2024, 3, 1, 10, 0, 0);
 
     /// <summary>A new database file made from a shipped schema ("data" or "audit"), as the README says.</summary>
-    static async Task<DBConnection> NewDatabase(string schema, string folder = null)
+    internal static async Task<DBConnection> NewDatabase(string schema, string folder = null)
     {
         string file = Path.Combine(folder ?? Directory.CreateTempSubdirectory().FullName, schema + ".squid");
         using (var maker = new DBConnection(file))
@@ -60,7 +60,7 @@ public class BettaStorageTests
     }
 
     /// <summary>The rows of a query, each as its column values joined with '|'.</summary>
-    static Task<string[]> Rows(DBConnection db, string sql, params (string name, object value)[] values) => Query(db, sql, reader =>
+    internal static Task<string[]> Rows(DBConnection db, string sql, params (string name, object value)[] values) => Query(db, sql, reader =>
     {
         var rows = new List<string>();
         while (reader.Read())

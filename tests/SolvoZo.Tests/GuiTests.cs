@@ -67,10 +67,8 @@ public class GuiReportTests
     [Fact]
     public async Task ImportPackageStoresTheReportAndRefusesAnotherCategory()
     {
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + Path.DirectorySeparatorChar;
-        Directory.CreateDirectory(folder);
-        var db = new DBConnection(folder + "reports.vdb");
-        await db.ExecuteScript(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "data.sql")));
+        using DBConnection db = await BettaStorageTests.NewDatabase("data");
+        string folder = Path.GetDirectoryName(db.DatabaseFile) + Path.DirectorySeparatorChar;
 
         var result = await AddReport.ImportPackage(db, 2, Package(2, ("noise.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);
         Assert.Equal((true, "Noise", "Daily", "L90", folder + "reports" + Path.DirectorySeparatorChar + "noise.trdx"), result);
@@ -80,13 +78,6 @@ public class GuiReportTests
         var refused = await AddReport.ImportPackage(db, 3, Package(2, ("other.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);
         Assert.False(refused.Item1);
         Assert.False(File.Exists(folder + "reports" + Path.DirectorySeparatorChar + "other.trdx"));
-
-        await db.Open();
-        var reader = await db.ExecuteReader(new DBCommand("SELECT Name, Description, Details, Filename, Category FROM Report"));
-        var rows = new List<string>();
-        while (reader.Read())
-            rows.Add($"{reader.GetString(0)}|{reader.GetString(1)}|{reader.GetString(2)}|{Path.GetFileName(reader.GetString(3))}|{reader.GetInt(4)}");
-        db.Close();
-        Assert.Equal(new[] { "Noise|Daily|L90|noise.trdx|2" }, rows);
+        Assert.Equal(new[] { $"Noise|Daily|L90|{result.Item5}|2" }, await BettaStorageTests.Rows(db, "SELECT Name, Description, Details, Filename, Category FROM Report"));
     }
 }
