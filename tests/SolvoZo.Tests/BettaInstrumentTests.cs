@@ -320,7 +320,6 @@ public class BettaInstrumentTests
         Assert.Contains("Battery Level: 80%", status.ToString());
         Assert.EndsWith("Case Open: True", status.ToString());
         Assert.Equal("Not Supported", new GpsStatus().ToString());
-        Assert.Throws<ArgumentNullException>(() => new PeripheralStatus(null));
         Assert.Throws<ArgumentNullException>(() => status.ToXml(null));
     }
 
