@@ -249,18 +249,11 @@ public class BettaInstrumentTests
 
     class TestRack : InstrumentContainer
     {
-        public TestRack(Core core) : base(core, new string[0]) { MaxSlotCount = 4; }
+        public TestRack(Core core) : base(core, new string[0]) { }
         public int Id => ID;
-        public override bool AddInstrument(InstrumentBase instrument)
-        {
-            int slot = Enumerable.Range(1, MaxSlotCount).FirstOrDefault(x => !instrumentSlots.ContainsKey(x));
-            if (slot == 0) return false;
-            instrumentSlots[slot] = instrument;
-            InvokeInstrumentAdded(instrument);
-            return true;
-        }
+        public override bool AddInstrument(InstrumentBase instrument) => throw new NotSupportedException();
         public void Put(int slot, InstrumentBase instrument) => instrumentSlots[slot] = instrument;
-        public override void RemoveInstrument(InstrumentBase instrument) { instrumentSlots.Remove(GetSlot(instrument)); InvokeInstrumentRemoved(instrument); }
+        public override void RemoveInstrument(InstrumentBase instrument) => throw new NotSupportedException();
         public override InstrumentContainer Create(Core core, string[] args) => new TestRack(core);
         public override IList<string[]> Find() => Array.Empty<string[]>();
         public override void TransferSettings(string sourceFileName) { }
