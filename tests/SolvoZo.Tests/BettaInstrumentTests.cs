@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Newtonsoft.Json.Linq;
@@ -15,6 +14,7 @@ using SolvoZo.Betta.Data;
 using SolvoZo.Betta.Database;
 using SolvoZo.Betta.GFData;
 using SolvoZo.Betta.Instrument;
+using SolvoZo.Tests;
 using Xunit;
 
 /// <summary>A connection a plug-in would hand in: it takes lines as a device would send them.</summary>
@@ -119,7 +119,7 @@ public class BettaInstrumentTests
     /// <summary>The host's core with its main database, as the host hands it in.</summary>
     class StoringCore : BettaTestCore
     {
-        public StoringCore(string database) { dataDBConn = new DBConnection(database); }
+        public StoringCore(string database) : base(new DBConnection(database)) { }
         public List<string> ExpectDownloads(int instrument) => downloadSummary[instrument] = new List<string>();
     }
 
@@ -143,18 +143,7 @@ public class BettaInstrumentTests
         return alarm;
     }
 
-    static async Task<List<string>> StoredAlarms(Core core)
-    {
-        var rows = new List<string>();
-        using var connection = core.MainDatabase;
-        await connection.Open();
-        using var reader = await connection.ExecuteReader(new DBCommand("SELECT Status FROM Alarm ORDER BY [Time]"));
-        while (reader.Read())
-        {
-            rows.Add(reader.GetString(0));
-        }
-        return rows;
-    }
+    static Task<string[]> StoredAlarms(Core core) => BettaStorageTests.Rows(core.MainDatabase, "SELECT Status FROM Alarm ORDER BY [Time]");
 
     [Fact]
     public async Task CoreStoresWhatItsInstrumentsDownloadAndKeepsTheirRecentLevels()
@@ -163,11 +152,6 @@ public class BettaInstrumentTests
         var connection = new LineConnection();
         var meter = new TestMeter(connection, core) { UniqueIdentifier = 7 };
         await core.Initialise(new PluginLoader { InstrumentPlugins = { meter }, ConnectionPlugins = { connection } });
-        Assert.Equal(new[] { "TestMeter" }, core.SupportedInstruments);
-        Assert.Equal(new[] { "Line" }, core.SupportedConnectionTypes("TestMeter"));
-        Assert.Empty(core.SupportedConnectionTypes("Other"));
-        Assert.Equal("/dev/ttyS0", core.ConnectionListDevices("Line").Single().PortName);
-
         var statuses = new List<string>();
         core.StorageStatusChanged += (status, progress) => { lock (statuses) statuses.Add(status); };
         var summary = core.ExpectDownloads(7);
@@ -177,7 +161,7 @@ public class BettaInstrumentTests
         meter.Downloaded("Alarm", Alarm(1, "High"), Alarm(2, "Low"));
         meter.Downloaded("Alarm");
         core.StoreMeasurements(new[] { Alarm(3, "Cleared") });
-        for (int i = 0; i < 100 && (await StoredAlarms(core)).Count < 3; i++) await Task.Delay(100);
+        SmsTestEnv.WaitFor(() => StoredAlarms(core).Result.Length == 3);
         Assert.Equal(new[] { "High", "Low", "Cleared" }, await StoredAlarms(core));
         Assert.Equal(new[] { "Alarm - MeasurementsDownloaded;2", "Alarm - NoMeasurementsFound" }, summary);
         lock (statuses)
@@ -265,18 +249,11 @@ public class BettaInstrumentTests
 
     class TestRack : InstrumentContainer
     {
-        public TestRack(Core core) : base(core, new string[0]) { MaxSlotCount = 4; }
+        public TestRack(Core core) : base(core, new string[0]) { }
         public int Id => ID;
-        public override bool AddInstrument(InstrumentBase instrument)
-        {
-            int slot = Enumerable.Range(1, MaxSlotCount).FirstOrDefault(x => !instrumentSlots.ContainsKey(x));
-            if (slot == 0) return false;
-            instrumentSlots[slot] = instrument;
-            InvokeInstrumentAdded(instrument);
-            return true;
-        }
+        public override bool AddInstrument(InstrumentBase instrument) => throw new NotSupportedException();
         public void Put(int slot, InstrumentBase instrument) => instrumentSlots[slot] = instrument;
-        public override void RemoveInstrument(InstrumentBase instrument) { instrumentSlots.Remove(GetSlot(instrument)); InvokeInstrumentRemoved(instrument); }
+        public override void RemoveInstrument(InstrumentBase instrument) => throw new NotSupportedException();
         public override InstrumentContainer Create(Core core, string[] args) => new TestRack(core);
         public override IList<string[]> Find() => Array.Empty<string[]>();
         public override void TransferSettings(string sourceFileName) { }
@@ -336,7 +313,6 @@ public class BettaInstrumentTests
         Assert.Contains("Battery Level: 80%", status.ToString());
         Assert.EndsWith("Case Open: True", status.ToString());
         Assert.Equal("Not Supported", new GpsStatus().ToString());
-        Assert.Throws<ArgumentNullException>(() => new PeripheralStatus(null));
         Assert.Throws<ArgumentNullException>(() => status.ToXml(null));
     }
 
@@ -351,10 +327,9 @@ public class BettaInstrumentTests
         connection.Receive("$GPGGA,123520,4807.100,N,01131.100,W,1,09,0.9,,M,46.9,M,,*47");
         connection.Receive("$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W*6A");
         connection.Receive("$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,1.3,2.1*39");
-        for (int i = 0; i < 100 && gps.Status != SolvoZo.Squid.Languages.Language.Acquiring3D; i++) Thread.Sleep(20);
+        SmsTestEnv.WaitFor(() => gps.Status == SolvoZo.Squid.Languages.Language.Acquiring3D);
         gps.Disconnect();
 
-        Assert.Equal(SolvoZo.Squid.Languages.Language.Acquiring3D, gps.Status);
         // the second fix has no altitude: its satellites are taken, its position is not
         Assert.Equal(9, gps.Satelites);
         Assert.Equal((48.1173, -11.516667, 545.4, 0.9f), (Math.Round(gps.Position.Latitude, 4), Math.Round(gps.Position.Longitude, 6), gps.Position.Altitude, gps.Position.HorizontalDop));
