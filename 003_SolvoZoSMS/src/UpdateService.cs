@@ -288,9 +288,9 @@ namespace SolvoZo.SMS
                     Directory.Delete(Const.UPDATE_PATH + software.Name, true);
                 }
 
-                if (File.Exists(Const.UPDATE_PATH + software.Id + ".xml"))
+                if (File.Exists(Const.UPDATE_PATH + software.Name + ".xml"))
                 {
-                    File.Delete(Const.UPDATE_PATH + software.Id + ".xml");
+                    File.Delete(Const.UPDATE_PATH + software.Name + ".xml");
                 }
             }
         }

@@ -20,7 +20,7 @@ public sealed class SmsTick : IDisposable
 {
     public readonly string Data = Path.Combine(SmsTestEnv.Root, "tick");
     public readonly string Sms;
-    public readonly Guid Gone = Guid.NewGuid(), SafeEar = Guid.NewGuid();
+    public readonly Guid Gone = Guid.NewGuid(), SafeEar = Guid.NewGuid(), Waiting = Guid.NewGuid();
     public readonly string SafeEarFolder, SmsInstall, Session;
     public readonly BlobContainerClient Container = SmsTestEnv.Azurite();
     readonly Process service;
@@ -31,9 +31,10 @@ public sealed class SmsTick : IDisposable
         Directory.CreateDirectory(Sms + "Software");
         Directory.CreateDirectory(Sms + "Updates");
 
-        // Registered: one product whose folder is gone (with a pending update), one installed with extra jobs.
+        // Registered: one product whose folder is gone, one installed with a downloaded update waiting, one installed with extra jobs.
         Register(Gone, new SoftwareInfo { Name = "Gone", InstallPath = Path.Combine(Data, "Gone"), Executable = "Gone.exe" });
-        File.WriteAllText(Sms + "Updates/" + Gone + ".xml", "<update />");
+        Register(Waiting, new SoftwareInfo { Name = "Waiting", InstallPath = SmsTestEnv.Install(Path.Combine(Data, "Waiting"), "Waiting"), Executable = "Waiting.exe", InstallUpdates = false, SendUsageStatistics = false });
+        File.WriteAllText(Sms + "Updates/" + Waiting + ".xml", "<update />");
         SafeEarFolder = SmsTestEnv.Install(Path.Combine(Data, "SafeEar"), "SafeEar", "#!/bin/sh\necho \"jobs ran: $1\"\n");
         Register(SafeEar, new SoftwareInfo { Name = "SafeEar", InstallPath = SafeEarFolder, Executable = "SafeEar.exe", HasExtraJobs = true });
 
@@ -112,10 +113,10 @@ public class SmsServiceTests : IClassFixture<SmsTick>
     }
 
     [Fact]
-    public void CleanupUnregistersSoftwareWhoseFolderIsGoneAndRemovesItsPendingUpdate()
+    public void CleanupUnregistersSoftwareWhoseFolderIsGoneAndKeepsAPendingUpdate()
     {
         Assert.False(File.Exists(tick.Sms + "Software/" + tick.Gone + ".xml"));
-        Assert.False(File.Exists(tick.Sms + "Updates/" + tick.Gone + ".xml"));
+        Assert.True(File.Exists(tick.Sms + "Updates/" + tick.Waiting + ".xml"));
         Assert.True(File.Exists(tick.Sms + "Software/" + tick.SafeEar + ".xml"));
     }
 
