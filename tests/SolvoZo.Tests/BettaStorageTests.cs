@@ -199,6 +199,11 @@ public class BettaStorageTests
         var measurement = Measurement(1, 62.5);
         measurement.MeasurementID = 1;
         measurement.Add(new BasicValue("Place", 5));
+        measurement.Add(new BasicValue("CalibrationBefore", 1L));
+        measurement.Add(new BasicValue("CalibrationAfter", 2L));
+        var calibrations = new[] { Calibration(T0), Calibration(T0.AddHours(2.75)) };
+        calibrations[0].MeasurementID = 1;
+        calibrations[1].MeasurementID = 2;
         var marker = new BasicMeasurement { TypeName = "THAudioMarker", MeasurementID = 1 };
         marker.Add(new BasicValue("Name", "Digger"));
         marker.Add(new BasicValue("StartTime", start.AddSeconds(1)));
@@ -214,6 +219,7 @@ public class BettaStorageTests
                 new TimeHistoryMeasurement("LAeq", "dB", start, start.AddSeconds(3), new List<float> { 50, 51.5f, 52 }, 1) { MeasurementID = 1, ParameterData = "ushort*100" },
                 marker,
                 new AudioMeasurement(start, start.AddSeconds(1), Wave(Path.Combine(folderA, "clip.wav"), 100, -200, 300)) { MeasurementID = 1 },
+                .. calibrations,
             ],
         };
         using var plain = new MemoryStream();
@@ -243,7 +249,10 @@ public class BettaStorageTests
         received.Import(locked);
 
         using DBConnection second = await NewDatabase("data", folderB);
+        // B holds a calibration already, so the file's calibrations 1 and 2 become B's 2 and 3
+        await MeasurementManager.Store(second, new List<Measurement> { Calibration(T0.AddDays(-1)) }, new BettaTestCore(second));
         await MtpDatabaseHelper.SendToDatabase(received, second, new BettaTestCore(second), audioB, "second.mtp");
+        Assert.Equal(new[] { $"2|3|{T0}|{T0.AddHours(2.75)}" }, await Rows(second, "SELECT CalibrationBefore, CalibrationAfter, b.[Time], a.[Time] FROM Measurement JOIN Calibration b ON b.ID = CalibrationBefore JOIN Calibration a ON a.ID = CalibrationAfter"));
         var back = new MtpXFile("SolvoZo tests", zip);
         await MtpDatabaseHelper.GetFromDatabase(new long[] { 1 }, back, second, true, true, true, audioB);
         Assert.Equal("SV 971", Assert.Single(back.Instruments).Type);

@@ -654,9 +654,9 @@ namespace SolvoZo.Betta.Database
                     // its own transaction.
                     await Store(mc2, connection, true);
 
-                    // Only top-level Measurement rows report their new ID. Other kinds are counted
-                    // but not mapped.
-                    if (mc2 is BasicMeasurement && mc2.TypeName == "Measurement")
+                    // Top-level Measurement and Calibration rows report their new ID. Other kinds are
+                    // counted but not mapped.
+                    if (mc2 is BasicMeasurement && (mc2.TypeName == "Measurement" || mc2.TypeName == "Calibration"))
                     {
                         ret.Ids.Add(rootNum, mc2.MeasurementID);
                     }
