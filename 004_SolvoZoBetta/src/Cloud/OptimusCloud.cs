@@ -528,7 +528,7 @@ namespace SolvoZo.Betta.Cloud {
         }
 
         public static async Task<Uri> GetShareLink(OptimusCloudAccount account, IList<ShareInfo> measurements) {
-            var baseUri = account.StorageContainer.ServiceClient.BaseUri.GetComponents(UriComponents.HostAndPort | UriComponents.Path, UriFormat.UriEscaped).TrimEnd('/');
+            var baseUri = account.StorageContainer.ServiceClient.BaseUri.GetComponents(UriComponents.Host | UriComponents.Port | UriComponents.Path, UriFormat.UriEscaped).TrimEnd('/');
             var containerUri = "/" + account.StorageContainerName + "/";
 
             // Get the blob URL and SAS token for all blobs.
