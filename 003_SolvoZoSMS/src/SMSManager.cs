@@ -160,7 +160,9 @@ namespace SolvoZo.SMS
                         info.Id = Guid.Parse(Path.GetFileNameWithoutExtension(file));
                         // A removed installation stays listed, without a version, so that Cleanup unregisters it.
                         if (Directory.Exists(info.InstallPath))
-                        info.Version = AssemblyHelper.GetVersion(info.InstallPath + Path.DirectorySeparatorChar + info.Executable).ToString();
+                        {
+                            info.Version = AssemblyHelper.GetVersion(info.InstallPath + Path.DirectorySeparatorChar + info.Executable).ToString();
+                        }
                         results.Add(info);
                     }
                     catch (IOException) { }
