@@ -321,6 +321,7 @@ namespace SolvoZo.Betta.GUI.Drawing
         public void Clear()
         {
             graph.Clear();
+            selectedSnippet = -1;
             lastMousePosition = new Point(0, 0);
             playMarker = new DateTime();
         }
@@ -909,7 +910,7 @@ namespace SolvoZo.Betta.GUI.Drawing
             {
                 int holdSelected = selectedSnippet;  // Store selected snippet, and set itto that upon completion
                 Shift(SelectedSnippet.StartTime, SelectedSnippet.EndTime, false);
-                selectedSnippet = holdSelected;
+                SelectedSnippetIndex = holdSelected;
             }
             else
             {
@@ -985,7 +986,7 @@ namespace SolvoZo.Betta.GUI.Drawing
                     Shift(SelectedSnippet.StartTime, SelectedSnippet.EndTime, false);
 
                     Draw();
-                    selectedSnippet = holdSelected;
+                    SelectedSnippetIndex = holdSelected;
 
                     InvokeSnippetClicked(SelectedSnippet, default(DateTime?));
                 }
