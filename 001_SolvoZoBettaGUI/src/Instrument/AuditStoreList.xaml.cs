@@ -110,19 +110,27 @@ namespace SolvoZo.Betta.GUI.Instrument
             ExportHelper.ExportFromGridView(lstData);
         }
 
-        private void cmbInstrument_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void cmbInstrument_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            Refresh();
+            try
+            {
+                await Refresh();
+            }
+            catch (Exception ex)
+            {
+                busy.IsBusy = false;
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void radDatePicker1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            Refresh();
+            cmbInstrument_SelectionChanged(sender, e);
         }
 
         private void radDatePicker2_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            Refresh();
+            cmbInstrument_SelectionChanged(sender, e);
         }
 
         private async Task Refresh()
@@ -381,7 +389,7 @@ namespace SolvoZo.Betta.GUI.Instrument
             }
 
             // Reloads with the new type. This does nothing during the initial setup.
-            Refresh();
+            cmbInstrument_SelectionChanged(sender, e);
         }
 
         private void cmbYear_SelectionChanged(object sender, SelectionChangedEventArgs e)
