@@ -55,8 +55,8 @@ namespace SolvoZo.Betta.GUI
 
             start = marker.Start;
             end = marker.End;
-            this.minStart = minStart;
-            this.maxEnd = maxEnd;
+            this.minStart = minStart.ToLocalTime();
+            this.maxEnd = maxEnd.ToLocalTime();
             txtName.Text = marker.Name;
             txtDescription.Text = marker.Description;
             // A colour is only carried over when the marker already has a name, a description and
@@ -74,11 +74,11 @@ namespace SolvoZo.Betta.GUI
             radDatePicker1.SelectedDate = end.ToLocalTime().Date;
             radTimePicker1.SelectedTime = end.ToLocalTime().TimeOfDay;
 
-            radDatePicker.SelectableDateStart = minStart.Date;
-            radDatePicker1.SelectableDateStart = minStart.Date;
+            radDatePicker.SelectableDateStart = this.minStart.Date;
+            radDatePicker1.SelectableDateStart = this.minStart.Date;
 
-            radDatePicker.SelectableDateEnd = maxEnd.Date;
-            radDatePicker1.SelectableDateEnd = maxEnd.Date;
+            radDatePicker.SelectableDateEnd = this.maxEnd.Date;
+            radDatePicker1.SelectableDateEnd = this.maxEnd.Date;
 
             // Picker step follows the allowed span: up to 10 minutes gives 1-minute steps, up to
             // an hour 5, up to 6 hours 15, otherwise 30. For example, a 3-hour span gives
@@ -107,7 +107,7 @@ namespace SolvoZo.Betta.GUI
 
             // When the whole allowed range falls on one day there is no date to choose, so only
             // the times stay editable.
-            if (minStart.Date == maxEnd.Date)
+            if (this.minStart.Date == this.maxEnd.Date)
             {
                 radDatePicker.IsEnabled = false;
                 radDatePicker1.IsEnabled = false;
@@ -215,6 +215,9 @@ namespace SolvoZo.Betta.GUI
         /// </summary>
         private void SetTimeLimits()
         { 
+            if (radDatePicker.SelectedDate == null || radDatePicker1.SelectedDate == null)
+                return;
+
             if (radDatePicker.SelectedDate.Value.Date == minStart.Date)
                 radTimePicker.StartTime = minStart.TimeOfDay;
             else
@@ -270,9 +273,9 @@ namespace SolvoZo.Betta.GUI
             // window set by SetTimeLimits.
             Telerik.Windows.Controls.RadTimePicker o = sender as Telerik.Windows.Controls.RadTimePicker;
 
-            if (o.SelectedTime.Value < o.StartTime)
+            if (o.SelectedTime < o.StartTime)
                 o.SelectedTime = o.StartTime;
-            else if (o.SelectedTime.Value > o.EndTime)
+            else if (o.SelectedTime > o.EndTime)
                 o.SelectedTime = o.EndTime;
         }
 
@@ -292,9 +295,9 @@ namespace SolvoZo.Betta.GUI
             { }
 
             Telerik.Windows.Controls.RadTimePicker o = sender as Telerik.Windows.Controls.RadTimePicker;
-            if (o.SelectedTime.Value < o.StartTime)
+            if (o.SelectedTime < o.StartTime)
                 o.SelectedTime = o.StartTime;
-            else if (o.SelectedTime.Value > o.EndTime)
+            else if (o.SelectedTime > o.EndTime)
                 o.SelectedTime = o.EndTime;
         }
 
