@@ -47,7 +47,7 @@ namespace SolvoZo.Betta.GUI
 
         public Betta.Cloud.OptimusCloudAccount Account { get; set; }
 
-        private const string EMAIL_REGEX = @"[a-z]+@[a-z0-9.-]+\.[a-z]{2,4}";
+        private const string EMAIL_REGEX = @"[a-zA-Z0-9]+@[a-zA-Z0-9.-]+\.[a-zA-Z]{2,4}";
 
         private void button2_Click(object sender, System.Windows.RoutedEventArgs e)
         {
