@@ -450,6 +450,12 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                     radLE.Visibility = Visibility.Hidden;
                 }
 
+                if ((bool)radTaktMax.IsChecked)
+                {
+                    radTaktMax.IsChecked = false;
+                    ResetConfirm();
+                }
+
                 gridTimeWeight.Visibility = Visibility.Visible;
 
                 ResetFW();
@@ -595,6 +601,12 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                 if ((bool)radLeq.IsChecked)
                 {
                     radLeq.IsChecked = false;
+                    ResetConfirm();
+                }
+
+                else if ((bool)radLE.IsChecked)
+                {
+                    radLE.IsChecked = false;
                     ResetConfirm();
                 }
 
