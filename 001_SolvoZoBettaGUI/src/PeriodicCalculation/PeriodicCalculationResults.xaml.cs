@@ -98,6 +98,8 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             { }
             catch (ArgumentException)
             { }
+            catch (IndexOutOfRangeException)
+            { }
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
