@@ -349,12 +349,12 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                 // behind. Then the list is copied in order from index 0.
                 for (int i = 0; i < data.tsfixed.Length; i++)
                 {
-                    data.tsfixedName[i] = null;
+                    if (data.tsfixedName != null) data.tsfixedName[i] = null;
                     data.tsfixed[i] = null;
                 }
                 for (int i = 0; i < FTPList.Count; i++)
                 {
-                    data.tsfixedName[i] = FTPList[i].Name;
+                    if (data.tsfixedName != null) data.tsfixedName[i] = FTPList[i].Name;
                     data.tsfixed[i] = FTPList[i].Times;
                 }
             }
@@ -362,8 +362,8 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         }
 
         /// <summary>
-        /// When the picker's data context changes, the picker's current time is written back into
-        /// the row and the row text is updated, and then the fixed times are resynced to data.
+        /// When the picker's data context changes, the picker is seeded with the new row's time,
+        /// and then the fixed times are resynced to data.
         /// </summary>
         private void RadTimePicker_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -371,12 +371,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             var row = (FixedTimesPeriods)grid.DataContext;
             if (row != null)
             {
-                if (grid.SelectedTime != null)
-                {
-                    row.Times = grid.SelectedTime.Value;
-                    grid.DataContext = row;
-                    grid.DateTimeText = row.Times.ToString();
-                }
+                grid.SelectedTime = row.Times;
             }
             
             UpdateDataFixedTimes();
@@ -384,7 +379,14 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
 
         private void RadTimePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            RadTimePicker_DataContextChanged(sender, default);
+            var grid = (RadTimePicker)sender;
+            var row = (FixedTimesPeriods)grid.DataContext;
+            if (row != null && grid.SelectedTime != null)
+            {
+                row.Times = grid.SelectedTime.Value;
+            }
+
+            UpdateDataFixedTimes();
         }
 
         /// <summary>
