@@ -70,9 +70,11 @@ public class GuiReportTests
         using DBConnection db = await BettaStorageTests.NewDatabase("data");
         string folder = Path.GetDirectoryName(db.DatabaseFile) + Path.DirectorySeparatorChar;
 
-        var result = await AddReport.ImportPackage(db, 2, Package(2, ("noise.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);
+        // the package's entries in a subfolder land in that subfolder
+        var result = await AddReport.ImportPackage(db, 2, Package(2, ("noise.trdx", "<Report />"), ("images/", ""), ("images/logo.svg", "<svg />")), folder + "reports" + Path.DirectorySeparatorChar);
         Assert.Equal((true, "Noise", "Daily", "L90", folder + "reports" + Path.DirectorySeparatorChar + "noise.trdx"), result);
         Assert.Equal("<Report />", File.ReadAllText(result.Item5));
+        Assert.Equal("<svg />", File.ReadAllText(Path.Combine(folder, "reports", "images", "logo.svg")));
         Assert.False(File.Exists(folder + "reports" + Path.DirectorySeparatorChar + "info.json"));
 
         var refused = await AddReport.ImportPackage(db, 3, Package(2, ("other.trdx", "<Report />")), folder + "reports" + Path.DirectorySeparatorChar);

@@ -111,8 +111,8 @@ namespace SolvoZo.Betta.GUI.Report
 
         private async void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            await AddToDatabase(connection, ReportName, Description, Details, Category, filename);
-            this.DialogResult = true;
+            bool success = await AddToDatabase(connection, ReportName, Description, Details, Category, filename);
+            this.DialogResult = success;
             this.Close();
         }
 
@@ -202,6 +202,11 @@ namespace SolvoZo.Betta.GUI.Report
                             if (!IsInsideFolder(targetFolder, target))
                             {
                                 throw new IOException("Package entry is outside the target directory: " + entry.FullName);
+                            }
+                            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target)));
+                            if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
+                            {
+                                continue;
                             }
                             // File.Create overwrites an existing file of the same name.
                             using (var fs = File.Create(target))
