@@ -225,11 +225,13 @@ namespace SolvoZo.Betta.GUI
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message, SolvoZo.Squid.Languages.Language.SaveImage,
+                                               MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            // Reached on every path, including a cancelled file dialog or an exception swallowed
+            // Reached on every path, including a cancelled file dialog or an exception reported
             // above, so the dialog always closes after Save.
             this.Close();
         }
