@@ -186,8 +186,13 @@ namespace SolvoZo.Betta.GUI
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(
+                    ex.Message,
+                    SolvoZo.Squid.Languages.Language.SaveImage,
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Error);
             }
 
             // Closes whether the save succeeded, was cancelled or threw.
