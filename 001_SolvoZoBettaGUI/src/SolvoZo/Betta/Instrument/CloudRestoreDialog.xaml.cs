@@ -122,6 +122,10 @@ namespace SolvoZo.Betta.Instrument
         private void Button_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Requires a time to be selected in lstTime.
+            if (this.lstTime.SelectedItem == null)
+            {
+                return;
+            }
             this.time = (DateTime)this.lstTime.SelectedItem;
             string temp = this.core.GetCloudBackupSettings(this.serialNumber, this.time);
 
