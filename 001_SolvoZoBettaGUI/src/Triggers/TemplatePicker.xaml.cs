@@ -59,9 +59,6 @@ namespace SolvoZo.Betta.GUI.Triggers
                 }
             }
 
-            // keep only the first 5 templates in the library
-            libraryTemplates = libraryTemplates.Take(5).ToList();
-
             lstTemplates.ItemsSource = libraryTemplates;                
         }
 
