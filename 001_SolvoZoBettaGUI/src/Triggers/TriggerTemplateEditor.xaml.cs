@@ -259,8 +259,8 @@ namespace SolvoZo.Betta.GUI.Triggers
             }
 
             // IsInteger and Minimum="0" in the XAML keep this a whole, non-negative number. .Value
-            // throws if the control has been left empty.
-            template.SustainTime = (int)numSustain.Value.Value;
+            // keeps the stored value if the control has been left empty.
+            template.SustainTime = numSustain.Value.HasValue ? (int)numSustain.Value.Value : template.SustainTime;
 
             // Both flags are written from the radio pair, so exactly one of them is true once one
             // button is checked. While the pair is hidden the values loaded in Window_Loaded are
