@@ -700,6 +700,7 @@ namespace SolvoZo.Betta.GUI.Triggers
             catch (IOException) { } //file lock issue
             catch (UnauthorizedAccessException) { }
 
+            bool saveFailed = false;
             try
             {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(TriggerTemplate));
@@ -724,16 +725,22 @@ namespace SolvoZo.Betta.GUI.Triggers
                             xmlSerializer.Serialize(sw, tt);
                         }
                     }
-                    catch (IOException) { } //file lock issue
-                    catch (UnauthorizedAccessException) { }
+                    catch (IOException) { saveFailed = true; } //file lock issue
+                    catch (UnauthorizedAccessException) { saveFailed = true; }
                     // The counter goes up even when a write fails, so the other files keep their
                     // numbers.
                     cnt++;
                 }
             }
-            catch (ArgumentException) { }
-            catch (IOException) { } //file lock issue
-            catch (UnauthorizedAccessException) { }
+            catch (ArgumentException) { saveFailed = true; }
+            catch (IOException) { saveFailed = true; } //file lock issue
+            catch (UnauthorizedAccessException) { saveFailed = true; }
+
+            if (saveFailed)
+            {
+                RadMessageBox.Show(SolvoZo.Goldfish.Languages.Language.AFPFailed, SolvoZo.Squid.Languages.Language.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             this.Close();
         }
