@@ -111,9 +111,9 @@ namespace SolvoZo.SMS.Data {
             b.Append(Name);
             b.Append(" v");
             b.Append(Version);
-            // The Normal channel is left out of the display text, and other channels are appended
+            // The Release channel is left out of the display text, and other channels are appended
             // after the version.
-            if (UpdateChannel != Channel.Normal) {
+            if (UpdateChannel != Channel.Release) {
                 b.Append(' ');
                 b.Append(UpdateChannel);
             }
@@ -127,7 +127,7 @@ namespace SolvoZo.SMS.Data {
 
         [XmlIgnore]
         public string ChannelString => UpdateChannel switch {
-            Channel.Normal => "",
+            Channel.Release => "",
             _ => UpdateChannel.ToString()
         };
     }
