@@ -26,6 +26,7 @@ namespace SolvoZo.SMS.Error
         SoftwareInfo software;
 		Timer timer;
 		bool errorSent = false;
+		bool sending = false;
 
 		string userName = "";
 		string email = "";
@@ -118,6 +119,9 @@ namespace SolvoZo.SMS.Error
 
         private async void BtnOk_Click(object sender, RoutedEventArgs e)
 		{
+			if (sending)
+				return;
+			sending = true;
 			string date = DateTime.Now.ToString("MMM d yyyy HH:mm:ss");
 			// Colons become hyphens because Windows file names cannot contain them.
 			string path = $"{Path.GetTempPath()}\\{date.Replace(':', '-')}_Stumble.sessionz";
