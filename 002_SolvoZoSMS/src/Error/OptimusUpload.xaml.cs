@@ -156,7 +156,10 @@ namespace SolvoZo.SMS.Error {
             Task tUpload = DoUpload(cmbDrive.SelectedItem as Device);
             // Compression and upload run at the same time. The upload waits on the ready flags, so
             // it can send Overall.zip while the time history is still being compressed.
-            await Task.WhenAll(tCompress, tUpload);
+            try {
+                await Task.WhenAll(tCompress, tUpload);
+            }
+            catch (OperationCanceledException) { }
 
             // delete temp
             try {
@@ -169,6 +172,7 @@ namespace SolvoZo.SMS.Error {
         }
 
         private long currentUploadSize;
+        private bool uploadFailed;
         private string currentUploadName = "";
         private string overallFile;
         private string timeHistoryFile;
@@ -422,6 +426,7 @@ namespace SolvoZo.SMS.Error {
         }
 
         private async Task DoUpload(Device device) {
+            uploadFailed = false;
             if (cts.IsCancellationRequested)
                 return;
 
@@ -454,7 +459,7 @@ namespace SolvoZo.SMS.Error {
                 await blobClient.UploadAsync(overallFile, options);
             }
             catch (Azure.RequestFailedException) {
-                // ignored
+                uploadFailed = true;
             }
 
             // Clearing the flag after the send keeps a later run in this window from uploading a
@@ -478,7 +483,7 @@ namespace SolvoZo.SMS.Error {
                         await blobClient.UploadAsync(timeHistoryFile, options);
                     }
                     catch (Azure.RequestFailedException) {
-                        // ignored
+                        uploadFailed = true;
                     }
 
                     timehistoryReady = false;
@@ -501,7 +506,7 @@ namespace SolvoZo.SMS.Error {
                         await blobClient.UploadAsync(audioFile, options);
                     }
                     catch (Azure.RequestFailedException) {
-                        // ignored
+                        uploadFailed = true;
                     }
 
                     audioReady = false;
@@ -512,7 +517,7 @@ namespace SolvoZo.SMS.Error {
             lblUTime.Text = "";
             lblURemain.Text = "";
             proUpload.Value = 0;
-            lblUpload.Text = "Upload: Completed";
+            lblUpload.Text = uploadFailed ? "Upload: Failed" : "Upload: Completed";
         }
 
         private void UploadProgress(long progress) {
