@@ -126,9 +126,9 @@ namespace SolvoZo.SMS.Update
 				if (allFiles.Count > 0)
 				{
 					//Remove any files not in the file list
-					foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME))
+					foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME, SearchOption.AllDirectories))
 					{
-						string fileName = Path.GetFileName(file);
+						string fileName = Path.GetRelativePath(FIRMWARE_PATH, file).Replace(Path.DirectorySeparatorChar, '/');
 						bool found = false;
 						foreach (Tuple<string, string> f in allFiles)
 						{
@@ -214,14 +214,12 @@ namespace SolvoZo.SMS.Update
 					else
 					{
 						hashErrorCount++;
-						if (hashErrorCount > 5) //Give up on downloading file if hash never matches
+						if (hashErrorCount <= 5) //Give up on downloading file if hash never matches
 						{
+							//Retry this file download
+							_ = web.GetByteArrayAsync(new Uri(downloadFiles[fileNumber].Item1, UriKind.Relative)).ContinueWith((x) => DownloadDataCompleted(web, x, fileNumber));
 							return;
 						}
-
-						//Retry this file download
-						_ = web.GetByteArrayAsync(new Uri(downloadFiles[fileNumber].Item1, UriKind.Relative)).ContinueWith((x) => DownloadDataCompleted(web, x, fileNumber));
-						return;
 					}
 				}
 
