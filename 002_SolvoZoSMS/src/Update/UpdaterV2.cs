@@ -95,8 +95,14 @@ namespace SolvoZo.SMS.Update {
 
 					// Save the file ... 
 					string fileName = Const.UPDATE_PATH + dlFile.FileName;
-					using (FileStream output = File.Create(fileName)) {
-						await output.WriteAsync(data);
+					try {
+						using (FileStream output = File.Create(fileName)) {
+							await output.WriteAsync(data);
+						}
+					} catch (Exception ex) {
+						Logger.Error(ex, "SMS.Error", "problem saving downloaded update", software.ToString());
+						DownloadCompleted(false);
+						return;
 					}
 
 					if (!CertificateChecker.CertificatesMatch(fileName)) {
@@ -148,11 +154,13 @@ namespace SolvoZo.SMS.Update {
 						s.Serialize(output, installInfo);
 					}
 					DownloadComplete?.Invoke(this, new DownloadCompleteEventArgs() { Successful = true });
+					return;
 				} catch (IOException) {
 				} catch (InvalidOperationException) {
 				} catch (UnauthorizedAccessException) {
 				} catch (ArgumentException) {
 				}
+				DownloadComplete?.Invoke(this, new DownloadCompleteEventArgs() { Successful = false });
 			} else {
 				DownloadComplete?.Invoke(this, new DownloadCompleteEventArgs() { Successful = false });
 			}
