@@ -84,6 +84,7 @@ namespace SolvoZo.SMS
             }
             catch (IOException) { }
             catch (ArgumentException) { }
+            catch (InvalidOperationException) { result = null; }
 
             if (result == null)
             {

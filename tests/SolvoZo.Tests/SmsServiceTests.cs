@@ -30,6 +30,8 @@ public sealed class SmsTick : IDisposable
         Sms = Path.Combine(Data, "Northwind Instruments", "SMS") + "/";
         Directory.CreateDirectory(Sms + "Software");
         Directory.CreateDirectory(Sms + "Updates");
+        // An empty smsinfo.xml: the service rebuilds the default info and starts.
+        File.WriteAllText(Sms + "smsinfo.xml", "");
 
         // Registered: one product whose folder is gone, one installed with a downloaded update waiting, one installed with extra jobs.
         Register(Gone, new SoftwareInfo { Name = "Gone", InstallPath = Path.Combine(Data, "Gone"), Executable = "Gone.exe" });
@@ -110,6 +112,7 @@ public class SmsServiceTests : IClassFixture<SmsTick>
         SmsTestEnv.WaitFor(() => File.Exists(Path.Combine(tick.Data, "Contoso Instruments", "Firmware", "CUP7", "CUP7_2000234_1.2.cup7")));
         // The pipe server needs Windows ACLs: its failure is logged and the tick ran all the same.
         Assert.Contains("PlatformNotSupportedException", log);
+        Assert.Contains("<Name>QuanoVia</Name>", File.ReadAllText(tick.Sms + "smsinfo.xml"));
     }
 
     [Fact]
