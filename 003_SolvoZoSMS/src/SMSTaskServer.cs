@@ -74,7 +74,15 @@ namespace SolvoZo.SMS
 
                             while (Running && pipeStream.IsConnected)
                             {
-                                await Process();
+                                try
+                                {
+                                    await Process();
+                                }
+                                catch (Exception e) when (e is FormatException || e is ArgumentException ||
+                                                          e is IndexOutOfRangeException || e is OverflowException)
+                                {
+                                    Logger.Error(e, "SMSTaskServer.Error", "Invalid Command");
+                                }
                                 await Task.Delay(100);
                             }
                         }
@@ -97,6 +105,10 @@ namespace SolvoZo.SMS
                 catch (ObjectDisposedException e)
                 {
                     Logger.Information(e, "SMSTaskServer.Error", "Pipe Closed");
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
                 }
 
                 if (!failed) continue;
@@ -227,6 +239,7 @@ namespace SolvoZo.SMS
         public void Dispose()
         {
             Running = false;
+            cancel?.Cancel();
             cancel?.Dispose();
         }
     }
