@@ -81,6 +81,20 @@ public class SmsFoundationTests
     }
 
     [Fact]
+    public async Task UpdateCheckReportsAFailureWhenTheInstallerCannotBeSaved()
+    {
+        SmsTestEnv.Put("Beta/Vessel_2.0.0.0.exe", "installer 2.0");
+        SmsTestEnv.Put("Beta/Vessel.json", "{\"installers\":[{\"version\":\"2.0.0.0\",\"minosversion\":\"0.0\",\"maxosversion\":\"" +
+            new Version(SmsTestEnv.OS.Major + 1, 0) + "\",\"installer\":\"Vessel_2.0.0.0.exe\"}]}");
+        // A folder where the installer is saved: File.Create fails.
+        Directory.CreateDirectory(Const.UPDATE_PATH + "Vessel_2.0.0.0.exe");
+        var software = new SoftwareInfo { Name = "Vessel", Id = Guid.NewGuid(), Executable = "Vessel.exe", UpdateChannel = Channel.Beta,
+            InstallPath = SmsTestEnv.Install(Path.Combine(Data, "Vessel"), "Vessel") };
+
+        Assert.Equal((true, false), await Check(software));
+    }
+
+    [Fact]
     public async Task FirmwareMirrorDownloadsEachGroupsFiles()
     {
         string file = Path.Combine(Data, "Contoso Instruments", "Firmware", "CUP7", "CUP7_2000234_1.2.cup7");

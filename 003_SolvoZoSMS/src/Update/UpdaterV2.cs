@@ -118,9 +118,18 @@ namespace SolvoZo.SMS.Update
                 if (Md5Hash(data) == dlFile.Hash || string.IsNullOrEmpty(dlFile.Hash))
                 {
                     string fileName = Const.UPDATE_PATH + dlFile.FileName;
-                    using (FileStream output = File.Create(fileName))
+                    try
                     {
-                        await output.WriteAsync(data);
+                        using (FileStream output = File.Create(fileName))
+                        {
+                            await output.WriteAsync(data);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Error.Logger.Error(e, "SMS.Error", "problem downloading updates - cannot write file", software.ToString());
+                        DownloadCompleted(false);
+                        return;
                     }
 
                     if (!CertificateChecker.CertificatesMatch(fileName))
@@ -192,11 +201,13 @@ namespace SolvoZo.SMS.Update
                         {
                             Successful = true
                         });
+                    return;
                 }
                 catch (IOException) { }
                 catch (InvalidOperationException) { }
                 catch (UnauthorizedAccessException) { }
                 catch (ArgumentException) { }
+                DownloadComplete?.Invoke(this, new DownloadCompleteEventArgs { Successful = false });
             }
             else
             {
