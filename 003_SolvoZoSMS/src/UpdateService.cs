@@ -98,7 +98,13 @@ namespace SolvoZo.SMS
         private void StartTasks()
         {
             Task.Delay(TimeSpan.FromSeconds(60), cancelTask.Token)
-                .ContinueWith(RunAllTasks, cancelTask.Token);
+                .ContinueWith(RunAllTasks, cancelTask.Token)
+                .Unwrap()
+                .ContinueWith(t =>
+                {
+                    Logger.Exception(t.Exception.GetBaseException(), LOGGER_CATEGORY_ERROR);
+                    StartTasks();
+                }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private async Task RunAllTasks(Task previous)
@@ -136,98 +142,106 @@ namespace SolvoZo.SMS
             if (state == null)
                 state = new State { Counter = 1 };
 
-
-            // Run these tasks every 10 minutes only
-            cancelTask.Token.ThrowIfCancellationRequested();
-            if (state.Counter % CLEANUP_INTERVAL == 0)
-            {
-                Cleanup();
-            }
-
-            // Every 4 hours
-            cancelTask.Token.ThrowIfCancellationRequested();
-            if (state.Counter % LOG_UPLOAD_INTERVAL == 0)
-            {
-                List<Task> uploadTasks = new List<Task>();
-                foreach (var software in SMSManager.GetInstalledSoftware().Distinct(new SoftwareNameComparer()))
-                {
-                    if (software.SendUsageStatistics)
-                    {
-                        uploadTasks.Add(PackageSessions(software.Name)
-                            .ContinueWith(_ => UploadPackages(software.Name)).Unwrap());
-                    }
-                }
-
-                await Task.WhenAll(uploadTasks);
-            }
-
-            // Run these tasks every hour only
-            cancelTask.Token.ThrowIfCancellationRequested();
-            if (state.Counter % MISC_JOBS_INTERVAL == 0)
-            {
-                var installInfo = SMSManager.GetInstalledSoftware();
-                List<Task> tasks = new List<Task>();
-                foreach (var software in installInfo)
-                {
-                    
-                    if (software.HasExtraJobs)
-                    {
-                        tasks.Add(DoExtraJobs(software, cancelTask.Token));
-                    }
-                }
-
-                if (tasks.Count > 0)
-                {
-                    await Task.WhenAll(tasks);
-                }
-            }
-
-            cancelTask.Token.ThrowIfCancellationRequested();
-            if (state.Counter % UPDATE_INTERVAL == 0)
-            {
-                var installInfo = SMSManager.GetInstalledSoftware();
-                foreach (var software in installInfo)
-                {
-                     
-                    if (software.InstallUpdates)
-                    {
-                        await CheckUpdates(software);
-                        await InstallUpdates(software);
-                    }
-                    else
-                    {
-                        await CheckUpdates(software);
-                    }
-                }
-
-                await FirmwareUpdater.Download();
-            }
-
-             
-            cancelTask.Token.ThrowIfCancellationRequested();
-            if (state.Counter % UPDATE_INTERVAL_SELF == 0)
-            {
-                await CheckUpdates(SMSManager.SmsInfo);
-                InstallSMSUpdates();
-            }
-
-            if (state.Counter >= new[]
-                    { LOG_UPLOAD_INTERVAL, MISC_JOBS_INTERVAL, UPDATE_INTERVAL, CLEANUP_INTERVAL }.Max())
-            {
-                state.Counter = 0;
-            }
-
-            state.Counter++;
-
             try
             {
-                backupState = state;
-                var stateString = JsonConvert.SerializeObject(state);
-                File.WriteAllText(Const.SMS_PATH + "state.json", stateString, System.Text.Encoding.UTF8);
+                // Run these tasks every 10 minutes only
+                cancelTask.Token.ThrowIfCancellationRequested();
+                if (state.Counter % CLEANUP_INTERVAL == 0)
+                {
+                    Cleanup();
+                }
+
+                // Every 4 hours
+                cancelTask.Token.ThrowIfCancellationRequested();
+                if (state.Counter % LOG_UPLOAD_INTERVAL == 0)
+                {
+                    List<Task> uploadTasks = new List<Task>();
+                    foreach (var software in SMSManager.GetInstalledSoftware().Distinct(new SoftwareNameComparer()))
+                    {
+                        if (software.SendUsageStatistics)
+                        {
+                            uploadTasks.Add(PackageSessions(software.Name)
+                                .ContinueWith(_ => UploadPackages(software.Name)).Unwrap());
+                        }
+                    }
+
+                    await Task.WhenAll(uploadTasks);
+                }
+
+                // Run these tasks every hour only
+                cancelTask.Token.ThrowIfCancellationRequested();
+                if (state.Counter % MISC_JOBS_INTERVAL == 0)
+                {
+                    var installInfo = SMSManager.GetInstalledSoftware();
+                    List<Task> tasks = new List<Task>();
+                    foreach (var software in installInfo)
+                    {
+                    
+                        if (software.HasExtraJobs)
+                        {
+                            tasks.Add(DoExtraJobs(software, cancelTask.Token));
+                        }
+                    }
+
+                    if (tasks.Count > 0)
+                    {
+                        await Task.WhenAll(tasks);
+                    }
+                }
+
+                cancelTask.Token.ThrowIfCancellationRequested();
+                if (state.Counter % UPDATE_INTERVAL == 0)
+                {
+                    var installInfo = SMSManager.GetInstalledSoftware();
+                    foreach (var software in installInfo)
+                    {
+                     
+                        if (software.InstallUpdates)
+                        {
+                            await CheckUpdates(software);
+                            await InstallUpdates(software);
+                        }
+                        else
+                        {
+                            await CheckUpdates(software);
+                        }
+                    }
+
+                    await FirmwareUpdater.Download();
+                }
+
+             
+                cancelTask.Token.ThrowIfCancellationRequested();
+                if (state.Counter % UPDATE_INTERVAL_SELF == 0)
+                {
+                    await CheckUpdates(SMSManager.SmsInfo);
+                    InstallSMSUpdates();
+                }
             }
-            catch (Exception e)
+            finally
             {
-                Logger.Error(e, LOGGER_CATEGORY_ERROR, "Cannot write state file");
+                // A job that throws does not hold the schedule on this count; a stop leaves it to run again
+                if (!cancelTask.IsCancellationRequested)
+                {
+                    if (state.Counter >= new[]
+                            { LOG_UPLOAD_INTERVAL, MISC_JOBS_INTERVAL, UPDATE_INTERVAL, CLEANUP_INTERVAL }.Max())
+                    {
+                        state.Counter = 0;
+                    }
+
+                    state.Counter++;
+
+                    try
+                    {
+                        backupState = state;
+                        var stateString = JsonConvert.SerializeObject(state);
+                        File.WriteAllText(Const.SMS_PATH + "state.json", stateString, System.Text.Encoding.UTF8);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Error(e, LOGGER_CATEGORY_ERROR, "Cannot write state file");
+                    }
+                }
             }
 
             cancelTask.Token.ThrowIfCancellationRequested();
@@ -252,7 +266,15 @@ namespace SolvoZo.SMS
                     using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                     {
                         cts.CancelAfter(MISC_JOBS_TIMEOUT);
-                        await message.WaitForExitAsync(cts.Token);
+                        try
+                        {
+                            await message.WaitForExitAsync(cts.Token);
+                        }
+                        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                        {
+                            message.Kill(true);
+                            throw;
+                        }
                         Logger.Information(LOGGER_CATEGORY_TRACE, "Finished additional scheduled jobs", software.ToString());
                     }
                 }
@@ -319,12 +341,20 @@ namespace SolvoZo.SMS
 
                                 Logger.Information(LOGGER_CATEGORY_TRACE, "Installing updates finished",
                                     software.ToString());
-                                sc.Start();
                             }
                             catch (System.ServiceProcess.TimeoutException)
                             {
                                 Logger.Information(LOGGER_CATEGORY_TRACE,
                                     "Installing updates - Service running, retrying later", software.ToString());
+                            }
+                            finally
+                            {
+                                try
+                                {
+                                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                                    sc.Start();
+                                }
+                                catch (System.ServiceProcess.TimeoutException) { }
                             }
                         }
                     }
