@@ -67,7 +67,7 @@ namespace SolvoZo.Betta.Cloud
         /// </summary>
         public CloudStorageItem(string key, FileType type) : this()
         {
-            if (key.StartsWith(type.ToString()))
+            if (key.StartsWith(type.ToString() + "/"))
                 this.Name = key.Substring(type.ToString().Length + 1);
             else
                 this.Name = key;
