@@ -117,6 +117,8 @@ public class BettaCloudTests
         string local = file.LocalFile;
         Assert.True(await UploadFile(account, file));
         Assert.False(File.Exists(local));
+        Assert.True(await account.Check());   // the cache keeps the storage usage it read
+        Assert.Equal(15L, (await OptimusCloudAccount.Decode(account.Encode())).StorageUsed);
 
         var listed = ListFiles<CloudMeasurementItem>(account, FileType.Measurement).Single();
         Assert.Equal((id, "one.mtp", 15L, FileReason.Share, "Site A", "SN200", true), (listed.UniqueId, listed.FriendlyName, listed.Size, listed.Reason, listed.MeasName, listed.MeasInstrument, listed.IncludeAudio));

@@ -78,7 +78,7 @@ namespace SolvoZo.Betta.Cloud
 				// handed out stays usable for at least that long.
 				if (credentials == null || credentialsExpiration < DateTime.Now.AddMinutes(5))
 				{
-					(credentials, credentialsExpiration) = OptimusCloud.GetContainerSasToken(this).Result;
+					(credentials, credentialsExpiration) = Task.Run(() => OptimusCloud.GetContainerSasToken(this)).Result;
 				}
 
 				if (credentials != null)
@@ -224,6 +224,8 @@ namespace SolvoZo.Betta.Cloud
 			if (response.ErrorException != null)
 			{
 				SolvoZo.SMS.Error.Logger.Warning(response.ErrorException, "OptimusCloud", "Get User Request Failed");
+				IsConnected = false;
+				return IsValid;
 			}
 			else if (response.StatusCode == HttpStatusCode.OK && response.Content != "ERROR")
 			{
@@ -380,7 +382,7 @@ namespace SolvoZo.Betta.Cloud
 				{
 					{ "IsValid", IsValid },
 					{ "StorageQuotaTotal", storageQuotaTotal },
-					{ "StorageUsage", new JArray(storageUsage) },
+					{ "StorageUsage", new JArray(storageUsage?.Select(x => new JObject { { "Item1", x.Item1 }, { "Item2", x.Item2 } })) },
 					{ "RefreshToken", EncryptToken(Token.RefreshToken) },
 					{ "Modules", new JArray(LicensedModules) }
 				};
