@@ -214,7 +214,7 @@ namespace SolvoZo.Betta.Communication
         /// </summary>
         protected virtual void InvokeDataReceived()
         {
-            dataReceived++;
+            Interlocked.Increment(ref dataReceived);
         }
 
         void Process()
@@ -225,7 +225,7 @@ namespace SolvoZo.Betta.Communication
                 // loop polls every 10 ms when idle.
                 if (dataReceived > 0)
                 {
-                    dataReceived--;
+                    Interlocked.Decrement(ref dataReceived);
                     DataReceived?.Invoke(this);
                     Thread.Sleep(1);
                 }
