@@ -136,7 +136,7 @@ namespace SolvoZo.Betta
         /// <summary>
         /// A que of single instrument measurements to be stored
         /// </summary>
-        protected Queue<IList<Measurement>> measurementStorageQueue;
+        protected System.Collections.Concurrent.ConcurrentQueue<IList<Measurement>> measurementStorageQueue;
 
         /// <summary>
         /// A lock object to ensure exclusive use of the measurement queue
@@ -217,7 +217,7 @@ namespace SolvoZo.Betta
         public virtual Task Initialise(PluginLoader plugins)
         {
             // Setup a new que of single instrument measurements
-            measurementStorageQueue = new Queue<IList<Measurement>>();
+            measurementStorageQueue = new System.Collections.Concurrent.ConcurrentQueue<IList<Measurement>>();
 
             // Setup the storage database lock
             measurementQueueSemaphore = new(1, 1);
