@@ -138,6 +138,7 @@ namespace SolvoZo.Betta.Data
 				int extra = (int)(snippet.StartTime.Subtract(latest).TotalSeconds * ws.SampleRate * ws.BytesPerSample);
 				if (extra > 0)
 				{
+					extra -= extra % ws.BytesPerSample;
 					current += extra;
 					// Grows the file first so the seek lands inside it.
 					newWave.SetLength(current);
