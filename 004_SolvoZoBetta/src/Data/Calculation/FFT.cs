@@ -133,7 +133,9 @@ public class FFT {
                     }
                 }
             }
-            maxFreq = fs[maxFreqIndex];
+            if (maxFreq != 0) {
+                maxFreq = fs[maxFreqIndex];
+            }
             freqScale = fs.GetRange(0, maxFreqIndex + 1).ToArray();
         } else {
             freqScale = [];
