@@ -137,9 +137,9 @@ namespace SolvoZo.Betta.Data.Calculation
 
                 // ex: "85.0 : 24000 : 85.0 : 141.0 dB : (Q=3) : (SLOW)"
                 string s2 = parts[6].Replace("(", "").Replace(")", ""); // Ta bort parenteserna från strängen
-                // Enum.Parse compares names case-sensitively, and an unmatched name throws
+                // Enum.Parse compares names ignoring case, and an unmatched name throws
                 // ArgumentException, which the handler below turns into the default integrator.
-                I.timeWeighting = (IntegratorTimeWeighting)Enum.Parse(typeof(IntegratorTimeWeighting), s2);
+                I.timeWeighting = (IntegratorTimeWeighting)Enum.Parse(typeof(IntegratorTimeWeighting), s2, true);
 
                 // Called only after every field has been assigned, so it sees the final values.
                 Integrator.CheckPredefinedIntegrators(I);
