@@ -296,8 +296,8 @@ public class BettaStorageTests
     public async Task LeqFileIsStoredAsATimeHistoryWithItsPeriodMarkers()
     {
         string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "site.leq");
-        // the global header: id, channels, sizes, readings per second, count, start (seconds since 1308-12-30), period codes and their names
-        byte[] header = Bytes((ushort)1, (ushort)1, 576, 96, 1.0, 6, (T0 - new DateTime(1308, 12, 30)).TotalSeconds, (ushort)2, new byte[64],
+        // the global header: id, channels, sizes, seconds per reading, count, start (seconds since 1899-12-30), period codes and their names
+        byte[] header = Bytes((ushort)1, (ushort)1, 576, 96, 1.0, 6, (T0 - new DateTime(1899, 12, 30)).TotalSeconds, (ushort)2, new byte[64],
             new string('\0', 20), "Digger".PadRight(20, '\0'), new byte[14 * 20 + 2 + 96 + 60]);
         // the channel header: id, instrument, weighting, level offset, minimum, maximum, unused
         byte[] channel = Bytes((ushort)1, "SN100".PadRight(20, '\0'), "A\0\0\0", (short)100, (short)0, (short)0, new byte[64]);

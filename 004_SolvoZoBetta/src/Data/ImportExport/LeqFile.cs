@@ -110,7 +110,7 @@ namespace SolvoZo.Betta.Data.ImportExport
 			{
 				get
 				{
-					DateTime d = new DateTime(1308, 12, 30);
+					DateTime d = new DateTime(1899, 12, 30);
 					return d.AddSeconds(time);
 				}
 			}
@@ -328,9 +328,9 @@ namespace SolvoZo.Betta.Data.ImportExport
 				channel.weighting = "A";
 			}
 
-			// The end is leqCount / leqDuration seconds after the start, e.g. 3600 readings at 1.0
-			// gives one hour; a leqDuration of zero gives an infinite result.
-			await SaveToDatabase(time, time.AddSeconds(Header.leqCount * (1.0 / Header.leqDuration)), channel.weighting, markers, measurements);
+			// The end is leqCount * leqDuration seconds after the start, e.g. 3600 readings at 1.0
+			// gives one hour; a leqDuration of zero gives an end equal to the start.
+			await SaveToDatabase(time, time.AddSeconds(Header.leqCount * Header.leqDuration), channel.weighting, markers, measurements);
 			Complete = true;
 		}
 
