@@ -354,6 +354,12 @@ namespace SolvoZo.Betta.Data.ImportExport
                         foreach (KeyValuePair<string, long> audio in audioFileSizes)
                         {
                             long fileLength = audio.Value;
+                            if (!IsSafeRelativePath(audio.Key))
+                            {
+                                // skip over the data of a file that would land outside the audio path
+                                CopyFromGZip(gz, fileLength, Stream.Null);
+                                continue;
+                            }
                             using (FileStream fs2 = new FileStream(audioPath + audio.Key, FileMode.Create, FileAccess.Write))
                             {
                                 // copy the contents of the gzip to the file stream, and read a maximum of fileLength
@@ -376,6 +382,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                     }
                 }
                 catch (InvalidDataException) { /* file larger than supported */ }
+                catch (XmlException) { /* invalid xml */ }
                 catch (IOException) { /* could not open file for reading */ }
                 catch (UnauthorizedAccessException) { /* could not open file for reading */ }
 
@@ -647,7 +654,7 @@ namespace SolvoZo.Betta.Data.ImportExport
 
             cmd.AddParameter("@InstrumentID", instrument);
 
-            if (idLookup2 != null && flightOldId != 0)
+            if (idLookup2 != null && flightOldId != 0 && idLookup2.ContainsKey(flightOldId))
             {
                 cmd.AddParameter("@Flight", idLookup2[flightOldId]);
             }
@@ -747,7 +754,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                                 // store the filename and size of the file
                                 var filename = xml.ReadContentAsString();
                                 cmd.AddParameter("@" + name, filename);
-                                audioFileSizes.Add(filename, audioSize);
+                                audioFileSizes.TryAdd(filename, audioSize);
                             }
                             else
                             {
@@ -768,7 +775,12 @@ namespace SolvoZo.Betta.Data.ImportExport
             // write the query
             cmd.CommandText = "INSERT INTO " + tableName + " (" + fieldNames + " " + idField + ")";
             cmd.CommandText = cmd.CommandText + " VALUES (" + paramNames + " @ID)";
-            cmd.AddParameter("@ID", idLookup[oldId]);
+            int newParentId;
+            if (!idLookup.TryGetValue(oldId, out newParentId))
+            {
+                return;
+            }
+            cmd.AddParameter("@ID", newParentId);
 
             //  execute on the database
             try
@@ -793,6 +805,28 @@ namespace SolvoZo.Betta.Data.ImportExport
             foreach (var ch in name)
             {
                 if (!char.IsLetterOrDigit(ch) && ch != '_')
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Checks that a file name read from the file stays below the folder it is joined to.
+        /// </summary>
+        /// <param name="name">The file name to check.</param>
+        /// <returns><c>true</c> if the name is relative and has no parent-directory parts; otherwise, <c>false</c>.</returns>
+        private static bool IsSafeRelativePath(string name)
+        {
+            if (string.IsNullOrEmpty(name) || name.IndexOfAny(Path.GetInvalidPathChars()) >= 0 || Path.IsPathRooted(name))
+            {
+                return false;
+            }
+
+            foreach (var part in name.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+            {
+                if (part == "..")
                 {
                     return false;
                 }
@@ -1042,6 +1076,8 @@ namespace SolvoZo.Betta.Data.ImportExport
                 {
                     ids.Add(reader.GetInt(0));
                 }
+                reader.Close();
+                reader.Dispose();
             }
             catch (DBException) { }
             
@@ -1080,6 +1116,8 @@ namespace SolvoZo.Betta.Data.ImportExport
                 {
                     ids.Add(reader.GetInt(0));
                 }
+                reader.Close();
+                reader.Dispose();
             }
             catch (DBException) { }
 
@@ -1333,7 +1371,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                     var xml = new XmlTextReader(gz);
                     xml.XmlResolver = null;
                     xml.Read();
-                    xml.Read();
+                    xml.MoveToContent();
                     if (xml.Name == "NoiseHubMTP")
                     {
                         return Format.NoiseHub_MTP1;
@@ -1356,7 +1394,7 @@ namespace SolvoZo.Betta.Data.ImportExport
                     var xml = new XmlTextReader(gz);
                     xml.XmlResolver = null;
                     xml.Read();
-                    xml.Read();
+                    xml.MoveToContent();
                     if (xml.Name == "NoiseHubMTP")
                     {
                         return Format.NoiseHub_MTP2;
