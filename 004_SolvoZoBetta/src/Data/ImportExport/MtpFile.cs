@@ -84,8 +84,8 @@ public class MtpFile
 					{
 						string filename = xml.ReadContentAsString();
 						command.AddParameter("@" + name, filename);
-						// Add throws if the same audio filename appears twice in one import.
-						audioFileSizes.Add(filename, audioSize);
+						// If the same audio filename appears twice in one import, the first size is kept.
+						audioFileSizes.TryAdd(filename, audioSize);
 					}
 					else
 						command.AddParameter("@" + name, xml.ReadContentAsObject());
@@ -155,10 +155,10 @@ public class MtpFile
 			{
 				var xml = new XmlTextReader(gz);
 				xml.XmlResolver = null;
-				// The first Read gives the XML declaration and the second gives the root element,
+				// The first Read gives the XML declaration and MoveToContent then skips to the root element,
 				// whose name identifies the format.
 				xml.Read();
-				xml.Read();
+				xml.MoveToContent();
 				if (xml.Name == "NoiseHubMTP")
 					return MtpInfo.Format.NoiseHub_MTP1;
 			}
@@ -181,7 +181,7 @@ public class MtpFile
 				var xml = new XmlTextReader(gz);
 				xml.XmlResolver = null;
 				xml.Read();
-				xml.Read();
+				xml.MoveToContent();
 				if (xml.Name == "NoiseHubMTP")
 					return MtpInfo.Format.NoiseHub_MTP2;
 				if (xml.Name == "NoiseToolsMTP")
