@@ -262,6 +262,20 @@ public class BettaStorageTests
         Assert.Equal(new[] { 50, 51.5f, 52 }, back.Measurements.OfType<TimeHistoryMeasurement>().Single().Values);
         Assert.Equal("Digger", back.Measurements.OfType<BasicMeasurement>().Single(m => m.TypeName == "THAudioMarker").GetValue<string>("Name"));
         Assert.Equal(File.ReadAllBytes(Path.Combine(folderA, "clip.wav")), File.ReadAllBytes(back.Measurements.OfType<AudioMeasurement>().Single().WaveFileName));
+
+        // a file's own export comes back with '_' in a binary value's name and a pictured object's type, and a long beyond int
+        stored.Add(new BasicValue("Raw_Data", new byte[] { 1, 2 }));
+        stored.Add(new BasicValue("Count", 1L << 40));
+        back.OrganisationObjects.Add(new MtpInfo.OrganisationObject { Type = "Site_Area", Id = 2, Notes = "", Picture = new byte[] { 3 } });
+        using var again = new MemoryStream();
+        back.Export(again);
+        again.Position = 0;
+        var reread = new MtpXFile("SolvoZo tests", zip);
+        reread.Import(again);
+        var odd = reread.Measurements.OfType<BasicMeasurement>().Single(m => m.TypeName == "Measurement");
+        Assert.Equal(1L << 40, odd.GetValue<long>("Count"));
+        Assert.Equal(new byte[] { 1, 2 }, odd.GetValue<byte[]>("Raw_Data"));
+        Assert.Equal(new byte[] { 3 }, reread.OrganisationObjects.Single(o => o.Type == "Site_Area").Picture);
     }
 
     static MemoryStream GZip(byte[] content)

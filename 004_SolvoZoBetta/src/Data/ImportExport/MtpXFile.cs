@@ -1538,7 +1538,7 @@ public class MtpXFile
         var endFileExt = entry.LastIndexOf('.');
         // A '_' only ends the number when it sits before the extension, so value-name suffixes on
         // binary entries are dropped.
-        var endValueName = entry.LastIndexOf('_');
+        var endValueName = entry.IndexOf('_', start);
         if (endValueName > 0 && endValueName < endFileExt)
         {
             endFileExt = endValueName;
@@ -1548,21 +1548,21 @@ public class MtpXFile
     }
 
     /// <summary>
-    /// Returns the text between the last '_' and the last '.'. Example:
+    /// Returns the text between the first '_' after the last '/' and the last '.'. Example:
     /// "measurements/12_Spectrum.bin" gives "Spectrum". Callers only pass ".bin" entries, which are
     /// written as "{number}_{name}.bin".
     /// </summary>
     private static string GetValueName(string entry)
     {
-        var start = entry.LastIndexOf('_') + 1;
+        var start = entry.IndexOf('_', entry.LastIndexOf('/') + 1) + 1;
         var end = entry.LastIndexOf('.');
 
         return entry[start..end];
     }
 
     /// <summary>
-    /// Maps a JSON token to the CLR type it held on export. Integers come back as int rather than
-    /// long, so a value beyond the int range throws on import. Unlisted token types fall back to
+    /// Maps a JSON token to the CLR type it held on export. Integers come back as int when they
+    /// fit, otherwise as long. Unlisted token types fall back to
     /// their string form.
     /// </summary>
     private static object? GetJTokenValue(JToken item, string valueName)
@@ -1571,7 +1571,7 @@ public class MtpXFile
 
         return token.Type switch
         {
-            JTokenType.Integer => token.Value<int>(),
+            JTokenType.Integer => GetIntegerValue(token),
             JTokenType.Float => token.Value<double>(),
             JTokenType.String => token.Value<string>(),
             JTokenType.Boolean => token.Value<bool>(),
@@ -1580,6 +1580,12 @@ public class MtpXFile
             JTokenType.Null => null,
             _ => token.Value<string>()
         };
+    }
+
+    private static object GetIntegerValue(JToken token)
+    {
+        var value = token.Value<long>();
+        return value is >= int.MinValue and <= int.MaxValue ? (object)(int)value : value;
     }
 
     /// <summary>
