@@ -289,13 +289,14 @@ namespace SolvoZo.Betta.Data
 			DateTime conStart = start;
 			for (int j = 0; j < tempList.Count; j++)
 			{
-				if (conStart < tempList[j].Start)
+				if (conStart < tempList[j].Start && conStart < end)
 				{
-					newMarkers.Add(new Marker(conStart, tempList[j].Start, null, System.Drawing.Color.White, Type.Other));
+					newMarkers.Add(new Marker(conStart, tempList[j].Start < end ? tempList[j].Start : end, null, System.Drawing.Color.White, Type.Other));
 				}
-				// The cursor moves to each merged span's end, so spans beginning before start or
-				// ending after end are clipped.
-				conStart = tempList[j].End;
+				// The cursor only moves forward to a merged span's end, and gaps stop at end, so
+				// spans beginning before start or ending after end are clipped.
+				if (tempList[j].End > conStart)
+					conStart = tempList[j].End;
 			}
 			if (conStart < end)
 			{
