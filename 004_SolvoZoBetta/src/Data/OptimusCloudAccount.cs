@@ -133,7 +133,7 @@ namespace SolvoZo.Betta.Data
                     credentialsExpiration = DateTime.MinValue;
 
                     // This blocks on the async token check, so the getter runs synchronously.
-                    if (!CheckAndRefreshToken().Result)
+                    if (!Task.Run(() => CheckAndRefreshToken()).Result)
                         return null;
 
                     var client = new RestClient("https://cloud.example")
@@ -322,6 +322,8 @@ namespace SolvoZo.Betta.Data
                 if (response.ErrorException != null)
                 {
                     SolvoZo.SMS.Error.Logger.Warning(response.ErrorException, "OptimusCloud", "Get User Request Failed");
+                    this.IsConnected = false;
+                    return IsValid;
                 }
                 else if (response.StatusCode == HttpStatusCode.OK && response.Content != "ERROR")
                 {
