@@ -118,7 +118,7 @@ public class BettaStorageTests
         DBCommand Info(string name, string value) => Sql("INSERT INTO Info (Name, Value) VALUES (@Name, @Value)", ("@Name", name), ("@Value", value));
 
         await db.Open();
-        await db.ExecuteAll(new[] { Info("Version", "3.1"), Info("ID", "A7") });
+        await db.ExecuteAll(new[] { Info("Version", "3.1"), Info("ID", "A7"), Sql("INSERT INTO Place (Name, Picture) VALUES ('Gate', @Picture)", ("@Picture", new byte[] { 1, 0xAB })) });
         // one failing command rolls the transaction back, and the others with it
         await Assert.ThrowsAsync<DBException>(() => db.ExecuteAll(new[] { Category("Noise"), Sql("INSERT INTO Nowhere (Name) VALUES (1)") }, true));
         Assert.Equal(new[] { 1, 1 }, await db.ExecuteAll(new[] { Category("Noise"), Category("Vibration") }, true));
@@ -150,6 +150,9 @@ public class BettaStorageTests
         using DBConnection other = await NewDatabase("data");
         await other.ExecuteScript(File.ReadAllText(export));
         Assert.Equal(new[] { "1|Noise", "2|Vibration" }, await Rows(other, "SELECT ID, Name FROM ReportCategory"));
+        // a binary value is written as hex
+        await DBConnection.ExportSQL("Place", db, export);
+        Assert.Equal(new[] { "INSERT INTO Place ([Name],[Notes],[Picture]) VALUES ('Gate','',0x01AB);" }, File.ReadAllLines(export));
     }
 
     [Fact]

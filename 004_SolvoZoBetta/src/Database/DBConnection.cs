@@ -585,9 +585,9 @@ public class DBConnection : IDisposable
         {
             using (StreamWriter writer = new StreamWriter(fileName, append: false, Encoding.UTF8))
             {
-                // With no "ID" column, identCol stays 0 and column 0 is left out of VALUES but
-                // still listed in the column list.
-                int identCol = 0;
+                // With no "ID" column, identCol stays -1 and every column is written to both the
+                // column list and VALUES.
+                int identCol = -1;
                 while (reader.Read())
                 {
                     StringBuilder insert = new StringBuilder();
@@ -625,6 +625,10 @@ public class DBConnection : IDisposable
                             insert.Append("'");
                             insert.Append(value?.ToString().Replace("'", "''"));
                             insert.Append("'");
+                        }
+                        else if (value is byte[] bytes)
+                        {
+                            insert.Append("0x").Append(Convert.ToHexString(bytes));
                         }
                         else
                         {
