@@ -261,7 +261,15 @@ public class DBConnection : IDisposable
         try
         {
             DBReader reader = new DBReader(BuildCommand(command, transaction));
-            await reader.Execute();
+            try
+            {
+                await reader.Execute();
+            }
+            catch
+            {
+                reader.Dispose();
+                throw;
+            }
             return reader;
         }
         catch (NullReferenceException nullRef)

@@ -48,8 +48,8 @@ public class DBReader : IDisposable
 
     public void Dispose()
     {
-        Close();
-        reader.Dispose();
+        reader?.Close();
+        reader?.Dispose();
         command.Dispose();
     }
 
