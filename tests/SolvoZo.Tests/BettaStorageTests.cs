@@ -188,6 +188,10 @@ public class BettaStorageTests
         db.Close();
         Assert.Equal(new[] { "LAeq|70.5" }, await Rows(db, "SELECT Name, Value FROM MeasurementValue WHERE Measurement = @ID", ("@ID", quick.MeasurementID)));
         Assert.Equal(new Dictionary<long, long> { [2] = 2, [4] = 4 }, await MeasurementManager.FindMeasurementNumbers(db, new List<Measurement> { measurements[1], quick }, new List<long> { 2, 4, 9 }, "SequenceNum", false));
+        // a calibration with no acoustic values still maps to its new row id
+        var bare = Calibration(T0.AddDays(1));
+        bare.Remove("Level");
+        Assert.Equal(3L, (await MeasurementManager.Store(db, new List<Measurement> { bare }, core)).Ids[0]);
     }
 
     [Fact]

@@ -170,7 +170,7 @@ namespace SolvoZo.Betta.Database
                 }
 
                 // Insert acoustic values for this measurement
-                if (meas is BasicMeasurement measurement3 && measurement3.AcousticValues.Count > 0)
+                if (meas is BasicMeasurement measurement3 && (measurement3.AcousticValues.Count > 0 || meas.TypeName == "Measurement" || meas.TypeName == "Calibration"))
                 {
                     // The new row's identity has to be read inside the same transaction, before
                     // any child row is inserted, because every value row and the segment row point
@@ -652,7 +652,14 @@ namespace SolvoZo.Betta.Database
 
                     // Passing true keeps the shared connection open. Each measurement still gets
                     // its own transaction.
-                    await Store(mc2, connection, true);
+                    if (!await Store(mc2, connection, true))
+                    {
+                        mc2.MeasurementID = -1;
+                        if (mc2 is BasicMeasurement && (mc2.TypeName == "Measurement" || mc2.TypeName == "Calibration"))
+                            ret.Ids.Add(rootNum, -1);
+                        count++;
+                        continue;
+                    }
 
                     // Top-level Measurement and Calibration rows report their new ID. Other kinds are
                     // counted but not mapped.
