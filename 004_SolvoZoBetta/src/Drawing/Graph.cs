@@ -1083,7 +1083,8 @@ namespace SolvoZo.Betta.Drawing
         /// <summary>
         /// Manual keeps the levels set by the caller. AutoView scans only the visible samples,
         /// including approximated ones. AutoData scans all blocks and keeps an earlier range unless
-        /// the sentinels remain. Overall series always widen the range.
+        /// the sentinels remain or both levels are equal, as after Clear. Overall series always
+        /// widen the range.
         /// </summary>
         private void CalculateMinMaxLevels()
         {
@@ -1121,7 +1122,7 @@ namespace SolvoZo.Betta.Drawing
                 }
                 else if (AxisScaling == AxisScalingMode.AutoData)
                 {
-                    if (MaximumLevel != int.MinValue && MinimumLevel != int.MaxValue)
+                    if (MaximumLevel != MinimumLevel && MaximumLevel != int.MinValue && MinimumLevel != int.MaxValue)
                         return;
 
                     MaximumLevel = int.MinValue;
@@ -1286,19 +1287,21 @@ namespace SolvoZo.Betta.Drawing
 
                 try
                 {
-                    // If only one sample, return the value
+                    // If only one sample, take the value
                     if (drawSampleCount == 1)
                     {
                         // With a single sample there is nothing to average, so that sample is
-                        // returned straight away, even if more blocks follow in the range.
-                        return block.Values[drawStartIndex];
+                        // combined with the other blocks in the range using a weight of one.
+                        results.Add(block.Values[drawStartIndex]);
+                        durations.Add(1);
+                        continue;
                     }
 
                     // Otherwise, recalculate the value
                     if (series.Label.StartsWith("TWA"))
                     {
                         // Calculate TWA values
-                        int endIndex = Math.Max(drawStartIndex + drawSampleCount, block.Values.Count - 1);
+                        int endIndex = Math.Min(drawStartIndex + drawSampleCount, block.Values.Count - 1);
                         var energyStart = CalcHelper.ConvertTWAToEnergy(block.Values[drawStartIndex], 1 / block.SampleRate, drawStartIndex, series.Integrator!);
                         var energyEnd = CalcHelper.ConvertTWAToEnergy(block.Values[endIndex], 1 / block.SampleRate, drawSampleCount, series.Integrator!);
                         results.Add(CalcHelper.Calc_TWAFromEnergy(new double[1] { energyEnd - energyStart }, new double[1] { drawSampleCount / block.SampleRate }, series.Integrator!));
@@ -1391,7 +1394,7 @@ namespace SolvoZo.Betta.Drawing
                         result = block.ApproxValues[index];
                         isMaximum = block.CurrentApproximation == GraphApproximationType.Max;
                         isApproximate = true;
-                        endTime = time.AddSeconds(block.SampleRate * block.ApproxCombineCount);
+                        endTime = time.AddSeconds(block.ApproxCombineCount / block.SampleRate);
                     }
                     else
                     {
@@ -1577,7 +1580,7 @@ namespace SolvoZo.Betta.Drawing
                         List<float> durations = new List<float>();
 
                         // Calculate values for each marker section
-                        List<Marker> marks = new List<Marker>();
+                        List<(DateTime Start, DateTime End)> marks = new();
                         // Markers are sorted by start and then merged: one lying inside an earlier
                         // kept marker is dropped, and one overlapping an earlier kept marker's end
                         // extends that marker. Example: 10-20 and 15-30 become 10-30, and 12-18 is
@@ -1590,22 +1593,21 @@ namespace SolvoZo.Betta.Drawing
 
                             if (marks.Count == 0)
                             {
-                                // The first kept marker object itself is added, and the merge
-                                // later assigns to its End. This changes the caller's Marker
-                                // instances.
-                                marks.Add(mark);
+                                // The first kept marker's times are copied, so merging never
+                                // changes the caller's Marker instances.
+                                marks.Add((mark.Start, mark.End));
                                 continue;
                             }
                             else
                             {
-                                Marker merge = marks.FirstOrDefault(x => x.Start <= mark.Start && x.End >= mark.End);
-                                if (merge == null)
+                                int merge = marks.FindIndex(x => x.Start <= mark.Start && x.End >= mark.End);
+                                if (merge < 0)
                                 {
-                                    merge = marks.FirstOrDefault(x => x.Start <= mark.Start && x.End >= mark.Start && x.End <= mark.End);
-                                    if (merge != null)
-                                        merge.End = mark.End;
+                                    merge = marks.FindIndex(x => x.Start <= mark.Start && x.End >= mark.Start && x.End <= mark.End);
+                                    if (merge >= 0)
+                                        marks[merge] = (marks[merge].Start, mark.End);
                                     else
-                                        marks.Add(mark);
+                                        marks.Add((mark.Start, mark.End));
                                 }
                             }
                         }
@@ -1616,7 +1618,7 @@ namespace SolvoZo.Betta.Drawing
                             if (localResult != null)
                             {
                                 sums.Add((float)localResult);
-                                durations.Add((float)mark.Duration.TotalSeconds);
+                                durations.Add((float)mark.End.Subtract(mark.Start).TotalSeconds);
                             }
                         }
 
@@ -1634,10 +1636,9 @@ namespace SolvoZo.Betta.Drawing
                             else
                                 result = float.NaN;
                         }
-                        // This is an if, not an else-if, after the TWA branch. A TWA series whose
-                        // recalculation type is also Leq or MinMax has its TWA result replaced
-                        // here.
-                        if (tms.SupportedRecalculation == GraphRecalculationType.Leq)
+                        // This is an else-if after the TWA branch, so a TWA series keeps its TWA
+                        // result whatever its recalculation type.
+                        else if (tms.SupportedRecalculation == GraphRecalculationType.Leq)
                         {
                             // Calculate LEQ values using converter code
                             List<Tuple<float, float>> combine = new();
@@ -2040,6 +2041,7 @@ namespace SolvoZo.Betta.Drawing
                 {
                     var item = new System.Windows.Media.Imaging.BitmapImage();
                     item.BeginInit();
+                    msImage.Position = 0;
                     item.StreamSource = msImage;
                     item.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
                     item.EndInit();
