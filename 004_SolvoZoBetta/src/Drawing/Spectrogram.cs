@@ -66,7 +66,7 @@ namespace SolvoZo.Betta.Drawing
             ]
         };
         /// <summary>
-        /// Octave layout with 10 band rows and 8 kHz at the top row.
+        /// Octave layout with 10 band rows and 16 kHz at the top row.
         /// </summary>
         private readonly Config CONFIG_OCTAVE = new()
         {
@@ -75,7 +75,7 @@ namespace SolvoZo.Betta.Drawing
             [
                 new()
                 {
-                    Name = "8 kHz",
+                    Name = "16 kHz",
                     Index = 0,
                 },
                 new()
@@ -94,6 +94,8 @@ namespace SolvoZo.Betta.Drawing
         private SpectrogramSeries sourceData;
         private DateTime previousStartTime;
         private DateTime previousEndTime;
+        private DateTime renderStartTime;
+        private DateTime renderEndTime;
         private float fixedScaleMin = 40;
         private float fixedScaleMax = 90;
         private Config graphConfig;
@@ -155,6 +157,8 @@ namespace SolvoZo.Betta.Drawing
                 {
                     graphConfig = CONFIG_OCTAVE;
                 }
+
+                GetFWCorrection();
             }
         }
         public DateTime DataStartTime { get; set; }
@@ -596,13 +600,13 @@ namespace SolvoZo.Betta.Drawing
             // Recomputes the approximated (thinned) tables only when the view window or the
             // weighting changed since the last render. Otherwise it reuses the ones already stored
             // on the blocks.
-            if (previousStartTime != ViewStartTime ||
-                previousEndTime != ViewEndTime ||
+            if (renderStartTime != ViewStartTime ||
+                renderEndTime != ViewEndTime ||
                 prevFreqWeightingRender != FrequencyWeighting)
             {
                 GenerateApproximateData();
-                previousStartTime = ViewStartTime;
-                previousEndTime = ViewEndTime;
+                renderStartTime = ViewStartTime;
+                renderEndTime = ViewEndTime;
                 prevFreqWeightingRender = FrequencyWeighting;
             }
 
@@ -1787,8 +1791,8 @@ namespace SolvoZo.Betta.Drawing
         /// <summary>
         /// Returns one Leq per band over start..end, combining each block's Leq weighted by its
         /// sample count. When a block contributes exactly one sample, that block's raw values are
-        /// returned at once, without combining. The result is null for an inverted range or an
-        /// empty series.
+        /// combined with the others using a weight of one. The result is null for an inverted range
+        /// or an empty series.
         /// </summary>
         public static IList<float> GetRecalculatedValue(SpectrogramSeries series, DateTime startTime, DateTime endTime, float emptyValue)
         {
@@ -1814,11 +1818,12 @@ namespace SolvoZo.Betta.Drawing
 
                 if (samplesCount == 1)
                 {
-                    foreach (IList<float> valArr in block.ValuesTable)
+                    for (int i = 0; i < block.ValuesTable.Count; ++i)
                     {
-                        retVal.Add(valArr[drawStartIndex]);
+                        temp[i].Add(block.ValuesTable[i][drawStartIndex]);
                     }
-                    return retVal;
+                    step.Add(samplesCount);
+                    continue;
                 }
 
                 for (int i = 0; i < block.ValuesTable.Count; ++i)
