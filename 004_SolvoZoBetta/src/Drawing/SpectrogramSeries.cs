@@ -89,7 +89,7 @@ namespace SolvoZo.Betta.Drawing
 							// Samples cut from the end of the earlier block; for example a 0.5 s
 							// overlap at 8 samples per second removes 4 samples.
 							int ovSamples = (int)(overlapSeconds * Blocks[i].SampleRate);
-							Blocks[i].TrimValues(Blocks[i].ValuesTable.Count - ovSamples);
+							Blocks[i].TrimValues(Blocks[i].ValuesTable[0].Count - ovSamples);
 						}
 					}
 				}
@@ -253,7 +253,7 @@ namespace SolvoZo.Betta.Drawing
 					maxId = Math.Max(maxId, dataLevels[j]);
 
 					//calculate max approximate values for each pixel
-					if (j > 0 && j % combineCount == 0)
+					if ((j + 1) % combineCount == 0)
 					{
 						newData.Add(maxId);
 						maxId = float.MinValue;
