@@ -90,5 +90,23 @@ public class BettaTimeHistoryTests
         var summary = Graph.GetMarkerSummaryValues(DIGGER, graph.Series, 0, ref overlap).Single();
         Assert.Equal(("LAeq", 77.03), (summary.Name, (double)summary.Value)); // 80 and 60 dB
         Assert.False(overlap);
+
+        // a TWA series over its last four samples
+        graph.AddSeries("TWA", T0, LEVELS.ToList(), 1);
+        Assert.Equal(56.02f, Graph.GetRecalculatedValue((TimeHistorySeries)graph.Series[1], T0.AddSeconds(16), T0.AddSeconds(19), 0, ref overlap).Value, 2);
+
+        // a ramp drawn at many samples a pixel: each peak ends a run of ApproxCombineCount samples
+        graph.AddSeries("LAF", T0, Enumerable.Range(0, 20000).Select(i => (float)i).ToList(), 1000);
+        graph.DrawTo(file);
+        var ramp = ((TimeHistorySeries)graph.Series[2]).Blocks.Single();
+        Assert.Equal(ramp.ApproxCombineCount - 1, ramp.ApproxValues[0]);
+
+        // spectrogram blocks overlapping by a second: the earlier loses one sample
+        var spectrogram = new SpectrogramSeries("Oct", GraphApproximationType.Max, GraphRecalculationType.Leq);
+        var earlier = new OctaveTimeHistoryBlock(T0, 1, new IList<float>[] { LEVELS.ToList(), LEVELS.ToList() });
+        spectrogram.AddBlock(earlier);
+        spectrogram.AddBlock(T0.AddSeconds(19), 1, new IList<float>[] { LEVELS.ToList(), LEVELS.ToList() });
+        spectrogram.RemoveOverlaps();
+        Assert.Equal(T0.AddSeconds(19), earlier.EndTime);
     }
 }

@@ -125,7 +125,7 @@ namespace SolvoZo.Betta.Drawing
             for (int i = 0; i < data.Count; i++)
             {
                 tempMax = Math.Max(tempMax, data[i]);
-                if (i > 0 && i % combineCount == 0)
+                if ((i + 1) % combineCount == 0)
                 {
                     dataApprox.Add(tempMax);
                     tempMax = float.MinValue;
