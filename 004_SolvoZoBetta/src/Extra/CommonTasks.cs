@@ -202,7 +202,7 @@ namespace SolvoZo.Betta.Extra
                     task.Name = "CalibrationTab";
             }
             List<Task> groups = new List<Task>();
-            foreach (var group in tasks.GroupBy(x => x.Name)) // merge duplicate entries
+            foreach (var group in tasks.GroupBy(x => new { x.Name, x.Extra })) // merge duplicate entries
             {
                 // Merging keeps the most recently used entry's details and sums the counts. For
                 // example, entries with counts 3 and 4 become one entry with a count of 7.
