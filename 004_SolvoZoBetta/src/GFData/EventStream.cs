@@ -99,11 +99,15 @@ namespace SolvoZo.Betta.GFData
 			{
 				Audio.WaveStream.ChunkHeader header = Audio.WaveStream.ReadChunkHeader(reader);
 				ContainerChunk chunk = null;
-				// Only "evra" chunks are kept; for any other name the loop moves on without
-				// skipping its body.
+				// Only "evra" chunks are kept; for any other name the body is read and
+				// discarded.
 				if (header.chunkName == "evra")
 				{
 					chunk = new EvrAChunk();
+				}
+				else
+				{
+					reader.ReadBytes((int)header.chunkSize);
 				}
 
 				if (chunk != null)
