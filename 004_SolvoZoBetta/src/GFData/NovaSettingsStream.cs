@@ -113,7 +113,7 @@ namespace SolvoZo.Betta.GFData
                     && (pendingInstruction != CmdInstruction.DEVICE_REAL_SETTINGS_FORCED_ENABLED))
                 // End of Hardware Reset, return before settings update complete
                 {
-                    break;
+                    return (uint)state;
                 }
                 // The retry happens only here, on the last pass, so the resent command gets no
                 // further polling. Unless the device has already cleared it, the TimeoutException
