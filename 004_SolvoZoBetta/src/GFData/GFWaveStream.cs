@@ -297,12 +297,19 @@ namespace SolvoZo.Betta.GFData
         #endregion Chunks
 
         #region COMBINE & SPLIT
+        /// <summary>
+        /// Takes the data chunk revision of a combined input, so the combined file is written
+        /// under it; nothing by default.
+        /// </summary>
+        protected virtual void TakeDataFormat(GFWaveStream source) { }
+
         protected static void Combine<T>(string outFile, IList<string> files, ProgressDelegate progress) where T: GFWaveStream, new()
         {
             FormatChunk format = new FormatChunk();
             long length = 0;
 
             Dictionary<string, object> chunks = new Dictionary<string, object>();
+            T last = null;
             foreach (String fileName in files)
             {
                 T strm = null;
@@ -340,6 +347,7 @@ namespace SolvoZo.Betta.GFData
                 // Each input replaces the dictionary, so the combined file gets the chunks of the
                 // last file only.
                 chunks = strm.chunks; //will be overwritten
+                last = strm;
                 // Sums only data lengths, so the output is pre-sized to the total audio payload of
                 // all inputs.
                 length += strm.Length;
@@ -356,6 +364,7 @@ namespace SolvoZo.Betta.GFData
                 outStrm.format = format;
             }
             outStrm.chunks = chunks; //will be overwritten
+            outStrm.TakeDataFormat(last);
 
             // Flush writes the header and chunks before SetLength, so the length set applies to
             // the data area that follows them.
@@ -415,6 +424,7 @@ namespace SolvoZo.Betta.GFData
             long length = 0;
 
             Dictionary<String, Object> chunks = new Dictionary<string, object>();
+            T last = null;
             foreach (String fileName in files)
             {
                 T strm = null;
@@ -446,6 +456,7 @@ namespace SolvoZo.Betta.GFData
                     format = strm.format;
                 }
                 chunks = strm.chunks; //will be overwritten
+                last = strm;
                 length += strm.Length;
                 strm.Dispose();
             }
@@ -460,6 +471,7 @@ namespace SolvoZo.Betta.GFData
                 outStrm.format = format;
             }
             outStrm.chunks = chunks; //will be overwritten
+            outStrm.TakeDataFormat(last);
 
             outStrm.Flush();
             outStrm.SetLength(length);

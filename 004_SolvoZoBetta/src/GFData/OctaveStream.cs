@@ -51,6 +51,7 @@ namespace SolvoZo.Betta.GFData
             }
         }
         private bool revDE = false;
+        private string dataChunkName = null;
         public bool RevDE
         {
             get
@@ -108,6 +109,7 @@ namespace SolvoZo.Betta.GFData
                 // "octd" and "octe". Any other data chunk name clears both flags.
                 thirdOctave = chunkHeader.chunkName == "octb" || chunkHeader.chunkName == "octe";
                 revDE = chunkHeader.chunkName == "octd" || chunkHeader.chunkName == "octe";
+                dataChunkName = chunkHeader.chunkName;
                 dataChunk = true;
                 // Only the position and size of the data chunk are recorded here. Its body is not
                 // read now, so the reader is left at the start of the data.
@@ -178,13 +180,27 @@ namespace SolvoZo.Betta.GFData
 
 
         /// <summary>
-        /// Only "octa" or "octb" is ever written, so a file read as octc, octd or octe is saved
-        /// under one of those two names, and its revDE flag is not kept.
+        /// A file read from a data chunk is saved under the name it was read with. Otherwise
+        /// "octa" or "octb" is written.
         /// </summary>
+        protected override void TakeDataFormat(GFWaveStream source)
+        {
+            if (source is OctaveStream octave)
+            {
+                dataChunkName = octave.dataChunkName;
+                thirdOctave = octave.thirdOctave;
+                revDE = octave.revDE;
+            }
+        }
+
         protected override void WriteDataChunkHeader(BinaryWriter writer)
         {
             WaveStream.ChunkHeader chunkHeader = new WaveStream.ChunkHeader();
-            if (thirdOctave)
+            if (dataChunkName != null)
+            {
+                chunkHeader.chunkName = dataChunkName;
+            }
+            else if (thirdOctave)
             {
                 chunkHeader.chunkName = "octb";
             }
