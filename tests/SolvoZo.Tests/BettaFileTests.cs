@@ -103,4 +103,18 @@ public class BettaFileTests
             Assert.Equal(new[] { 100, 300, 500 }, wave.ReadIntsQuick(5, 2));
         }
     }
+
+    [Fact]
+    public void EventAndOverviewFilesPassOverContainersTheyDoNotKnow()
+    {
+        // each unknown container holds what would read as a record of its own
+        string eventFile = Write("log.evt", Riff("EVNT", Chunk("evda",
+            Chunk("zzza", Chunk("evra")), Chunk("evra", Chunk("etha", U32(0x00050004))))));
+        using (var events = new EventStream(eventFile, FileAccess.Read))
+            Assert.Equal("eth", Assert.IsType<EvrAChunk>(Assert.Single(events.Content)).Chunks.Keys.Single());
+
+        string overviewFile = Write("log.ovw", Riff("OVER", Chunk("ovea", Chunk("zzza", Chunk("ovsa")), Chunk("ovra"))));
+        using (var overview = new OverviewStream(overviewFile, FileAccess.Read))
+            Assert.IsType<OvrAChunk>(Assert.Single(overview.Content));
+    }
 }

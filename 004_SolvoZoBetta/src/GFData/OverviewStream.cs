@@ -131,8 +131,7 @@ namespace SolvoZo.Betta.GFData
                 {
                     chunk = new OvcAChunk();
                 }
-                // A container with any other name is not skipped. Only its header has been read,
-                // so its body is parsed as the next container header.
+                // A container with any other name is skipped by its declared size.
                 if (chunk != null)
                 {
                     chunk.Chunks = new Dictionary<string, object>();
@@ -145,6 +144,10 @@ namespace SolvoZo.Betta.GFData
                         ReadSubChunk(reader, chunkHeader, chunk.Chunks);
                     }
                     content.Add(chunk);
+                }
+                else
+                {
+                    stream.Position += concItem.chunkSize;
                 }
             }
         }
