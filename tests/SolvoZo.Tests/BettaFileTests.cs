@@ -83,13 +83,22 @@ public class BettaFileTests
 
         // SPL Rev. C: 32-byte records of CF, AF, CS, AS, CI, AI, (unused), flags
         string splFile = Write("log.spl", Riff("SPL ",
-            Chunk("sptc", F32(80, 78, 79, 77, 85, 83, 0, 0, 70, 68, 69, 67, 75, 73, 0, 0))));
+            Chunk("sptc", F32(80, 78, 79, 77, 85, 83, 0), U32(5), F32(70, 68, 69, 67, 75, 73, 0), U32(3))));
+        new SPLStream(splFile, FileAccess.ReadWrite).Dispose(); // saved again, still Rev. C
         using (var spl = new SPLStream(splFile, FileAccess.Read))
         {
             Assert.Equal(new[] { 78f, 68f }, spl.ReadLevels("AF"));
             spl.Position = 0;
             Assert.Equal(new[] { 83f, 73f }, spl.ReadLevels("AI"));
+            spl.Position = 0;
+            Assert.Equal(new[] { 5f, 3f }, spl.ReadLevels("FLAG"));
         }
+
+        // octave bands in the Rev. D layout, saved again under their own data chunk
+        string octFile = Write("log.oct", Riff("OCT ", Chunk("octd", new byte[64])));
+        new OctaveStream(octFile, FileAccess.ReadWrite).Dispose();
+        using (var oct = new OctaveStream(octFile, FileAccess.Read))
+            Assert.True(oct.RevDE);
 
         // an instrument's audio: 16-bit mono at 8 kHz, its storage interval kept as "Reca"
         byte[] format = { 1, 0, 1, 0, 0x40, 0x1F, 0, 0, 0x80, 0x3E, 0, 0, 2, 0, 16, 0 };

@@ -177,13 +177,19 @@ namespace SolvoZo.Betta.GFData
                 base.WriteChunk(writer, chunkName, chunkValue);
         }
 
+        protected override void TakeDataFormat(GFWaveStream source)
+        {
+            if (source is SPLStream spl)
+                revC = spl.revC;
+        }
+
         protected override void WriteDataChunkHeader(BinaryWriter writer)
         {
             WaveStream.ChunkHeader ch = new WaveStream.ChunkHeader();
-            // The name is always "spta" whatever was read, and the backup check above treats
-            // "spta" as the one-buffer format. A Rev. C file loaded and saved again is headed as
-            // "spta" while it keeps its 32-byte records.
-            ch.chunkName = @"spta";
+            // The name is "sptc" for Rev. C data and "spta" otherwise, and the backup check above
+            // treats "spta" as the one-buffer format. A Rev. C file loaded and saved again keeps
+            // its "sptc" heading with its 32-byte records.
+            ch.chunkName = revC ? @"sptc" : @"spta";
             ch.chunkSize = (uint)length;
             WaveStream.WriteChunkHeader(writer, ch);
         }
@@ -242,8 +248,8 @@ namespace SolvoZo.Betta.GFData
                     {
                         return new float[0];
                     }
-                // The flags field is read here with ReadSingle, although ReadLevelsC reads it as a
-                // UInt32. The value is rounded to two decimals like a level.
+                // The flags field is read here as a UInt32, as ReadLevelsC reads it, and is
+                // returned without rounding.
                 case "FLAG":
                     if (revC)
                     {
@@ -267,7 +273,10 @@ namespace SolvoZo.Betta.GFData
                 while (this.Position < Length)
                 {
                     stream.Position += offset;
-                    l.Add((float)Math.Round(reader.ReadSingle(), 2));
+                    if (freqTimeWeighting == "FLAG")
+                        l.Add((float)reader.ReadUInt32());
+                    else
+                        l.Add((float)Math.Round(reader.ReadSingle(), 2));
                     stream.Position += size - offset - 4;
                 }
             }
