@@ -58,8 +58,8 @@ namespace SolvoZo.Betta.GFData
         {
             int size = Marshal.SizeOf(structObj);
             IntPtr ptr = Marshal.AllocHGlobal(size);
-            // Passing true for fDeleteOld frees old contents in a block that was just allocated.
-            Marshal.StructureToPtr(structObj, ptr, true);
+            // Passing false for fDeleteOld, since a block that was just allocated has no old contents.
+            Marshal.StructureToPtr(structObj, ptr, false);
             byte[] data = new byte[size];
             Marshal.Copy(ptr, data, 0, size);
             Marshal.FreeHGlobal(ptr);
