@@ -158,6 +158,13 @@ namespace SolvoZo.Betta.GFData
                         }
                 }
             }
+            if (source.Instrument.serial.StartsWith("PN") && !source.Chunks.ContainsKey("pwr") && dest.Chunks.ContainsKey("pwr"))
+            {
+                // NNR in above config have a pwr chunk in destination, but not in source, so create one to carry to insturment
+                PwrANovaChunk pwr = new PwrANovaChunk();
+                pwr.UsingExternalBattery = true;
+                dest.Chunks["pwr"] = pwr;
+            }
             // determine if we need to update the hash.  we may not care if the source is the same ID Chunk as "dest", but 
             // warrants at least checking it, which removes the exception thrown for trying cast these to what the dest is
             // expecting.  If instruments are totally different we also want to update hash
