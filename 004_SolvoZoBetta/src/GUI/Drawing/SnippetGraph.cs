@@ -878,6 +878,7 @@ public class SnippetGraph : IDisposable
             {
                 var bitmapImage = new BitmapImage();
                 bitmapImage.BeginInit();
+                memory.Position = 0;
                 bitmapImage.StreamSource = memory;
                 // OnLoad decodes the stream at once, so the stream can be disposed when the using
                 // block ends. Freeze lets the image be used from other threads.
