@@ -86,6 +86,12 @@ namespace SolvoZo.Betta
                             data[i] = lineData;
                         }
                     }
+
+                    if (data[0] == null)
+                    {
+                        Close();
+                        return;
+                    }
                    
 
 
@@ -263,7 +269,7 @@ namespace SolvoZo.Betta
             }
             catch (DBException ex)
             {
-               
+                RadMessageBox.Show(ex.Message, SquidLanguage.Import, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
