@@ -181,10 +181,9 @@ namespace SolvoZo.Betta.Instrument
 
 			public DateTime TimeUtc
 			{
-				// Stored as UTC, yet converted as if local, so the value moves by the machine's
-				// UTC offset; Store writes this value and CheckEqual compares against it, so both
-				// must change together.
-				get { return Time.ToUniversalTime(); }
+				// Stored as UTC, so the value is only marked as UTC; Store writes this value and
+				// CheckEqual compares against it, so both must change together.
+				get { return DateTime.SpecifyKind(Time, DateTimeKind.Utc); }
 			}
 
 			public TimeSpan Duration
@@ -262,7 +261,7 @@ namespace SolvoZo.Betta.Instrument
 
 			public DateTime TimeUtc
 			{
-				get { return Time.ToUniversalTime(); }
+				get { return DateTime.SpecifyKind(Time, DateTimeKind.Utc); }
 			}
 
 			public float Level
