@@ -322,6 +322,9 @@ public class BettaInstrumentTests
         var connection = new LineConnection();
         var gps = new GPS(connection);
         gps.Connect();
+        // truncated sentences are logged and passed over
+        connection.Receive("$GPGGA,123518,4807.038,N");
+        connection.Receive("$GPGSA,A");
         connection.Receive("$GPGGA,123519,4807.038,N,01131.000,W,1,08,0.9,545.4,M,46.9,M,,*47");
         connection.Receive("$GPGSA,A,2,04,05,,09,12,,,24,,,,,2.5,1.3,2.1*39");
         connection.Receive("$GPGGA,123520,4807.100,N,01131.100,W,1,09,0.9,,M,46.9,M,,*47");

@@ -142,6 +142,10 @@ namespace SolvoZo.Betta.Instrument
                     {
                         Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
                     }
+                    catch (IndexOutOfRangeException ex)
+                    {
+                        Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+                    }
                 }
                 else if (data.StartsWith("$GPGSA"))
                 {
@@ -164,6 +168,10 @@ namespace SolvoZo.Betta.Instrument
                         }
                     }
                     catch (ArgumentException ex)
+                    {
+                        Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
+                    }
+                    catch (IndexOutOfRangeException ex)
                     {
                         Logger.Exception(ex, LOGGER_CATEGORY_ERROR);
                     }
