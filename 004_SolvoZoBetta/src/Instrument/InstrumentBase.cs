@@ -204,9 +204,8 @@ namespace SolvoZo.Betta.Instrument
                 this.busyTimer = null;
             }
 
-            // dbConnection must be set here; it is disposed of even when it is the main database
-            // taken from the core.
-            this.dbConnection.Dispose();
+            // dbConnection is the instrument's own copy of the main database (null without a core).
+            this.dbConnection?.Dispose();
             // Raised last, after the connection, the timer and the database have all been
             // released.
             Disconnected?.Invoke(this, EventArgs.Empty);
