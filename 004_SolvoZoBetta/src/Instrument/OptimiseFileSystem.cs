@@ -806,7 +806,7 @@ namespace SolvoZo.Betta.Instrument
 				// Starts at 1 and skips index 5, so Wave and Overview never limit the count; -1
 				// means no partition qualified.
 				for (int i = 1; i < this.quota.Length; i++)
-					if (i != 5 && this.Used[i] && FileSize[i] > 0 && quota[i] > 0 && FileType[i] != null && fileType[i].Length > 0)	// Must be used,and quota 0 < x < max,fileType must exist
+					if (i != 5 && this.Used[i] && FileSize[i] > 0 && quota[i] > 0 && FileType[i] != null && fileType[i].Length > 0 && fileType[i] != "Event" && fileType[i] != "Log")	// Must be used,and quota 0 < x < max,fileType must exist
 					{
 						float temp = this.CalculateNumberOfTimedMeasurements(i, this.quota[i]);
 						if (temp < tempNumberOfMeasurements || tempNumberOfMeasurements == -1)
