@@ -203,7 +203,14 @@ namespace SolvoZo.Betta.Live
 
             // The queue length follows the returned array, which may be shorter than
             // timeHistoryLength.
-            this.timeHistory[0] = new Queue<float>(dat);
+            if (this.timeHistory.Count == 0)
+            {
+                this.timeHistory.Add(new Queue<float>(dat));
+            }
+            else
+            {
+                this.timeHistory[0] = new Queue<float>(dat);
+            }
             this.labels = [type];
             this.Redraw();
         }
