@@ -57,8 +57,7 @@ namespace SolvoZo.Betta.PeriodicCalculation {
 
 			if (System.Object.ReferenceEquals(this, value)) return true;
 
-			// Parameters is not compared, yet GetHashCode includes it, so two equal instances can
-			// hash differently when only Parameters differ.
+			// Parameters is not compared, and GetHashCode leaves it out as well.
 			return (Object.Equals(DataType, value.DataType) &&
 				CalcType.Equals(value.CalcType) &&
 				Ln == value.Ln &&
@@ -68,7 +67,7 @@ namespace SolvoZo.Betta.PeriodicCalculation {
 		}
 
 		public override int GetHashCode() {
-			return HashCode.Combine(DataType, CalcType, Ln, TimeWeighting, FrequencyWeighting, Parameters);
+			return HashCode.Combine(DataType, CalcType, Ln, TimeWeighting, FrequencyWeighting, TaktMaxTime);
 		}
 
 
@@ -145,16 +144,15 @@ namespace SolvoZo.Betta.PeriodicCalculation {
 				// throws.
 				if (DataType.CompareTo(src.DataType) != 0) { return DataType.CompareTo(src.DataType); }
 				if (CalcType.CompareTo(src.CalcType) != 0) { return CalcType.CompareTo(src.CalcType); }
-				// The weighting on the other instance is assumed present whenever this one has it;
-				// a null on the other side throws.
-				if (FrequencyWeighting.HasValue && FrequencyWeighting.Value.CompareTo(src.FrequencyWeighting.Value) != 0) { return FrequencyWeighting.Value.CompareTo(src.FrequencyWeighting.Value); }
-				if (TimeWeighting.HasValue && TimeWeighting.Value.CompareTo(src.TimeWeighting.Value) != 0) { return TimeWeighting.Value.CompareTo(src.TimeWeighting.Value); }
+				// An unset weighting sorts before any set weighting.
+				if (Nullable.Compare(FrequencyWeighting, src.FrequencyWeighting) != 0) { return Nullable.Compare(FrequencyWeighting, src.FrequencyWeighting); }
+				if (Nullable.Compare(TimeWeighting, src.TimeWeighting) != 0) { return Nullable.Compare(TimeWeighting, src.TimeWeighting); }
 				if (Ln.CompareTo(src.Ln) != 0) { return Ln.CompareTo(src.Ln); }
 				if (TaktMaxTime.CompareTo(src.TaktMaxTime) != 0) { return TaktMaxTime.CompareTo(src.TaktMaxTime); }
+				return 0;
 			}
 
-			// A non-Calculation, and also two instances equal in every compared field, return 1
-			// rather than 0.
+			// A non-Calculation returns 1.
 			return 1;
 		}
 
