@@ -205,7 +205,12 @@ namespace SolvoZo.Betta.Report
                     {
                         canvas.ExportToImage(memoryStream, 300, 300, new PngBitmapEncoder());
                         memoryStream.Seek(0, SeekOrigin.Begin);
-                        img = new Bitmap(memoryStream);
+                        using (var streamImage = new Bitmap(memoryStream))
+                        {
+                            var copy = new Bitmap(streamImage);
+                            copy.SetResolution(streamImage.HorizontalResolution, streamImage.VerticalResolution);
+                            img = copy;
+                        }
                     }
                 }
                 catch (Exception e)
