@@ -491,6 +491,9 @@ public class BettaStorageTests
         Assert.Equal(id, Assert.Single(source.Parameters, p => p.Name == "reportId").Value);
         var subReport = (SubReport)report.Items.Find(typeof(SubReport), true).Single();
         Assert.Equal($"= SolvoZo.Betta.Report.Helper.FindSubReport(\"MarkersSubReport\", {id})", subReport.Bindings.Single().Expression);
+        // a rebind to another id rewrites the id again
+        ReportGenerator.SetDataSourceReportId(report, id + 1);
+        Assert.Equal($"= SolvoZo.Betta.Report.Helper.FindSubReport(\"MarkersSubReport\", {id + 1})", subReport.Bindings.Single().Expression);
 
         Helper.OverrideFonts(report);
         var graph = (Telerik.Reporting.Graph)report.Items.Find(typeof(Telerik.Reporting.Graph), true).Single();

@@ -192,10 +192,10 @@ namespace SolvoZo.Betta.Report
                             bind.Expression.Contains("SolvoZo.Betta.Report.Helper.FindSubReport"))
                         {
                             // The sub-report name is the text between the first ("  and the next
-                            // "); e.g. FindSubReport("Foo", 7) yields Foo, and the call is
+                            // quote; e.g. FindSubReport("Foo", 7) yields Foo, and the call is
                             // rewritten with the new id.
                             int start = bind.Expression.IndexOf("(\"", StringComparison.Ordinal);
-                            int end = bind.Expression.IndexOf("\")", start, StringComparison.Ordinal);
+                            int end = bind.Expression.IndexOf("\"", start + 2, StringComparison.Ordinal);
                             if (start > 0 && end > start)
                             {
                                 string name = bind.Expression.Substring(start + 2, end - start - 2);
