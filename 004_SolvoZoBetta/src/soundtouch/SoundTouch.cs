@@ -190,7 +190,7 @@ namespace soundtouch
         /// </summary>
         public float Rate
         {
-            set { lock (SyncRoot) { NativeMethods.SetTempo(this.handle, value); } }
+            set { lock (SyncRoot) { NativeMethods.SetRate(this.handle, value); } }
         }
 
         /// <summary>
@@ -338,11 +338,14 @@ namespace soundtouch
         {
             // This flag makes repeated calls a no-op, so DestroyInstance runs at most once per
             // instance.
-            if (!IsDisposed)
+            lock (SyncRoot)
             {
-                NativeMethods.DestroyInstance(this.handle);
-                handle = IntPtr.Zero;
-                IsDisposed = true;
+                if (!IsDisposed)
+                {
+                    NativeMethods.DestroyInstance(this.handle);
+                    handle = IntPtr.Zero;
+                    IsDisposed = true;
+                }
             }
         }
 
