@@ -134,6 +134,7 @@ namespace SolvoZo.GUILibrary
             {
                 radTimePicker.EndTime = new TimeSpan(23, 59, 59);
             }
+            radTimePicker_SelectionChanged(sender, e);
         }
 
         private void radTimePicker_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
