@@ -142,7 +142,7 @@ namespace SolvoZo.GUILibrary.Graphs {
         /// </summary>
         /// <remarks>
         /// If <see cref="IsGrayScale"/> is true, the scale is displayed using a grayscale gradient,
-        /// and the top and bottom labels are colored white and black, respectively.
+        /// and the top and bottom labels are colored black and white, respectively.
         /// Otherwise, the scale uses a pseudo-color gradient, and both labels are set to white.
         /// </remarks>
         private void ColorScale_IsGrayScaleChanged() {
@@ -150,8 +150,8 @@ namespace SolvoZo.GUILibrary.Graphs {
             // bottom is black.
             if (IsGrayScale) {
                 rectScale.Fill = imgbGrayScale;
-                lblTop.Foreground = Brushes.White;
-                lblBottom.Foreground = Brushes.Black;
+                lblTop.Foreground = Brushes.Black;
+                lblBottom.Foreground = Brushes.White;
             } else {
                 rectScale.Fill = imgbColorScale;
                 lblTop.Foreground = Brushes.White;
