@@ -28,10 +28,10 @@ namespace SolvoZo.GUILibrary.Helper
                 // The work area comes in device pixels and is divided by the DPI scale to get WPF
                 // units; a 1400 pixel high work area at 1.75 scale gives 800 units, and a
                 // multiplier of 0.9 then sets the height to 720. The top offset adds the work
-                // area's device-pixel top to half of the spare height in WPF units.
+                // area's top, scaled to WPF units, to half of the spare height in WPF units.
                 double windowHeight = mi.rcWork.Height / dpiInfo.DpiScaleY;
                 targetWindow.Height = windowHeight * multiplier;
-                targetWindow.Top = mi.rcWork.top + (windowHeight - targetWindow.Height) / 2;
+                targetWindow.Top = mi.rcWork.top / dpiInfo.DpiScaleY + (windowHeight - targetWindow.Height) / 2;
             }
         }
 
@@ -48,7 +48,7 @@ namespace SolvoZo.GUILibrary.Helper
             if (PInvoke.GetMonitorInfo(hMonitor, ref mi))
             {
                 double windowHeight = mi.rcWork.Height / dpiInfo.DpiScaleY;
-                targetWindow.Top = mi.rcWork.top + (windowHeight - targetWindow.Height) / 2;
+                targetWindow.Top = mi.rcWork.top / dpiInfo.DpiScaleY + (windowHeight - targetWindow.Height) / 2;
             }
         }
 
