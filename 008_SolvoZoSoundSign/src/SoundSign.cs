@@ -246,11 +246,16 @@ namespace SolvoZo.SoundSign
 					sr.ReadLine();
 					string notes = sr.ReadLine();
 					// A quoted field may span several lines and ends at the first line ending in a
-					// quote. The KeyPress handlers block quote characters so a user cannot end the
-					// field early.
-					while (!notes.EndsWith('\"'))
+					// quote after the opening one. The KeyPress handlers block quote characters so a
+					// user cannot end the field early.
+					while (notes.Length < 2 || !notes.EndsWith('\"'))
 					{
-						notes = notes + Environment.NewLine + sr.ReadLine();
+						string line = sr.ReadLine();
+						if (line == null)
+						{
+							throw new FormatException();
+						}
+						notes = notes + Environment.NewLine + line;
 					}
 					// This strips the surrounding quotes. An empty field is written as two quotes,
 					// which gives an empty string here.
@@ -260,9 +265,14 @@ namespace SolvoZo.SoundSign
 					// Notes
 					sr.ReadLine();
 					notes = sr.ReadLine();
-					while (!notes.EndsWith('\"'))
+					while (notes.Length < 2 || !notes.EndsWith('\"'))
 					{
-						notes = notes + Environment.NewLine + sr.ReadLine();
+						string line = sr.ReadLine();
+						if (line == null)
+						{
+							throw new FormatException();
+						}
+						notes = notes + Environment.NewLine + line;
 					}
 					txtNotes.Text = notes.Substring(1, notes.Length - 2);
 					sr.ReadLine();
@@ -360,6 +370,7 @@ namespace SolvoZo.SoundSign
 							output.WriteLine(input.ReadLine());
 
 							string next = input.ReadLine();
+							if (next == "\"") next = input.ReadLine();
 							while (!next.EndsWith('\"'))
 							{
 								next = input.ReadLine();
@@ -369,6 +380,7 @@ namespace SolvoZo.SoundSign
 							output.WriteLine(input.ReadLine());
 
 							next = input.ReadLine();
+							if (next == "\"") next = input.ReadLine();
 							while (!next.EndsWith('\"'))
 							{
 								next = input.ReadLine();
