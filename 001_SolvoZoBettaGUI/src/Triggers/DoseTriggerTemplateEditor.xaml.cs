@@ -87,11 +87,11 @@ namespace SolvoZo.Betta.GUI.Triggers
             template.IsVersionB = true;
             template.ActionMarker = false;
             template.Name = txtName.Text;
-            doseRule.TargetLevel = (float)numLevel.Value.Value;
+            doseRule.TargetLevel = numLevel.Value.HasValue ? (float)numLevel.Value.Value : doseRule.TargetLevel;
             // The spinner is limited to 0–65535, which keeps this cast within ushort range.
-            doseRule.Dose        = (ushort)numAlert.Value.Value;
+            doseRule.Dose        = numAlert.Value.HasValue ? (ushort)numAlert.Value.Value : doseRule.Dose;
 
-            doseRule.StepPercent = (ushort)numStep.Value.Value;
+            doseRule.StepPercent = numStep.Value.HasValue ? (ushort)numStep.Value.Value : doseRule.StepPercent;
 
             // With no start time picked, the rule keeps its previous StartTime.
             if (dtpStart.SelectedTime.HasValue)
