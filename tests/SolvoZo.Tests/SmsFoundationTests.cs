@@ -98,6 +98,12 @@ public class SmsFoundationTests
     public async Task FirmwareMirrorDownloadsEachGroupsFiles()
     {
         string file = Path.Combine(Data, "Contoso Instruments", "Firmware", "CUP7", "CUP7_2000234_1.2.cup7");
+        // 1.3 is no longer listed: removed from the family folder.
+        File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(file)).FullName + "/CUP7_2000234_1.3.cup7", "firmware 1.3");
+        // 1.1's hash never matches: 1.2, listed after it, is downloaded all the same.
+        SmsTestEnv.Put("Firmware/CUP7/CUP7_2000234_1.1.cup7", "firmware 1.1");
+        SmsTestEnv.Put("Firmware/CUP7.json", "{\"firmware\":[{\"file\":\"CUP7_2000234_1.1.cup7\",\"hash\":\"" + SmsTestEnv.Md5("other") +
+            "\"},{\"file\":\"CUP7_2000234_1.2.cup7\",\"hash\":\"" + SmsTestEnv.Md5("firmware 1.2") + "\"}]}");
 
         await FirmwareUpdater.Download();
 

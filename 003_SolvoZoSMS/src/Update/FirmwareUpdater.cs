@@ -87,9 +87,9 @@ namespace SolvoZo.SMS.Update
 
                 if (allFiles.Count > 0)
                 {
-                    foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME))
+                    foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME, SearchOption.AllDirectories))
                     {
-                        var fi = Path.GetFileName(file);
+                        var fi = Path.GetRelativePath(FIRMWARE_PATH, file).Replace(Path.DirectorySeparatorChar, '/');
                         bool inOnWeb = false;
                         foreach (var firmware in allFiles)
                         {
@@ -169,13 +169,12 @@ namespace SolvoZo.SMS.Update
                     else
                     {
                         hashErrorCount++;
-                        if (hashErrorCount > 5)
+                        if (hashErrorCount <= 5)
                         {
+                            web.GetByteArrayAsync(new Uri(downloadFiles[fileNumber].Item1, UriKind.Relative))
+                                .ContinueWith(x => DownloadDataCompleted(web, x, fileNumber));
                             return;
                         }
-                        web.GetByteArrayAsync(new Uri(downloadFiles[fileNumber].Item1, UriKind.Relative))
-                            .ContinueWith(x => DownloadDataCompleted(web, x, fileNumber));
-                        return;
                     }
 
                 }
