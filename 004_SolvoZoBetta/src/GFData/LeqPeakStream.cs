@@ -204,6 +204,15 @@ namespace SolvoZo.Betta.GFData
         /// The data chunk is written back under the revision tag it was read with, so revision D
         /// wins over C.
         /// </summary>
+        protected override void TakeDataFormat(GFWaveStream source)
+        {
+            if (source is LeqPeakStream leq)
+            {
+                revC = leq.revC;
+                revD = leq.revD;
+            }
+        }
+
         protected override void WriteDataChunkHeader(BinaryWriter writer)
         {
             ChunkHeader header = new ChunkHeader();
