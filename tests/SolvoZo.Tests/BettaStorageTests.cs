@@ -118,7 +118,7 @@ public class BettaStorageTests
         DBCommand Info(string name, string value) => Sql("INSERT INTO Info (Name, Value) VALUES (@Name, @Value)", ("@Name", name), ("@Value", value));
 
         await db.Open();
-        await db.ExecuteAll(new[] { Info("Version", "3.1"), Info("ID", "A7") });
+        await db.ExecuteAll(new[] { Info("Version", "3.1"), Info("ID", "A7"), Sql("INSERT INTO Place (Name, Picture) VALUES ('Gate', @Picture)", ("@Picture", new byte[] { 1, 0xAB })) });
         // one failing command rolls the transaction back, and the others with it
         await Assert.ThrowsAsync<DBException>(() => db.ExecuteAll(new[] { Category("Noise"), Sql("INSERT INTO Nowhere (Name) VALUES (1)") }, true));
         Assert.Equal(new[] { 1, 1 }, await db.ExecuteAll(new[] { Category("Noise"), Category("Vibration") }, true));
@@ -150,6 +150,9 @@ public class BettaStorageTests
         using DBConnection other = await NewDatabase("data");
         await other.ExecuteScript(File.ReadAllText(export));
         Assert.Equal(new[] { "1|Noise", "2|Vibration" }, await Rows(other, "SELECT ID, Name FROM ReportCategory"));
+        // a binary value is written as hex
+        await DBConnection.ExportSQL("Place", db, export);
+        Assert.Equal(new[] { "INSERT INTO Place ([Name],[Notes],[Picture]) VALUES ('Gate','',0x01AB);" }, File.ReadAllLines(export));
     }
 
     [Fact]
@@ -185,6 +188,10 @@ public class BettaStorageTests
         db.Close();
         Assert.Equal(new[] { "LAeq|70.5" }, await Rows(db, "SELECT Name, Value FROM MeasurementValue WHERE Measurement = @ID", ("@ID", quick.MeasurementID)));
         Assert.Equal(new Dictionary<long, long> { [2] = 2, [4] = 4 }, await MeasurementManager.FindMeasurementNumbers(db, new List<Measurement> { measurements[1], quick }, new List<long> { 2, 4, 9 }, "SequenceNum", false));
+        // a calibration with no acoustic values still maps to its new row id
+        var bare = Calibration(T0.AddDays(1));
+        bare.Remove("Level");
+        Assert.Equal(3L, (await MeasurementManager.Store(db, new List<Measurement> { bare }, core)).Ids[0]);
     }
 
     [Fact]
@@ -262,6 +269,20 @@ public class BettaStorageTests
         Assert.Equal(new[] { 50, 51.5f, 52 }, back.Measurements.OfType<TimeHistoryMeasurement>().Single().Values);
         Assert.Equal("Digger", back.Measurements.OfType<BasicMeasurement>().Single(m => m.TypeName == "THAudioMarker").GetValue<string>("Name"));
         Assert.Equal(File.ReadAllBytes(Path.Combine(folderA, "clip.wav")), File.ReadAllBytes(back.Measurements.OfType<AudioMeasurement>().Single().WaveFileName));
+
+        // a file's own export comes back with '_' in a binary value's name and a pictured object's type, and a long beyond int
+        stored.Add(new BasicValue("Raw_Data", new byte[] { 1, 2 }));
+        stored.Add(new BasicValue("Count", 1L << 40));
+        back.OrganisationObjects.Add(new MtpInfo.OrganisationObject { Type = "Site_Area", Id = 2, Notes = "", Picture = new byte[] { 3 } });
+        using var again = new MemoryStream();
+        back.Export(again);
+        again.Position = 0;
+        var reread = new MtpXFile("SolvoZo tests", zip);
+        reread.Import(again);
+        var odd = reread.Measurements.OfType<BasicMeasurement>().Single(m => m.TypeName == "Measurement");
+        Assert.Equal(1L << 40, odd.GetValue<long>("Count"));
+        Assert.Equal(new byte[] { 1, 2 }, odd.GetValue<byte[]>("Raw_Data"));
+        Assert.Equal(new byte[] { 3 }, reread.OrganisationObjects.Single(o => o.Type == "Site_Area").Picture);
     }
 
     static MemoryStream GZip(byte[] content)
@@ -296,8 +317,8 @@ public class BettaStorageTests
     public async Task LeqFileIsStoredAsATimeHistoryWithItsPeriodMarkers()
     {
         string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "site.leq");
-        // the global header: id, channels, sizes, readings per second, count, start (seconds since 1308-12-30), period codes and their names
-        byte[] header = Bytes((ushort)1, (ushort)1, 576, 96, 1.0, 6, (T0 - new DateTime(1308, 12, 30)).TotalSeconds, (ushort)2, new byte[64],
+        // the global header: id, channels, sizes, seconds per reading, count, start (seconds since 1899-12-30), period codes and their names
+        byte[] header = Bytes((ushort)1, (ushort)1, 576, 96, 1.0, 6, (T0 - new DateTime(1899, 12, 30)).TotalSeconds, (ushort)2, new byte[64],
             new string('\0', 20), "Digger".PadRight(20, '\0'), new byte[14 * 20 + 2 + 96 + 60]);
         // the channel header: id, instrument, weighting, level offset, minimum, maximum, unused
         byte[] channel = Bytes((ushort)1, "SN100".PadRight(20, '\0'), "A\0\0\0", (short)100, (short)0, (short)0, new byte[64]);
@@ -470,6 +491,9 @@ public class BettaStorageTests
         Assert.Equal(id, Assert.Single(source.Parameters, p => p.Name == "reportId").Value);
         var subReport = (SubReport)report.Items.Find(typeof(SubReport), true).Single();
         Assert.Equal($"= SolvoZo.Betta.Report.Helper.FindSubReport(\"MarkersSubReport\", {id})", subReport.Bindings.Single().Expression);
+        // a rebind to another id rewrites the id again
+        ReportGenerator.SetDataSourceReportId(report, id + 1);
+        Assert.Equal($"= SolvoZo.Betta.Report.Helper.FindSubReport(\"MarkersSubReport\", {id + 1})", subReport.Bindings.Single().Expression);
 
         Helper.OverrideFonts(report);
         var graph = (Telerik.Reporting.Graph)report.Items.Find(typeof(Telerik.Reporting.Graph), true).Single();

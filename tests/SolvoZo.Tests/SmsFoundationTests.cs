@@ -81,9 +81,29 @@ public class SmsFoundationTests
     }
 
     [Fact]
+    public async Task UpdateCheckReportsAFailureWhenTheInstallerCannotBeSaved()
+    {
+        SmsTestEnv.Put("Beta/Vessel_2.0.0.0.exe", "installer 2.0");
+        SmsTestEnv.Put("Beta/Vessel.json", "{\"installers\":[{\"version\":\"2.0.0.0\",\"minosversion\":\"0.0\",\"maxosversion\":\"" +
+            new Version(SmsTestEnv.OS.Major + 1, 0) + "\",\"installer\":\"Vessel_2.0.0.0.exe\"}]}");
+        // A folder where the installer is saved: File.Create fails.
+        Directory.CreateDirectory(Const.UPDATE_PATH + "Vessel_2.0.0.0.exe");
+        var software = new SoftwareInfo { Name = "Vessel", Id = Guid.NewGuid(), Executable = "Vessel.exe", UpdateChannel = Channel.Beta,
+            InstallPath = SmsTestEnv.Install(Path.Combine(Data, "Vessel"), "Vessel") };
+
+        Assert.Equal((true, false), await Check(software));
+    }
+
+    [Fact]
     public async Task FirmwareMirrorDownloadsEachGroupsFiles()
     {
         string file = Path.Combine(Data, "Contoso Instruments", "Firmware", "CUP7", "CUP7_2000234_1.2.cup7");
+        // 1.3 is no longer listed: removed from the family folder.
+        File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(file)).FullName + "/CUP7_2000234_1.3.cup7", "firmware 1.3");
+        // 1.1's hash never matches: 1.2, listed after it, is downloaded all the same.
+        SmsTestEnv.Put("Firmware/CUP7/CUP7_2000234_1.1.cup7", "firmware 1.1");
+        SmsTestEnv.Put("Firmware/CUP7.json", "{\"firmware\":[{\"file\":\"CUP7_2000234_1.1.cup7\",\"hash\":\"" + SmsTestEnv.Md5("other") +
+            "\"},{\"file\":\"CUP7_2000234_1.2.cup7\",\"hash\":\"" + SmsTestEnv.Md5("firmware 1.2") + "\"}]}");
 
         await FirmwareUpdater.Download();
 
