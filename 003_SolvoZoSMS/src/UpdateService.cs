@@ -259,20 +259,20 @@ namespace SolvoZo.SMS
                     CreateNoWindow = true,
                     RedirectStandardOutput = true
                 };
-                using (Process? message = Process.Start(startInfo))
+                using (Process? process = Process.Start(startInfo))
                 {
-                    message.OutputDataReceived += (_, e) => { Logger.Information(LOGGER_CATEGORY_TRACE, "Process Output", e.Data); };
-                    message.BeginOutputReadLine();
+                    process.OutputDataReceived += (_, e) => { Logger.Information(LOGGER_CATEGORY_TRACE, "Process Output", e.Data); };
+                    process.BeginOutputReadLine();
                     using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                     {
                         cts.CancelAfter(MISC_JOBS_TIMEOUT);
                         try
                         {
-                            await message.WaitForExitAsync(cts.Token);
+                            await process.WaitForExitAsync(cts.Token);
                         }
                         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
                         {
-                            message.Kill(true);
+                            process.Kill(true);
                             throw;
                         }
                         Logger.Information(LOGGER_CATEGORY_TRACE, "Finished additional scheduled jobs", software.ToString());
