@@ -24,7 +24,7 @@ namespace SolvoZo.SMS
         private const string LOGGER_CATEGORY_INFO = "Information.SMS";
         private const string LOGGER_CATEGORY_TRACE = "Trace.SMS";
         private const int MISC_JOBS_TIMEOUT = 300000;
-        private const int UPDATE_INTERVAL = (int)(6 * 60);
+        private const int UPDATE_INTERVAL = 6 * 60;
         private const int UPDATE_INTERVAL_SELF = 2 * 60;
         private const int LOG_UPLOAD_INTERVAL = 4 * 60;
         private const int MISC_JOBS_INTERVAL = 1 * 60;
