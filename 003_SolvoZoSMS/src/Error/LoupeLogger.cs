@@ -87,7 +87,7 @@ namespace SolvoZo.SMS.Error
                 foreach (ManagementObject vc in new ManagementObjectSearcher("SELECT * FROM Win32_VideoController").Get())
                 {
                     if ((vc.Properties["Description"].Value is string description) && vc.Properties["DriverVersion"] is PropertyData driver && driver.Value != null &&
-                        vc.Properties["AdapterRAM"] is PropertyData memor && memor.Value != null)
+                        vc.Properties["AdapterRAM"] is PropertyData adapterRam && adapterRam.Value != null)
                     {
                         string manufacturer;
                         string cardName;
@@ -111,7 +111,7 @@ namespace SolvoZo.SMS.Error
                             manufacturer = "Unknown";
                             cardName = description;
                         }
-                        int mem = (int)((uint)memor.Value / 1024 / 1024);
+                        int mem = (int)((uint)adapterRam.Value / 1024 / 1024);
                         string drv = (string)driver.Value;
                         using (var sw = new StringWriter())
                         {
