@@ -71,7 +71,7 @@ namespace SolvoZo.SMS.Error
                         {
                             {
                                 serializer.Serialize(sw, new ProcessorInfo() { Manufacturer = manufacturer, Name = cpuName, ClockSpeed = speed });
-                                Log.InformationDetail($"{sw.ToString()}", "Info.Analytics", "Processor", null);
+                                Log.InformationDetail(sw.ToString(), "Info.Analytics", "Processor", null);
                             }
                         }
                     }
@@ -117,7 +117,7 @@ namespace SolvoZo.SMS.Error
                         {
                             {
                                 serializer.Serialize(sw, new GraphicsCardInfo() { Manufacturer = manufacturer, Name = cardName, Version = drv, Memory = mem });
-                                Log.InformationDetail($"{sw.ToString()}", "Info.Analytics", "GraphicsCard", null);
+                                Log.InformationDetail(sw.ToString(), "Info.Analytics", "GraphicsCard", null);
                             }
                         }
                     }
