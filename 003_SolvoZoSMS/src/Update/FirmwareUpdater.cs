@@ -211,11 +211,11 @@ namespace SolvoZo.SMS.Update
         {
             try
             {
-                var y = Path.GetFileNameWithoutExtension(file);
-                var dashLocation = y.LastIndexOf('_');
-                var deviceName = y.Substring(0, dashLocation); //if later we have a combined firmware file with more than one device
+                var fileName = Path.GetFileNameWithoutExtension(file);
+                var separator = fileName.LastIndexOf('_');
+                var deviceName = fileName.Substring(0, separator); //if later we have a combined firmware file with more than one device
 
-                return new Version(y.Substring(dashLocation + 1));
+                return new Version(fileName.Substring(separator + 1));
             }
             catch (ArgumentException)
             {
