@@ -89,17 +89,17 @@ namespace SolvoZo.SMS.Update
                 {
                     foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME, SearchOption.AllDirectories))
                     {
-                        var fi = Path.GetRelativePath(FIRMWARE_PATH, file).Replace(Path.DirectorySeparatorChar, '/');
-                        bool inOnWeb = false;
+                        var relativePath = Path.GetRelativePath(FIRMWARE_PATH, file).Replace(Path.DirectorySeparatorChar, '/');
+                        bool isOnWeb = false;
                         foreach (var firmware in allFiles)
                         {
-                            if (fi == firmware.Item1)
+                            if (relativePath == firmware.Item1)
                             {
-                                inOnWeb = true;
+                                isOnWeb = true;
                                 break;
                             }
                         }
-                        if (!inOnWeb)
+                        if (!isOnWeb)
                         {
                             try
                             {
