@@ -23,7 +23,7 @@ namespace SolvoZo.SMS.Update
 		/// <summary>
 		/// Firmware filename format
 		/// </summary>
-		internal const string FILE_NAME = "*.cup7";
+		internal const string FILE_PATTERN = "*.cup7";
 
 		/// <summary>
 		/// List of any files needing to download;
@@ -75,7 +75,7 @@ namespace SolvoZo.SMS.Update
 			List<string> availableUpdates = [];
 
 			//Look for firmware files that are newer that the installed version.
-			foreach(string file in Directory.GetFiles(path + instrumentFamily, FILE_NAME))
+			foreach(string file in Directory.GetFiles(path + instrumentFamily, FILE_PATTERN))
 			{
 				if(GetVersion(file) > currentVersion)
 				{
@@ -126,7 +126,7 @@ namespace SolvoZo.SMS.Update
 				if (allFiles.Count > 0)
 				{
 					//Remove any files not in the file list
-					foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME, SearchOption.AllDirectories))
+					foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_PATTERN, SearchOption.AllDirectories))
 					{
 						string fileName = Path.GetRelativePath(FIRMWARE_PATH, file).Replace(Path.DirectorySeparatorChar, '/');
 						bool found = false;

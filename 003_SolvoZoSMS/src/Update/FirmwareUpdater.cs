@@ -14,7 +14,7 @@ namespace SolvoZo.SMS.Update
     {
         internal static readonly string FIRMWARE_PATH = Const.PROGRAM_DATA + Path.DirectorySeparatorChar + "Contoso Instruments" + Path.DirectorySeparatorChar + "Firmware" + Path.DirectorySeparatorChar;
 
-        internal const string FILE_NAME = "*.cup7";
+        internal const string FILE_PATTERN = "*.cup7";
 
         private static List<Tuple<string, string>> downloadFiles;
 
@@ -42,7 +42,7 @@ namespace SolvoZo.SMS.Update
 
             List<string> files = new List<string>();
 
-            foreach (string file in Directory.GetFiles(path + instrumentFamily, FILE_NAME))
+            foreach (string file in Directory.GetFiles(path + instrumentFamily, FILE_PATTERN))
             {
                 if (GetVersion(file) > currentVersion)
                 {
@@ -87,7 +87,7 @@ namespace SolvoZo.SMS.Update
 
                 if (allFiles.Count > 0)
                 {
-                    foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_NAME, SearchOption.AllDirectories))
+                    foreach (string file in Directory.GetFiles(FIRMWARE_PATH, FILE_PATTERN, SearchOption.AllDirectories))
                     {
                         var relativePath = Path.GetRelativePath(FIRMWARE_PATH, file).Replace(Path.DirectorySeparatorChar, '/');
                         bool isOnWeb = false;
