@@ -146,9 +146,9 @@ namespace SolvoZo.SMS
             }
             else if (message.StartsWith("CHECK"))
             {
-                var someInfo = SMSManager.GetSoftwareInfo(Guid.Parse(message.Substring(6)));
+                var software = SMSManager.GetSoftwareInfo(Guid.Parse(message.Substring(6)));
 
-                updater = new UpdaterV2(someInfo);
+                updater = new UpdaterV2(software);
                 var updates = await updater.CheckForUpdates(true);
 
                 await writer.WriteLineAsync(updates.ToString());
@@ -167,21 +167,21 @@ namespace SolvoZo.SMS
             }
             else if (message.StartsWith("INSTALL"))
             {
-                var someInfo = SMSManager.GetSoftwareInfo(Guid.Parse(message.Substring(8)));
+                var software = SMSManager.GetSoftwareInfo(Guid.Parse(message.Substring(8)));
 
                 await writer.WriteLineAsync(true.ToString());
                 await writer.FlushAsync();
 
                 Task.Run(async () =>
                 {
-                    UpdaterV2? upd = new UpdaterV2(someInfo);
+                    UpdaterV2? upd = new UpdaterV2(software);
                     try
                     {
                         upd.StatusChanged += Up_StatusChanged;
                         var done = await upd.DoInstall();
                         if (done)
                         {
-                            SMSManager.SetLastUpdated(someInfo, DateTime.Now);
+                            SMSManager.SetLastUpdated(software, DateTime.Now);
                         }
 
                         await writer.WriteLineAsync("INSTALLCOMPLETE=" + done + ";" + upd.RestartRequired);
@@ -195,9 +195,9 @@ namespace SolvoZo.SMS
             }
             else if (message.StartsWith("LASTUPDATE"))
             {
-                var someInfo = SMSManager.GetSoftwareInfo(Guid.Parse(message.Substring(11)));
+                var software = SMSManager.GetSoftwareInfo(Guid.Parse(message.Substring(11)));
 
-                await writer.WriteLineAsync(someInfo.LastUpdated.ToString("O"));
+                await writer.WriteLineAsync(software.LastUpdated.ToString("O"));
                 await writer.FlushAsync();
             }
         }
