@@ -80,7 +80,7 @@ namespace SolvoZo.SMS.Error {
         /// </summary>
         private static Task<List<Device>> Refresh() {
             Task<List<Device>> tDevice = Task.Run(() => {
-                List<Device> cs = new List<Device>();
+                List<Device> devices = new List<Device>();
                 // find valid drives
                 try {
                     var drives = DriveInfo.GetDrives();
@@ -103,10 +103,10 @@ namespace SolvoZo.SMS.Error {
                                 // but without an instrument. ToString then shows only the drive
                                 // letter.
                                 SimpleSettings ss = SimpleSettings.OpenRead(d.Name + "setting");
-                                cs.Add(new Device() { drive = d.Name, instrument = ss.Instrument });
+                                devices.Add(new Device() { drive = d.Name, instrument = ss.Instrument });
                             }
                             catch (Exception) {
-                                cs.Add(new Device() { drive = d.Name });
+                                devices.Add(new Device() { drive = d.Name });
                             }
                         }
                     }
@@ -115,7 +115,7 @@ namespace SolvoZo.SMS.Error {
                     // ignored
                 }
 
-                return cs;
+                return devices;
             });
             return tDevice;
         }
