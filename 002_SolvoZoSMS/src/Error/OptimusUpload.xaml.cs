@@ -79,7 +79,7 @@ namespace SolvoZo.SMS.Error {
         /// empty list if enumeration fails.
         /// </summary>
         private static Task<List<Device>> Refresh() {
-            Task<List<Device>> tDevice = Task.Run(() => {
+            return Task.Run(() => {
                 List<Device> devices = new List<Device>();
                 // find valid drives
                 try {
@@ -117,7 +117,6 @@ namespace SolvoZo.SMS.Error {
 
                 return devices;
             });
-            return tDevice;
         }
 
         private async void Button_Click(object sender, System.Windows.RoutedEventArgs e) {
