@@ -250,8 +250,8 @@ namespace SolvoZo.SMS.Error {
 
                             // SPL
                             if (Directory.Exists(device.drive + "SPL\\")) {
-                                string folderOver = device.drive + "SPL\\";
-                                files.AddRange(Directory.GetFiles(folderOver, filter));
+                                string folder = device.drive + "SPL\\";
+                                files.AddRange(Directory.GetFiles(folder, filter));
                             }
 
                             int fileIndex = 0;
@@ -270,8 +270,8 @@ namespace SolvoZo.SMS.Error {
                                 // LEQ
                                 files.Clear();
                                 if (Directory.Exists(device.drive + "LEQ\\")) {
-                                    string folderOver = device.drive + "LEQ\\";
-                                    files.AddRange(Directory.GetFiles(folderOver, filter));
+                                    string folder = device.drive + "LEQ\\";
+                                    files.AddRange(Directory.GetFiles(folder, filter));
                                 }
 
                                 fileIndex = 0;
@@ -287,8 +287,8 @@ namespace SolvoZo.SMS.Error {
                                 // PEAK
                                 files.Clear();
                                 if (Directory.Exists(device.drive + "PEAK\\")) {
-                                    string folderOver = device.drive + "PEAK\\";
-                                    files.AddRange(Directory.GetFiles(folderOver, filter));
+                                    string folder = device.drive + "PEAK\\";
+                                    files.AddRange(Directory.GetFiles(folder, filter));
                                 }
 
                                 fileIndex = 0;
@@ -304,8 +304,8 @@ namespace SolvoZo.SMS.Error {
                                 stopwatchCompress.Restart();
                                 files.Clear();
                                 if (Directory.Exists(device.drive + "LEQPEAK\\")) {
-                                    string folderOver = device.drive + "LEQPEAK\\";
-                                    files.AddRange(Directory.GetFiles(folderOver, filter));
+                                    string folder = device.drive + "LEQPEAK\\";
+                                    files.AddRange(Directory.GetFiles(folder, filter));
                                 }
 
                                 fileIndex = 0;
@@ -321,8 +321,8 @@ namespace SolvoZo.SMS.Error {
                                 // OCT
                                 files.Clear();
                                 if (Directory.Exists(device.drive + "OCT\\")) {
-                                    string folderOver = device.drive + "OCT\\";
-                                    files.AddRange(Directory.GetFiles(folderOver, filter));
+                                    string folder = device.drive + "OCT\\";
+                                    files.AddRange(Directory.GetFiles(folder, filter));
                                 }
 
                                 fileIndex = 0;
@@ -353,15 +353,15 @@ namespace SolvoZo.SMS.Error {
                         try {
                             if (Directory.Exists(device.drive + "RECORD\\")) {
                                 List<string> files = new List<string>();
-                                string folderOver = device.drive + "RECORD\\";
+                                string folder = device.drive + "RECORD\\";
                                 if (includeEmpty)
                                     files.AddRange(
-                                        Directory.GetFiles(folderOver));
+                                        Directory.GetFiles(folder));
                                 else if (includeBlank)
-                                    files.AddRange(Directory.GetFiles(folderOver, "*.wav"));
+                                    files.AddRange(Directory.GetFiles(folder, "*.wav"));
                                 else {
-                                    files.AddRange(Directory.GetFiles(folderOver, "voice tag *.wav"));
-                                    files.AddRange(Directory.GetFiles(folderOver, "record *.wav"));
+                                    files.AddRange(Directory.GetFiles(folder, "voice tag *.wav"));
+                                    files.AddRange(Directory.GetFiles(folder, "record *.wav"));
                                 }
 
                                 int fileIndex = 0;
