@@ -24,10 +24,7 @@ namespace SolvoZo.SMS.Error
                 // IsNew is read from a private field through reflection. If that fails, a warning
                 // is logged and isNew stays true, so only the end time decides.
                 var field = typeof(SessionSummary).GetField("m_WrappedISessionSummary", BindingFlags.Instance | BindingFlags.NonPublic);
-                var wisses = field.GetValue(session);
-                var wisses2 = (ISessionSummary)wisses;
-                var wissesMember = wisses2.IsNew;
-                isNew = wissesMember;
+                isNew = ((ISessionSummary)field.GetValue(session)).IsNew;
             }
             catch (Exception ex)
             {
