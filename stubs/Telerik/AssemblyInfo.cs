@@ -1,5 +1,5 @@
 // Stand-in for Telerik UI for WPF (see README.md): maps the Telerik XAML namespace onto the
-// CLR namespaces of this stand-in. Files added later map their own namespaces beside these.
+// CLR namespaces of this stand-in.
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.telerik.com/2008/xaml/presentation", "Telerik.Windows.Controls")]
