@@ -86,26 +86,26 @@ namespace SolvoZo.Betta.GFData
 			// that runs past that size is still read in full.
 			while (stream.Position - startPosition < size)
 			{
-				ChunkHeader asdfChunkHeader = ReadChunkHeader(reader);
+				ChunkHeader subHeader = ReadChunkHeader(reader);
 
 				// Storing content
-				if (asdfChunkHeader.chunkName == "alma")
+				if (subHeader.chunkName == "alma")
 				{
-					AlmAChunk alma = ReadStruct<AlmAChunk>(reader, asdfChunkHeader);
+					AlmAChunk alma = ReadStruct<AlmAChunk>(reader, subHeader);
 					content.Add(alma);
 				}
-				else if (asdfChunkHeader.chunkName == "exca")
+				else if (subHeader.chunkName == "exca")
 				{
-					ExcAChunk exca = ReadStruct<ExcAChunk>(reader, asdfChunkHeader);
+					ExcAChunk exca = ReadStruct<ExcAChunk>(reader, subHeader);
 					content.Add(exca);
 				}
-				else if (asdfChunkHeader.chunkName == "dtra")
+				else if (subHeader.chunkName == "dtra")
 				{
-					DtrAChunk dtra = ReadStruct<DtrAChunk>(reader, asdfChunkHeader);
+					DtrAChunk dtra = ReadStruct<DtrAChunk>(reader, subHeader);
 					content.Add(dtra);
 				}
                 else
-                    throw new IOException("Invalid file format, unknown chunk: " + asdfChunkHeader.chunkName);
+                    throw new IOException("Invalid file format, unknown chunk: " + subHeader.chunkName);
 
 			}
 		}
