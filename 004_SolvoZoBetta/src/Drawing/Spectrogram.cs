@@ -1161,19 +1161,19 @@ namespace SolvoZo.Betta.Drawing
             double factor = DataEndTime.Subtract(DataStartTime).TotalSeconds / zoom;
             double delta = ViewWidth - factor;
 
-            double vsToMid = time.Subtract(ViewStartTime).TotalSeconds;
-            double mindToVe = ViewEndTime.Subtract(time).TotalSeconds;
-            if (vsToMid <= 0 || mindToVe <= 0)
+            double offsetLeft = time.Subtract(ViewStartTime).TotalSeconds;
+            double offsetRight = ViewEndTime.Subtract(time).TotalSeconds;
+            if (offsetLeft <= 0 || offsetRight <= 0)
             {
-                vsToMid = 1;
-                mindToVe = 1;
+                offsetLeft = 1;
+                offsetRight = 1;
             }
 
-            double dsVStoDsMst = ViewStartTime.Subtract(DataStartTime).TotalSeconds;
-            double dsVEtoDsMst = ViewEndTime.Subtract(DataStartTime).TotalSeconds;
+            double startTimeSeconds = ViewStartTime.Subtract(DataStartTime).TotalSeconds;
+            double endTimeSeconds = ViewEndTime.Subtract(DataStartTime).TotalSeconds;
 
-            DateTime s = DataStartTime.AddSeconds(dsVStoDsMst + delta * (vsToMid / (vsToMid + mindToVe)));
-            DateTime e = DataStartTime.AddSeconds(dsVEtoDsMst - delta * (mindToVe / (vsToMid + mindToVe)));
+            DateTime s = DataStartTime.AddSeconds(startTimeSeconds + delta * (offsetLeft / (offsetLeft + offsetRight)));
+            DateTime e = DataStartTime.AddSeconds(endTimeSeconds - delta * (offsetRight / (offsetLeft + offsetRight)));
 
 
             // A window that would extend past either end of the data is moved back inside the
