@@ -587,21 +587,21 @@ namespace SolvoZo.Betta
             // The summary is only filled in for instruments already registered in downloadSummary.
             if (downloadSummary != null && downloadSummary.ContainsKey(i.UniqueIdentifier))
             {
-                string test = "ErrorDownloadingMeasurements";
+                string outcome = "ErrorDownloadingMeasurements";
                 if (e.Successful)
                 {
                     if (e.Measurements.Count > 0)
                     {
                         // The count follows a semicolon so it can be split off the key, for
                         // example "MeasurementsDownloaded;12".
-                        test = "MeasurementsDownloaded;"+e.Measurements.Count.ToString();
+                        outcome = "MeasurementsDownloaded;"+e.Measurements.Count.ToString();
                     }
                     else
                     {
-                        test = "NoMeasurementsFound";
+                        outcome = "NoMeasurementsFound";
                     }
                 }
-                downloadSummary[i.UniqueIdentifier].Add(e.MeasurementType+" - "+test);
+                downloadSummary[i.UniqueIdentifier].Add(e.MeasurementType+" - "+outcome);
             }
 
             
