@@ -916,8 +916,7 @@ public class SnippetGraph : IDisposable
                 Draw(canvas);
 
                 var memoryStream = new MemoryStream();
-                // SKIP is reused here as the encoder quality (100).
-                bitmap.Encode(memoryStream, format, SKIP);
+                bitmap.Encode(memoryStream, format, 100);
 
                 return memoryStream;
             }
