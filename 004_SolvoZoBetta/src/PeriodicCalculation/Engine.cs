@@ -668,7 +668,7 @@ namespace SolvoZo.Betta.PeriodicCalculation
                 {
                     if (totalLength - i > periodSize)
                     {
-                        periods.Add((int)periodSize);
+                        periods.Add(periodSize);
                     }
                     else
                     {
