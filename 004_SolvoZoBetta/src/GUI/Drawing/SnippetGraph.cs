@@ -499,9 +499,9 @@ public class SnippetGraph : IDisposable
                 if (yBottom > GraphAreaBottom-5)
                     yBottom = GraphAreaBottom-5;
 
-                topPoints[i] = new SKPoint((float)x, (float)yTop);
+                topPoints[i] = new SKPoint(x, yTop);
                 
-                bottomPoints[data.Length - 1 - i] = new SKPoint((float)x , (float)yBottom);
+                bottomPoints[data.Length - 1 - i] = new SKPoint(x, yBottom);
             }
         }
         catch (OverflowException)
