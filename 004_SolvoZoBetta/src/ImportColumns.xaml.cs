@@ -144,10 +144,7 @@ namespace SolvoZo.Betta
                                     {
                                         if (listBox.Name == "penguin" + j.ToString())
                                         {
-                                            var selectedListBox = listBox as ListBox;
-                                            if (selectedListBox == null) break;
-
-                                            selectedListBox.Items.Add(data[i][j]);
+                                            listBox.Items.Add(data[i][j]);
                                             break;
                                         }
                                     }
