@@ -385,8 +385,7 @@ public class DBConnection : IDisposable
             {
                 lastException = e;
             }
-            int num = i;
-            i = num + 1;
+            i++;
         }
         if (lastException != null)
         {
