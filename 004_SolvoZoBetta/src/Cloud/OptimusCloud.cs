@@ -554,8 +554,7 @@ namespace SolvoZo.Betta.Cloud {
             // The share payload is JSON, gzip-compressed, Base64-encoded and then URL-escaped.
             // GetSharedFiles undoes these steps in the reverse order.
             var query = Convert.ToBase64String(GZipStream.CompressString(JsonConvert.SerializeObject(jObj)));
-            var url = new Uri(WEBSITE_URL + "/share/" + Uri.EscapeDataString(query));
-            return url;
+            return new Uri(WEBSITE_URL + "/share/" + Uri.EscapeDataString(query));
         }
 
         /// <summary>

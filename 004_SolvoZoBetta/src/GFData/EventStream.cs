@@ -167,8 +167,7 @@ namespace SolvoZo.Betta.GFData
                 timeHistory.Add(System.BitConverter.ToInt16(bytes, i));
             }
 
-            var eth = new EthAChunk {Values = timeHistory.ToArray()};
-            return eth;
+            return new EthAChunk {Values = timeHistory.ToArray()};
         }
 
 		#endregion

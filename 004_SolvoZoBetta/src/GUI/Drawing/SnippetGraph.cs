@@ -63,9 +63,7 @@ public class SnippetGraph : IDisposable
     {
         get
         {
-            var result = ViewEndTime.Subtract(ViewStartTime).TotalSeconds;
-
-            return result;
+            return ViewEndTime.Subtract(ViewStartTime).TotalSeconds;
         }
     }
 
