@@ -857,9 +857,9 @@ namespace SolvoZo.Betta
                         // A decoded value of 1000 or more carries an overload flag in the
                         // thousands. The level is the remainder, so 1085.3 becomes 85.3 and opens
                         // an overload marker.
-                        if (value >= 1000)
+                        if (value >= Converter.OVERLOAD_INDICATOR_VALUE)
                         {
-                            value %= 1000;
+                            value %= Converter.OVERLOAD_INDICATOR_VALUE;
 
                             // After the flag is stripped, the level must still lie between 10 and
                             // 150. Throwing ConversionException here sends it down the same

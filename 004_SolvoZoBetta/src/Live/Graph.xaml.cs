@@ -194,9 +194,9 @@ namespace SolvoZo.Betta.Live
                 // A value of 1000 or more carries an overload flag added to the level; the
                 // remainder modulo 1000, rounded to 0.1, is the level. For example 1085.37 gives
                 // 85.4 and marks overload.
-                if (dat[i] >= 1000)
+                if (dat[i] >= Extra.Converter.OVERLOAD_INDICATOR_VALUE)
                 {
-                    dat[i] = Convert.ToSingle(Math.Round(dat[i] % 1000, 1));
+                    dat[i] = Convert.ToSingle(Math.Round(dat[i] % Extra.Converter.OVERLOAD_INDICATOR_VALUE, 1));
                     this.overload = true;
                 }
             }
