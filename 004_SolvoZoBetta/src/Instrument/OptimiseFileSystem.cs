@@ -463,7 +463,7 @@ namespace SolvoZo.Betta.Instrument
 
 					// Example: userFileSize 29 KB gives 58 sectors + 4 flush = 62, rounded up to 2
 					// clusters of 32 sectors = 32 KB.
-					PSize = (ushort) (Math.Ceiling((double) (((userFileSize * BYTES_PER_KB / BYTES_PER_SECTOR) + flush) / 32f)) * 32 * 512 / 1024);
+					PSize = (ushort) (Math.Ceiling((double) (((userFileSize * BYTES_PER_KB / BYTES_PER_SECTOR) + flush) / 32f)) * SECTORS_PER_CLUSTER * BYTES_PER_SECTOR / BYTES_PER_KB);
 
 					return PSize;
 				}
@@ -471,7 +471,7 @@ namespace SolvoZo.Betta.Instrument
 				flush = 2 + minWriteSizeInSectors + 2;
 				// Data sectors are rounded down to whole write blocks before the flush sectors are
 				// added; minWriteSizeInSectors of 0 would throw a DivideByZeroException here.
-				PSize = (ushort) (Math.Ceiling((double)(((userFileSize * BYTES_PER_KB / BYTES_PER_SECTOR / minWriteSizeInSectors * minWriteSizeInSectors) + flush) / 32f)) * 32 * 512 / 1024);
+				PSize = (ushort) (Math.Ceiling((double)(((userFileSize * BYTES_PER_KB / BYTES_PER_SECTOR / minWriteSizeInSectors * minWriteSizeInSectors) + flush) / 32f)) * SECTORS_PER_CLUSTER * BYTES_PER_SECTOR / BYTES_PER_KB);
 				return PSize;
 			}
 
@@ -480,7 +480,7 @@ namespace SolvoZo.Betta.Instrument
 				float flushedPages = ((userFileSize * BYTES_PER_KB) / BYTES_PER_SECTOR) + (headerSize / BYTES_PER_SECTOR) + 1;
 				// BYTES_PER_SECTOR / 16 is 32, the sectors per cluster, so this rounds up to whole
 				// clusters as in the other branches.
-				PSize = (ushort) (Math.Ceiling(flushedPages / (BYTES_PER_SECTOR / 16)) * 32 * 512 / 1024);
+				PSize = (ushort) (Math.Ceiling(flushedPages / (BYTES_PER_SECTOR / 16)) * SECTORS_PER_CLUSTER * BYTES_PER_SECTOR / BYTES_PER_KB);
 				return PSize;
 			}
 
