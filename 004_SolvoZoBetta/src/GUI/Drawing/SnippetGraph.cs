@@ -903,7 +903,7 @@ public class SnippetGraph : IDisposable
     {
         // Renders at 300 dpi relative to the 96 dpi layout: a 400x300 graph becomes a 1250x937
         // bitmap.
-        var scale = 300f / 96f;
+        var scale = 300f / DEFAULT_RESOLUTION;
 
         using (var bitmap = new SKBitmap((int) (Width * scale), (int) (Height * scale), false))
         {
