@@ -144,7 +144,7 @@ namespace SolvoZo.Betta.Drawing
                 if (LinkCloseBlocks)
                 {
                     sourceData.RemoveOverlaps();
-                    sourceData.FillGaps(5);
+                    sourceData.FillGaps(Graph.MAX_BLOCK_GAP);
                 }
 
                 // Any series type other than "ThirdOctave" is drawn with the 10-band octave
