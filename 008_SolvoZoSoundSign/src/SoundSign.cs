@@ -238,7 +238,7 @@ namespace SolvoZo.SoundSign
 					// trigger level, in that order, as written when downloading.
 					string[] parts = sr.ReadLine().Split(csvSeparator);
 					DateTime start = DateTime.Parse(parts[2]);
-					int samplesPerSecond = int.Parse(parts[3]);
+					int intervalSeconds = int.Parse(parts[3]);
 					float triggerLevel = float.Parse(parts[4]);
 					sr.ReadLine();
 
@@ -289,7 +289,7 @@ namespace SolvoZo.SoundSign
 						data.Add(level);
 					}
 					TimeHistorySeries series = new TimeHistorySeries(Language.LASdB, GraphLineStyle.SolidLine, 2f, System.Drawing.Color.DarkBlue, GraphApproximationType.Leq, GraphRecalculationType.Leq, null);
-					series.AddBlock(start, 1.0 / samplesPerSecond, data);
+					series.AddBlock(start, 1.0 / intervalSeconds, data);
 					graph.Clear();
 					graph.Series.Add(series);
 					graph.Annotations.Clear();
