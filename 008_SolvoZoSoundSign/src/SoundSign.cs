@@ -244,37 +244,37 @@ namespace SolvoZo.SoundSign
 
 					// Location
 					sr.ReadLine();
-					string notes = sr.ReadLine();
+					string quoted = sr.ReadLine();
 					// A quoted field may span several lines and ends at the first line ending in a
 					// quote after the opening one. The KeyPress handlers block quote characters so a
 					// user cannot end the field early.
-					while (notes.Length < 2 || !notes.EndsWith('\"'))
+					while (quoted.Length < 2 || !quoted.EndsWith('\"'))
 					{
 						string line = sr.ReadLine();
 						if (line == null)
 						{
 							throw new FormatException();
 						}
-						notes = notes + Environment.NewLine + line;
+						quoted = quoted + Environment.NewLine + line;
 					}
 					// This strips the surrounding quotes. An empty field is written as two quotes,
 					// which gives an empty string here.
-					txtLocation.Text = notes.Substring(1, notes.Length - 2);
+					txtLocation.Text = quoted.Substring(1, quoted.Length - 2);
 					sr.ReadLine();
 
 					// Notes
 					sr.ReadLine();
-					notes = sr.ReadLine();
-					while (notes.Length < 2 || !notes.EndsWith('\"'))
+					quoted = sr.ReadLine();
+					while (quoted.Length < 2 || !quoted.EndsWith('\"'))
 					{
 						string line = sr.ReadLine();
 						if (line == null)
 						{
 							throw new FormatException();
 						}
-						notes = notes + Environment.NewLine + line;
+						quoted = quoted + Environment.NewLine + line;
 					}
-					txtNotes.Text = notes.Substring(1, notes.Length - 2);
+					txtNotes.Text = quoted.Substring(1, quoted.Length - 2);
 					sr.ReadLine();
 
 					// Data
