@@ -814,13 +814,13 @@ namespace SolvoZo.Betta.GUI.Drawing
             else if (e.MiddleButton == MouseButtonState.Pressed && mousePan)
             {
                 // pan.
-                double valueOne = lastMousePosition.X * dpi.DpiScaleX - graph.GraphAreaLeft;
-                double valueTwo = mousePosition.X * dpi.DpiScaleX - graph.GraphAreaLeft;
-                double x = valueOne * graph.SamplesPerPixel;
-                double x1 = valueTwo * graph.SamplesPerPixel;
-                double newPan = x - x1;
+                double oldX = lastMousePosition.X * dpi.DpiScaleX - graph.GraphAreaLeft;
+                double newX = mousePosition.X * dpi.DpiScaleX - graph.GraphAreaLeft;
+                double oldSample = oldX * graph.SamplesPerPixel;
+                double newSample = newX * graph.SamplesPerPixel;
+                double change = oldSample - newSample;
 
-                Pan += newPan;
+                Pan += change;
             }
 
             lastMousePosition = mousePosition;
