@@ -1063,10 +1063,10 @@ namespace SolvoZo.Betta.GUI.Drawing
             {
                 play.Dispatcher.Invoke(() =>
                 {
-                    float samplesPerPixel = graphAreaWidth / (float)viewWidth;
+                    float pixelsPerSecond = graphAreaWidth / (float)viewWidth;
                     double viewStart = viewStartTime.Subtract(dataStartTime).TotalSeconds;
                     double viewPlay = playMarker.Subtract(dataStartTime).TotalSeconds;
-                    play.Margin = new Thickness((graphAreaLeft + (viewPlay - viewStart) * samplesPerPixel) / dpi.DpiScaleX, graphAreaTop / dpi.DpiScaleY, 0, 0);
+                    play.Margin = new Thickness((graphAreaLeft + (viewPlay - viewStart) * pixelsPerSecond) / dpi.DpiScaleX, graphAreaTop / dpi.DpiScaleY, 0, 0);
                     play.Height = graphAreaHeight / dpi.DpiScaleY;
                     play.Visibility = Visibility.Visible;
                 });
