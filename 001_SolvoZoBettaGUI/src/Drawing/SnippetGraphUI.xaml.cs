@@ -60,13 +60,13 @@ namespace SolvoZo.Betta.GUI.Drawing
 
             try
             {
-                Image showQualityDown = new Image
+                Image downloadImage = new Image
                 {
                     Width = 24,
                     Height = 24,
                     Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(GUILibrary.Resources.ImageManager.GetPath("download"))),
                 };
-                btnDownload.Content = showQualityDown;
+                btnDownload.Content = downloadImage;
             }
             catch (System.IO.DirectoryNotFoundException) { }
 
