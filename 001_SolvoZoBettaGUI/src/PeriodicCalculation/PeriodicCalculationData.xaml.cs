@@ -211,19 +211,19 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                     else if (type.StartsWith("Lavg"))
                     {
                         var integ = measurements[0].Integrators;
-                        bool same = false;
-                        // Despite its name, `same` becomes true as soon as any measurement's
-                        // integrators differ from the first one's. Lavg types are listed only when
-                        // every measurement has an identical integrator sequence.
+                        bool differs = false;
+                        // `differs` becomes true as soon as any measurement's integrators differ
+                        // from the first one's. Lavg types are listed only when every measurement
+                        // has an identical integrator sequence.
                         foreach ( var me in measurements)
                         {
                             if (!(me.Integrators.SequenceEqual(integ)))
                             {
-                                 same = true;
+                                 differs = true;
                                  break;
                             }
                         }
-                        if (!same)
+                        if (!differs)
                             lavg.Items.Add(type);
                     }    
                     else if (type.EndsWith("eqI"))
