@@ -367,11 +367,11 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         /// </summary>
         private void RadTimePicker_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var grid = (RadTimePicker)sender;
-            var row = (FixedTimesPeriods)grid.DataContext;
+            var picker = (RadTimePicker)sender;
+            var row = (FixedTimesPeriods)picker.DataContext;
             if (row != null)
             {
-                grid.SelectedTime = row.Times;
+                picker.SelectedTime = row.Times;
             }
             
             UpdateDataFixedTimes();
@@ -379,11 +379,11 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
 
         private void RadTimePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var grid = (RadTimePicker)sender;
-            var row = (FixedTimesPeriods)grid.DataContext;
-            if (row != null && grid.SelectedTime != null)
+            var picker = (RadTimePicker)sender;
+            var row = (FixedTimesPeriods)picker.DataContext;
+            if (row != null && picker.SelectedTime != null)
             {
-                row.Times = grid.SelectedTime.Value;
+                row.Times = picker.SelectedTime.Value;
             }
 
             UpdateDataFixedTimes();
@@ -395,9 +395,9 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         /// </summary>
         private void RadTimePicker_Initialized(object sender, EventArgs e)
         {
-            var grid = (RadTimePicker)sender;
-            var row = (FixedTimesPeriods)grid.DataContext;
-            grid.SelectedTime = row.Times;
+            var picker = (RadTimePicker)sender;
+            var row = (FixedTimesPeriods)picker.DataContext;
+            picker.SelectedTime = row.Times;
         }
     }
 }
