@@ -309,14 +309,14 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
         private void btnRemoveFixedTime_Click(object sender, RoutedEventArgs e)
         {
             var b = (Button)sender;
-            var ee = b.DataContext;
+            var item = b.DataContext;
             var grid = b.ParentOfType<RadGridView>();
             // Any row being edited is committed before the removal, so the edit does not act on a
             // row that has already been removed.
             if (grid.RowInEditMode != null) grid.RowInEditMode.CommitEdit();
 
             grdFixedTimes.CanUserInsertRows = true;
-            grdFixedTimes.Items.Remove(ee);
+            grdFixedTimes.Items.Remove(item);
 
             UpdateDataFixedTimes();
         }
