@@ -116,11 +116,11 @@ namespace SolvoZo.Betta.GUI.Instrument
                         {
                             this.bw.ReportProgress(0, string.Format(Goldfish.Languages.Language.ReadingAuditStore, item.Name));
 
-                            DateTime? dateTime = null;
-                            DateTime? dateTime2 = null;
-                            bool flag = false;
-                            // If the settings cannot be parsed, flag stays false and nothing is
-                            // downloaded.
+                            DateTime? startDate = null;
+                            DateTime? endDate = null;
+                            bool auditStoreSupported = false;
+                            // If the settings cannot be parsed, auditStoreSupported stays false and
+                            // nothing is downloaded.
                             try
                             {
                                 SettingsStream stream = new SettingsStream(new MemoryStream(Extra.Converter.HexToBytes(item.GetSettings("setting")), false));
@@ -128,18 +128,18 @@ namespace SolvoZo.Betta.GUI.Instrument
                                 {
                                     CapAChunk cap = (CapAChunk)stream.Chunks["cap"];
                                     // Both the AuditStore and LdEq capabilities are required.
-                                    flag = cap.basic.HasFlag(CapBasicModes.AuditStore) && cap.basic.HasFlag(CapBasicModes.LdEq);
+                                    auditStoreSupported = cap.basic.HasFlag(CapBasicModes.AuditStore) && cap.basic.HasFlag(CapBasicModes.LdEq);
                                     // Date limits apply only outside CustomCalculation. A year of
                                     // 1970 counts as unset and leaves that bound null.
                                     if (this.system != NoiseSystem.CustomCalculation)
                                     {
                                         if (cap.AuditStoreStartDate.Year != 1970)
                                         {
-                                            dateTime = cap.AuditStoreStartDate;
+                                            startDate = cap.AuditStoreStartDate;
                                         }
                                         if (cap.AuditStoreEndDate.Year != 1970)
                                         {
-                                            dateTime2 = cap.AuditStoreEndDate;
+                                            endDate = cap.AuditStoreEndDate;
                                         }
                                     }
                                 }
@@ -148,10 +148,10 @@ namespace SolvoZo.Betta.GUI.Instrument
                             {
                             }
 
-                            if (flag == true)
+                            if (auditStoreSupported == true)
                             {
-                                AuditStore a = new AuditStore(item.Connection.ConnectionInfo.DeviceName + "AUDIT", this.core);
-                                a.Read().GetAwaiter().GetResult();
+                                AuditStore auditStore = new AuditStore(item.Connection.ConnectionInfo.DeviceName + "AUDIT", this.core);
+                                auditStore.Read().GetAwaiter().GetResult();
 
                                 // Cancellation is checked only after Read completes. break leaves
                                 // the loop without storing.
@@ -165,7 +165,7 @@ namespace SolvoZo.Betta.GUI.Instrument
                                 // into its cancellation.
                                 var cancel = new System.Threading.CancellationTokenSource();
                                 using (new System.Threading.Timer(_ => { if (this.bw.CancellationPending) cancel.Cancel(); }, null, 0, 200))
-                                    a.Store(dateTime, dateTime2, cancel.Token).GetAwaiter().GetResult();
+                                    auditStore.Store(startDate, endDate, cancel.Token).GetAwaiter().GetResult();
                             }
                         }
                         catch (IOException)
