@@ -440,7 +440,7 @@ namespace SolvoZo.Betta.GUI
 
                     // This tracks the next exportData row that this series has not yet filled. It
                     // starts at 1 to skip the header.
-                    int columnIndex = 1;
+                    int nextRow = 1;
                     foreach (var block in ths.FindBlocks(start, end))
                     {
                         if (block.HasData)
@@ -451,14 +451,14 @@ namespace SolvoZo.Betta.GUI
                             // Left pad
                             if (rowCollection.ContainsKey(block.StartTime))
                             {
-                                int targetColumn = 1 + rowCollection[block.StartTime];
-                                for (int c = columnIndex; c < targetColumn; c++)
+                                int targetRow = 1 + rowCollection[block.StartTime];
+                                for (int c = nextRow; c < targetRow; c++)
                                 {
                                     exportData[c].Add("");
                                     currentCount++;
                                     progress?.Invoke(min + ((double)currentCount / totalCount) * 100 * range);
                                 }
-                                columnIndex = targetColumn;
+                                nextRow = targetRow;
                             }
 
                             // Inside
@@ -472,20 +472,20 @@ namespace SolvoZo.Betta.GUI
 
                                 if (rowCollection.ContainsKey(date))
                                 {
-                                    int targetColumn = 1 + rowCollection[date];
-                                    exportData[targetColumn].Add(samples[i].ToString());
+                                    int targetRow = 1 + rowCollection[date];
+                                    exportData[targetRow].Add(samples[i].ToString());
                                     currentCount++;
                                     progress?.Invoke(min + ((double)currentCount / totalCount) * 100 * range);
                                 }
                             }
 
                             // Advance past the rows this block's samples occupy.
-                            columnIndex += sampleCount;
+                            nextRow += sampleCount;
                         }
                     }
 
                     // Right pad
-                    for (int c = columnIndex; c < exportData.Count; c++)
+                    for (int c = nextRow; c < exportData.Count; c++)
                     {
                         exportData[c].Add("");
                         currentCount++;
