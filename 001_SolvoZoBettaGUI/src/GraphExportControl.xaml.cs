@@ -336,8 +336,8 @@ namespace SolvoZo.Betta.GUI
                             // keeps the dates list continuous between blocks.
                             if (prevStartDate < block.StartTime)
                             {
-                                int a = (int)(block.StartTime.Subtract(prevStartDate)).TotalSeconds;
-                                for (int i = 0; i < a; i++)
+                                int gapSeconds = (int)(block.StartTime.Subtract(prevStartDate)).TotalSeconds;
+                                for (int i = 0; i < gapSeconds; i++)
                                 {
                                     DateTime current = prevStartDate;
                                     dates.Add(current);
