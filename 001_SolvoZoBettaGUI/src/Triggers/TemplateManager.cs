@@ -114,36 +114,36 @@ namespace SolvoZo.Betta.GUI.Triggers
         /// Returns null for an unused slot without advancing ruleIndex, so unused slots own no
         /// rules in the shared list.
         /// </summary>
-        private static TriggerTemplate LoadTrigger(ETAChunk at, List<TriggerRule> rules, ref int ruleIndex)
+        private static TriggerTemplate LoadTrigger(ETAChunk chunk, List<TriggerRule> rules, ref int ruleIndex)
         {
-            if (at.IsInUse)
+            if (chunk.IsInUse)
             {
                 TriggerTemplate trigger = new TriggerTemplate();
-                trigger.Name = at.Name;
-                trigger.IsEnabled = at.Enabled;
-                trigger.MaxEventPerTimer = at.MaxEventPerTimer;
-                trigger.SustainTime = at.SustainDuration;
-                trigger.Tolerance = at.Tolerance;
+                trigger.Name = chunk.Name;
+                trigger.IsEnabled = chunk.Enabled;
+                trigger.MaxEventPerTimer = chunk.MaxEventPerTimer;
+                trigger.SustainTime = chunk.SustainDuration;
+                trigger.Tolerance = chunk.Tolerance;
                 // Version A chunks carry no marker flag, so the marker action is always on for
                 // them; version B turns it off below.
                 trigger.ActionMarker = true;
-                trigger.ActionAudio = at.RecordAudio;
-                trigger.ActionSMS = at.SendSMS;
-                trigger.ActionEmail = at.SendEmail;
-                trigger.ActionIOLine = at.ToggleIOLine;
+                trigger.ActionAudio = chunk.RecordAudio;
+                trigger.ActionSMS = chunk.SendSMS;
+                trigger.ActionEmail = chunk.SendEmail;
+                trigger.ActionIOLine = chunk.ToggleIOLine;
 
-                if (at is ETBChunk)
+                if (chunk is ETBChunk)
                 {
-                    ETBChunk etb = (ETBChunk)at;
+                    ETBChunk etb = (ETBChunk)chunk;
                     trigger.IsVersionB = true;
-                    trigger.ActionEvent = at.RecordEvent;
+                    trigger.ActionEvent = chunk.RecordEvent;
                     trigger.ReportValues = etb.SendReport;
                     trigger.Type = etb.Type;
 
                     trigger.ActionMarker = false;
                 }
 
-                for (int r = 0; r < at.RuleCount; r++)
+                for (int r = 0; r < chunk.RuleCount; r++)
                 {
                     // Throws ArgumentOutOfRangeException if the headers claim more rules than
                     // "tgr" holds.
@@ -315,30 +315,30 @@ namespace SolvoZo.Betta.GUI.Triggers
         }
 
         // Access is managed by caller (SaveToSettings) to abstract access to a GFData.SettingsStream
-        private static ETAChunk SaveTrigger(ETAChunk at, TriggerTemplate et)
+        private static ETAChunk SaveTrigger(ETAChunk chunk, TriggerTemplate template)
         {
             // Marker rule is not stored in the trigger chunk
-            at.Name = et.Name;
-            at.Enabled = et.IsEnabled;
-            at.MaxEventPerTimer = (ushort)et.MaxEventPerTimer;
-            at.SustainDuration = (ushort)et.SustainTime;
-            at.Tolerance = (ushort)et.Tolerance;
-            at.RuleCount = (ushort)et.TemplateRulesCollection.Count;
+            chunk.Name = template.Name;
+            chunk.Enabled = template.IsEnabled;
+            chunk.MaxEventPerTimer = (ushort)template.MaxEventPerTimer;
+            chunk.SustainDuration = (ushort)template.SustainTime;
+            chunk.Tolerance = (ushort)template.Tolerance;
+            chunk.RuleCount = (ushort)template.TemplateRulesCollection.Count;
 
-            at.RecordAudio = (bool)et.ActionAudio;
-            at.SendSMS = (bool)et.ActionSMS;
-            at.SendEmail = (bool)et.ActionEmail;
-            at.ToggleIOLine = (bool)et.ActionIOLine;
+            chunk.RecordAudio = (bool)template.ActionAudio;
+            chunk.SendSMS = (bool)template.ActionSMS;
+            chunk.SendEmail = (bool)template.ActionEmail;
+            chunk.ToggleIOLine = (bool)template.ActionIOLine;
 
-            if (at is ETBChunk)
+            if (chunk is ETBChunk)
             {
-                ETBChunk etb = (ETBChunk)at;
-                at.RecordEvent = et.ActionEvent;
-                etb.SendReport = et.ReportValues;
-                etb.Type = et.Type;
+                ETBChunk etb = (ETBChunk)chunk;
+                chunk.RecordEvent = template.ActionEvent;
+                etb.SendReport = template.ReportValues;
+                etb.Type = template.Type;
             }
 
-            return at;
+            return chunk;
         }
 
         /// <summary>
