@@ -325,10 +325,10 @@ namespace SolvoZo.Betta.GUI.Triggers
             chunk.Tolerance = (ushort)template.Tolerance;
             chunk.RuleCount = (ushort)template.TemplateRulesCollection.Count;
 
-            chunk.RecordAudio = (bool)template.ActionAudio;
-            chunk.SendSMS = (bool)template.ActionSMS;
-            chunk.SendEmail = (bool)template.ActionEmail;
-            chunk.ToggleIOLine = (bool)template.ActionIOLine;
+            chunk.RecordAudio = template.ActionAudio;
+            chunk.SendSMS = template.ActionSMS;
+            chunk.SendEmail = template.ActionEmail;
+            chunk.ToggleIOLine = template.ActionIOLine;
 
             if (chunk is ETBChunk)
             {
