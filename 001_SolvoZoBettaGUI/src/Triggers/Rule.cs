@@ -110,12 +110,12 @@ namespace SolvoZo.Betta.GUI.Triggers
 
                         if (type.ToString().StartsWith("OCT_"))
                         {
-                            return (string) Language._11Octave;
+                            return Language._11Octave;
                         }
 
                         if (type.ToString().StartsWith("OCT3_"))
                         {
-                            return (string)Language._13Octave;
+                            return Language._13Octave;
                         }
 
                         if (type.ToString() == "LAE")
