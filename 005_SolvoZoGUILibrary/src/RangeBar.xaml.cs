@@ -118,12 +118,12 @@ namespace SolvoZo.GUILibrary
                 //change what we show when the Start pixle value changes
                 System.Windows.Thickness margin = this.range.Margin;
                 // Example: Start 20, range 100, width 200 gives a left margin of 40.
-                margin.Left = ((double)this.Start - this.Minimum) / range * this.ActualWidth;
+                margin.Left = (this.Start - this.Minimum) / range * this.ActualWidth;
                 this.range.Margin = margin;
                 //change what we show when the End pixle value changes
                 margin = this.range.Margin;
                 // Example: End 80, range 100, width 200 gives a right margin of 200 - 160 = 40.
-                margin.Right = this.ActualWidth - (((double)this.End - this.Minimum) / range * this.ActualWidth);
+                margin.Right = this.ActualWidth - ((this.End - this.Minimum) / range * this.ActualWidth);
                 this.range.Margin = margin;
             }
             catch (ArgumentException)
