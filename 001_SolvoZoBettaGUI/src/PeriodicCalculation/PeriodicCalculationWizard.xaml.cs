@@ -314,7 +314,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                 XmlSerializer writer = new XmlSerializer(typeof(PCWXML));
                 if (fraPages.Content == pages[0])
                 {
-                    var fd = GUILibrary.Helper.FileDialogHelper.CreateOpenFileDialog((DependencyObject)this, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "xml", "XML Files (*.xml)|*.xml", 1, "", false);
+                    var fd = GUILibrary.Helper.FileDialogHelper.CreateOpenFileDialog(this, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "xml", "XML Files (*.xml)|*.xml", 1, "", false);
                     fd.ShowDialog();
                     if (fd.DialogResult == true)
                     {
@@ -372,7 +372,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                 }
                 else if (fraPages.Content == pages[3])
                 {
-                    var fd = GUILibrary.Helper.FileDialogHelper.CreateSaveFileDialog((DependencyObject)this, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "xml", "XML Files (*.xml)|*.xml", 1, "");
+                    var fd = GUILibrary.Helper.FileDialogHelper.CreateSaveFileDialog(this, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "xml", "XML Files (*.xml)|*.xml", 1, "");
                     fd.ShowDialog();
                     if (fd.DialogResult == true)
                     {
