@@ -628,14 +628,14 @@ namespace SolvoZo.Betta.GUI
 
         private void RefreshScheduleView()
         {
-            bool at = switching;
+            bool wasSwitching = switching;
             switching = true;
             // The source is cleared and then set to a fresh array so the schedule view redraws
             // edited times. Setting switching suppresses the selection event this raises.
             scheduleview.AppointmentsSource = null;
             scheduleview.AppointmentsSource = appointments.ToArray();
             scheduleview.SelectedAppointment = (CalendarDayItem)cmbSlots.SelectedItem;
-            switching = at;
+            switching = wasSwitching;
             RefreshButtons();
         }
 
