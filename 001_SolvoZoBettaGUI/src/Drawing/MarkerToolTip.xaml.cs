@@ -76,16 +76,14 @@ namespace SolvoZo.Betta.GUI.Drawing
 					Width = 25
 				};
 
-				Line overallLine = line;
-
 				// Overall series are drawn dashed, to tell them apart from other series of the
 				// same colour.
 				if (sb is OverallSeries)
 				{
-					overallLine.StrokeDashArray.Add(2);
-					overallLine.StrokeDashArray.Add(1);
+					line.StrokeDashArray.Add(2);
+					line.StrokeDashArray.Add(1);
 				}
-				spValue.Children.Add(overallLine);
+				spValue.Children.Add(line);
 
 				ValueDisplay vd = new ValueDisplay() { ValueName = StringManager.GetString(av.Name) };
 				// NaN marks a missing reading; a blank unit keeps the row layout without a stray
