@@ -375,8 +375,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
             {
                 // The list holds boxed floats added in the constructor, so an unboxing cast to
                 // float is required here; a cast to double would throw.
-                var ln = (float)lstLns.SelectedItem;
-                calculation.Ln = ln;
+                calculation.Ln = (float)lstLns.SelectedItem;
 
                 expConfirm.IsEnabled = true;
                 expConfirm.IsExpanded = true;
@@ -774,8 +773,7 @@ namespace SolvoZo.Betta.GUI.PeriodicCalculation
                 {
                     // The numeric box holds a double limited to the range 0–100. It is narrowed to
                     // float to match the values in lstLns.
-                    var ln = (float)numLn.Value.Value;
-                    calculation.Ln = ln;
+                    calculation.Ln = (float)numLn.Value.Value;
 
                     expConfirm.IsEnabled = true;
                     expConfirm.IsExpanded = true;
