@@ -125,9 +125,8 @@ namespace SolvoZo.SoundSign
                         byte[] ch = new byte[SI_MAX_DEVICE_STRLEN];
                         fixed (byte* pInt = ch)
                         {
-                            // Flag 1 is SI_RETURN_DESCRIPTION, so this fetches the description,
-                            // not the serial number.
-                            status = SI_GetProductString(s, pInt, 1);
+                            // This fetches the description, not the serial number.
+                            status = SI_GetProductString(s, pInt, SI_RETURN_DESCRIPTION);
                         }
                         // If one product string fails, that slot stays null while the others are
                         // still filled.
