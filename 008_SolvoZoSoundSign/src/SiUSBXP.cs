@@ -203,7 +203,7 @@ namespace SolvoZo.SoundSign
                     status = SI_Read(handle, pBuffer, count, ref bytesReceived, 0);
                 }
             }
-            if ((uint)status == 0)
+            if (status == Status.SI_SUCCESS)
             {
                 return bytesReceived;
             }
@@ -221,7 +221,7 @@ namespace SolvoZo.SoundSign
             {
                 status = SI_Write(handle, pBuffer, count, ref bytesSent, 0);
             }
-            if ((uint)status == 0)
+            if (status == Status.SI_SUCCESS)
             {
                 return bytesSent;
             }
