@@ -525,7 +525,7 @@ namespace SolvoZo.Betta.GUI.Drawing
                 for (int index = 0; index < showMarkers.Count; index++)
                 {
                     markerNumber++;
-                    Color colour = showMarkers[index].Colour; // BETTA-569: Put white background behind markers
+                    Color colour = showMarkers[index].Colour; // Put white background behind markers
                     Border border = new Border() { Width = 16, Height = 16, Background = Brushes.White, Child = new Border() { BorderThickness = new Thickness(1), Background = new SolidColorBrush(colour), BorderBrush = new SolidColorBrush(colour + colour) } }; ;
                     StringBuilder text = new StringBuilder();
                     text.Append(markerNumber);
@@ -991,7 +991,7 @@ namespace SolvoZo.Betta.GUI.Drawing
                         DateTime dt4 = this.graph.PositionToTime(this.graph.ViewStartTime, graphX - 2);
                         DateTime dt5 = this.graph.PositionToTime(this.graph.ViewStartTime, graphX + 2);
 
-                        foreach (var marker in this.Markers) // BETTA-192
+                        foreach (var marker in this.Markers)
                         {
                             if (marker.MarkerType == Marker.Type.Data || marker.MarkerType == Marker.Type.Other ||
                                 marker.MarkerType == Marker.Type.Event && this.ShowEventMarkers || marker.MarkerType == Marker.Type.User && this.ShowUserMarkers ||
