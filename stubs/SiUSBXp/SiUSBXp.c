@@ -1,8 +1,8 @@
 /*
  * Stand-in for SiUSBXp.dll, the USBXpress driver library through which 008 SoundSign
- * (008_SolvoZoSoundSign/src/SiUSBXP.cs) reaches its CR203 sound-level logger. It exports the
+ * (SolvoZoSoundSign/src/SiUSBXP.cs) reaches its CR203 sound-level logger. It exports the
  * seven SI_* calls that file imports, with its 32-bit handles and status codes, and emulates one
- * logger speaking the protocol written at the top of 008_SolvoZoSoundSign/src/CR203.cs.
+ * logger speaking the protocol written at the top of SolvoZoSoundSign/src/CR203.cs.
  * The logger is plugged in while the file SIUSBXP_LOGGER_FILE names exists. The file is the
  * logger's memory: the configuration record, then the stored levels (float32).
  * Build: cc -shared -fPIC -o stubs/SiUSBXp/bin/SiUSBXp.dll.so stubs/SiUSBXp/SiUSBXp.c

@@ -30,10 +30,10 @@ trap 'echo "uploaded:"; curl -s "$SMS_AZURE_URL?restype=container&comp=list&$SMS
 export SMS_UPDATE_SERVER=http://127.0.0.1:8000 SMS_PROGRAM_DATA="$run" XDG_DATA_HOME="$run/xdg"
 
 # SafeEar 1.0.0.0: its exe stands in with a script, its version is read from the .dll beside it.
-dotnet build 003_SolvoZoSMS -v q --nologo >/dev/null
+dotnet build SolvoZoSMS -v q --nologo >/dev/null
 sms="$run/Northwind Instruments/SMS"
 mkdir -p "$sms/Software" "$run/SafeEar" "$XDG_DATA_HOME/Loupe/SafeEar"
-cp 003_SolvoZoSMS/bin/Debug/net10.0/Loupe.dll "$run/SafeEar/SafeEar.dll"
+cp SolvoZoSMS/bin/Debug/net10.0/Loupe.dll "$run/SafeEar/SafeEar.dll"
 printf '#!/bin/sh\necho "SafeEar: scheduled jobs ($1) done"\n' >"$run/SafeEar/SafeEar.exe"
 chmod +x "$run/SafeEar/SafeEar.exe"
 cat >"$sms/Software/$(cat /proc/sys/kernel/random/uuid).xml" <<EOF
@@ -47,4 +47,4 @@ printf '{"Id":"%s","Product":"SafeEar","Application":"SafeEar","ProcessId":0,"St
 echo '{"Counter":720}' >"$sms/state.json"
 
 echo "SMS folder: $run; service log: $XDG_DATA_HOME/Loupe/CirrusSMS/*.glf"
-dotnet run --no-build --project 003_SolvoZoSMS
+dotnet run --no-build --project SolvoZoSMS
