@@ -49,21 +49,30 @@ public class BettaTimeHistoryTests
         var max = new Calculation { CalcType = CalculationType.Max, DataType = "LAeq" };
         var min = new Calculation { CalcType = CalculationType.Min, DataType = "LAeq" };
         var l90 = new Calculation { CalcType = CalculationType.Ln, DataType = "LAeq", Ln = 90 };
-        var calculations = new[] { leq, max, min, l90 };
+        var le = new Calculation { CalcType = CalculationType.LE, DataType = "LAeq" };
+        var calculations = new[] { leq, max, min, l90, le };
         var group = new MarkerGroup(DIGGER, new List<Marker> { DIGGER }, TimeSpan.FromSeconds(1), new List<AcousticValue>(), null) { Exclude = true };
 
         var engine = new Engine(new BettaTestCore());
         engine.Calculate(T0, T0, T0.AddSeconds(20), PeriodType.Repeat, TimeSpan.FromSeconds(10), null, MarkerUsage.Custom, false,
             new[] { group }, calculations, Series(), new[] { DIGGER });
         Assert.Equal(2, engine.Results.Length);
-        Assert.Equal(new[] { 60f, 60f, 60f, 60f }, calculations.Select(c => engine.Results[0].GetValue(c)));
+        Assert.Equal(new[] { 60f, 60f, 60f, 60f, 69f }, calculations.Select(c => engine.Results[0].GetValue(c)));
         Assert.Equal(TimeSpan.FromSeconds(8), engine.Results[0].Duration);
-        Assert.Equal(new[] { 55.4f, 59f, 50f, 51f }, calculations.Select(c => engine.Results[1].GetValue(c)));
+        Assert.Equal(new[] { 55.4f, 59f, 50f, 51f, 65.4f }, calculations.Select(c => engine.Results[1].GetValue(c)));
 
         // a single period over everything, markers unused
         engine.Calculate(T0, T0, T0.AddSeconds(20), PeriodType.Single, TimeSpan.Zero, null, MarkerUsage.Default, false,
             null, calculations, Series(), new[] { DIGGER });
-        Assert.Equal(new[] { 70.2f, 80f, 50f, 52f }, calculations.Select(c => engine.Results.Single().GetValue(c)));
+        Assert.Equal(new[] { 70.2f, 80f, 50f, 52f, 83.3f }, calculations.Select(c => engine.Results.Single().GetValue(c)));
+
+        // from the middle of a block to the end of the next, 5 s later: the gap takes the last level
+        var blocks = new TimeHistorySeries("LAeq", GraphLineStyle.Stepped, 1, System.Drawing.Color.DarkBlue, GraphApproximationType.Both, GraphRecalculationType.Leq, null);
+        blocks.AddBlock(T0, 1, Enumerable.Repeat(60f, 10).ToList());
+        blocks.AddBlock(T0.AddSeconds(15), 1, Enumerable.Repeat(70f, 10).ToList());
+        engine.Calculate(T0.AddSeconds(5), T0.AddSeconds(5), T0.AddSeconds(25), PeriodType.Single, TimeSpan.Zero, null, MarkerUsage.Default, false,
+            null, new[] { leq }, blocks, new Marker[0]);
+        Assert.Equal((67.4f, TimeSpan.FromSeconds(20)), (engine.Results.Single().GetValue(leq), engine.Results.Single().Duration));
     }
 
     [Fact]

@@ -197,6 +197,13 @@ namespace SolvoZo.Betta.PeriodicCalculation
                 DateTime currentEndTime = start;
                 int measurementPoint = -1;
 
+                // TaktMax windows need at least one sample per takt second, so storage rates
+                // below 1 per second are refused.
+                if (calc.CalcType == CalculationType.TaktMax && samplesPerSec < 1)
+                {
+                    throw new InvalidOperationException(Language.PCErrorTaktMaxTHRate);
+                }
+
                 CancellationTokenSource cts = new CancellationTokenSource();
                 // A background task removes complete periods while the measurements are still
                 // being read, which keeps the queue from holding the whole span.
@@ -259,8 +266,9 @@ namespace SolvoZo.Betta.PeriodicCalculation
                 cts.CancelAfter(500);
                 int currentPeriodIndex = await qTask;
 
-                // Anything the background task left behind, including a final partial period, is
-                // processed here on the calling thread.
+                // Anything the background task left behind, whole periods first and then a final
+                // partial period, is processed here on the calling thread.
+                ProcessQueue(queue, periods, false, samplesPerSec, calc, start, ref currentPeriodIndex, integrators);
                 ProcessQueue(queue, periods, true, samplesPerSec, calc, start, ref currentPeriodIndex, integrators);
 
                 for (int j = 0; j < results.Length; j++)
@@ -506,9 +514,9 @@ namespace SolvoZo.Betta.PeriodicCalculation
                         }
                     }
                 }
-                // currentEndTime moves by the full block length, including samples skipped before
-                // startPoint, so gap filling compares against real time.
-                currentEndTime = currentEndTime.AddSeconds(thData.Count / samplesPerSec);
+                // currentEndTime moves by the samples queued from this block only; samples before
+                // startPoint lie before start, where currentEndTime began.
+                currentEndTime = currentEndTime.AddSeconds(Math.Min(thData.Count, Math.Max(0, point + 1 - startPoint)) / samplesPerSec);
             }
             else
             {
@@ -1033,8 +1041,8 @@ namespace SolvoZo.Betta.PeriodicCalculation
                             while (currentPeriodIndex < results.Length && point < blockValues.Length && periods[currentPeriodIndex] <= blockValues.Length - point)
                             {
                                 // valsInATakt is zero when TaktMaxTime × rate is below 1, which
-                                // makes the modulo below fail. Calculate only rejects rates under
-                                // 1 for TaktMax in the block-based overload.
+                                // makes the modulo below fail. Both Calculate overloads reject
+                                // rates under 1 for TaktMax.
                                 int valsInATakt = (int)(calc.TaktMaxTime * sampleRate);
                                 List<float> vals = new List<float>(periods[currentPeriodIndex] / valsInATakt);
                                 float max = 0f;
@@ -1104,11 +1112,10 @@ namespace SolvoZo.Betta.PeriodicCalculation
                                 }
 
                                 // Exposure level is derived from the period Leq plus the weighting
-                                // offset and a duration in seconds. Markers are subtracted here a
-                                // second time, because Duration was already reduced when the
-                                // result was first labelled.
+                                // offset and a duration in seconds. Duration was already reduced by
+                                // the markers when the result was first labelled.
                                 float result = CalcHelper.GetLeFromLeq(Converter.RecalculateLeq(blockValues, periods[currentPeriodIndex], point, periods[currentPeriodIndex], true)[0] + weightingOffset,
-                                                                               (int)(results[currentPeriodIndex].Duration.TotalSeconds - markersInBlock / sampleRate));
+                                                                               (int)results[currentPeriodIndex].Duration.TotalSeconds);
                                 point += periods[currentPeriodIndex];
                                 results[currentPeriodIndex].SetValue(calc, core.ShowDecimalPlaces(result));
                                 currentPeriodIndex++;
