@@ -256,10 +256,15 @@ public class BettaStorageTests
         received.Import(locked);
 
         using DBConnection second = await NewDatabase("data", folderB);
-        // B holds a calibration already, so the file's calibrations 1 and 2 become B's 2 and 3
+        // B holds a calibration already, so the file's calibrations 1 and 2 become B's 2 and 3, also for a measurement calibrated only after
         await MeasurementManager.Store(second, new List<Measurement> { Calibration(T0.AddDays(-1)) }, new BettaTestCore(second));
+        var afterOnly = Measurement(2, 70);
+        afterOnly.MeasurementID = 2;
+        afterOnly.Add(new BasicValue("CalibrationAfter", 2L));
+        received.Measurements.Add(afterOnly);
         await MtpDatabaseHelper.SendToDatabase(received, second, new BettaTestCore(second), audioB, "second.mtp");
         Assert.Equal(new[] { $"2|3|{T0}|{T0.AddHours(2.75)}" }, await Rows(second, "SELECT CalibrationBefore, CalibrationAfter, b.[Time], a.[Time] FROM Measurement JOIN Calibration b ON b.ID = CalibrationBefore JOIN Calibration a ON a.ID = CalibrationAfter"));
+        Assert.Equal(new[] { "3" }, await Rows(second, "SELECT CalibrationAfter FROM Measurement WHERE SequenceNum = 2"));
         var back = new MtpXFile("SolvoZo tests", zip);
         await MtpDatabaseHelper.GetFromDatabase(new long[] { 1 }, back, second, true, true, true, audioB);
         Assert.Equal("SV 971", Assert.Single(back.Instruments).Type);

@@ -178,12 +178,11 @@ namespace SolvoZo.Betta.Data.ImportExport
 
            
 
-            if (connection.DatabaseFile == core.MainDatabase.DatabaseFile && connection.IsNetwork)
+            if (connection.DatabaseFile == core.MainDatabase.DatabaseFile && connection.IsNetwork && measurement.Count > 0)
             {
                 DateTime minDate = measurement.Min(x => ((BasicMeasurement)x).GetValue<DateTime>("StartTime"));
-                // Only runs when the import targets the main database over a network connection.
-                // If the file held only calibrations or other non-"Measurement" records, this list
-                // is empty and Min throws.
+                // Only runs when the import targets the main database over a network connection,
+                // and only when the file held "Measurement" records.
                 await core.UpdateEarliestYear(minDate);
             }
         }
@@ -499,10 +498,10 @@ namespace SolvoZo.Betta.Data.ImportExport
 
                     foreach (BasicMeasurement m in measurements)
                     {
-                        // A numeric CalibrationBefore is a calibration id from the file and is
-                        // remapped. A DateTime value is instead linked by time against the first
-                        // imported instrument's serial.
-                        if (m.TryGetValue("CalibrationBefore", out long cb))
+                        // A numeric CalibrationBefore or CalibrationAfter is a calibration id from
+                        // the file and is remapped. A DateTime value is instead linked by time
+                        // against the first imported instrument's serial.
+                        if (m.TryGetValue("CalibrationBefore", out long cb) || m.TryGetValue("CalibrationAfter", out long ca))
                         {
                             LinkCalibration(m);
                         }
