@@ -36,8 +36,11 @@ public class BettaDataTests
         var th = new TimeHistoryMeasurement("LAeq", "dB", T0, T0.AddSeconds(3), new List<float> { 42.357f, float.NaN, 94.5f }, 1);
         // packed as (dB + 50) * 100
         Assert.Equal(new byte[] { 0x13, 0x24, 0x88, 0x13, 0x72, 0x38 }, th.Data);
-        var unpacked = new TimeHistoryMeasurement("LAeq", "dB", T0, T0.AddSeconds(3), th.Data, 1);
+        var unpacked = new TimeHistoryMeasurement("LAeq", "dB", T0, T0.AddSeconds(3), th.Data, 1) { ParameterData = "ushort*100" };
         Assert.Equal(new[] { 42.35f, 0f, 94.5f }, unpacked.Values);
+        var thXml = (TimeHistoryMeasurement)new DataContractSerializer(typeof(Measurement)).ReadObject(XmlReader.Create(new StringReader(unpacked.ToXml())));
+        Assert.Equal(("LAeq", "dB", T0, T0.AddSeconds(3), 1f), (thXml.Name, thXml.Units, thXml.StartTime, thXml.EndTime, thXml.SampleRate));
+        Assert.Equal(unpacked.Values, thXml.Values);
 
         var xml = (BasicMeasurement)new DataContractSerializer(typeof(Measurement)).ReadObject(XmlReader.Create(new StringReader(m.ToXml())));
         Assert.Equal(m.BasicValues, xml.BasicValues);

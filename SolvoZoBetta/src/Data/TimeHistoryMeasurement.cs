@@ -136,10 +136,8 @@ namespace SolvoZo.Betta.Data
 		public string Name
 		{
 			get { return name; }
-			// This empty private setter lets DataContract serialisation see the member as
-			// read/write while ignoring incoming values, so a deserialised instance keeps whatever
-			// the constructor left.
-			private set { }
+			// The private setter lets DataContract serialisation read the member back.
+			private set { name = value; }
 		}
 		
 		/// <summary>
@@ -149,7 +147,7 @@ namespace SolvoZo.Betta.Data
 		public string Units
 		{
 			get { return units; }
-			private set { }
+			private set { units = value; }
 		}
 		
 		/// <summary>
@@ -186,7 +184,7 @@ namespace SolvoZo.Betta.Data
 				}
 			}
 			
-			private set { }
+			private set { values = value; }
 		}
 		
 		/// <summary>
@@ -241,7 +239,7 @@ namespace SolvoZo.Betta.Data
 		public DateTime StartTime
 		{
 			get { return start; }
-			private set { }
+			private set { start = value; }
 		}
 		
 		/// <summary>
@@ -251,7 +249,7 @@ namespace SolvoZo.Betta.Data
 		public DateTime EndTime
 		{
 			get { return end; }
-			private set { }
+			private set { end = value; }
 		}
 		
 		/// <summary>
@@ -261,7 +259,7 @@ namespace SolvoZo.Betta.Data
 		public float SampleRate
 		{
 			get { return sampleRate; }
-			private set {}
+			private set { sampleRate = value; }
 		}
 		
 		/// <summary>
