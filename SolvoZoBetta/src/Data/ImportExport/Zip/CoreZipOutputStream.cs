@@ -27,7 +27,10 @@ internal class CoreZipOutputStream : ZipOutputStreamBase {
     }
 
     public override void WriteEntry(Stream stream) {
-        // Copies from the input stream's current position; the caller must rewind it if needed.
+        // A seekable input stream is rewound, so the whole stream is copied.
+        if (stream.CanSeek) {
+            stream.Position = 0;
+        }
         using (Stream strm = currentEntry!.Open()) {
             stream.CopyTo(strm);
         }
