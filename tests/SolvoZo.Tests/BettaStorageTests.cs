@@ -344,6 +344,16 @@ public class BettaStorageTests
         // a period still open at the end closes with the file
         Assert.Equal(new[] { $"3|Digger|LeqFile|{start.AddSeconds(1)}|{start.AddSeconds(3)}", $"3|Overload|LeqFile|{start.AddSeconds(4)}|{start.AddSeconds(6)}" },
             await Rows(db, "SELECT Instrument, Name, Type, StartTime, EndTime FROM TimeHistoryMarker"));
+
+        // a database that cannot hold the markers fails the import
+        using DBConnection broken = await NewDatabase("data");
+        await broken.Open();
+        await broken.Execute(new DBCommand("DROP TABLE TimeHistoryMarker"));
+        broken.Close();
+        var failed = new LeqFile();
+        failed.SetupImport(new Hashtable { ["Instrument"] = "3", ["FileName"] = file, ["Database"] = broken });
+        await Assert.ThrowsAsync<DBException>(failed.DoImport);
+        Assert.False(failed.Complete);
     }
 
     [Fact]

@@ -377,6 +377,7 @@ namespace SolvoZo.Betta.Data.ImportExport
 			catch (DBException exception)
 			{
 				SolvoZo.SMS.Error.Logger.Exception(exception, LOGGER_CATEGORY_ERROR);
+				throw;
 			}
 			finally
 			{
