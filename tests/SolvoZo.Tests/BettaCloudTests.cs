@@ -163,6 +163,10 @@ public class BettaCloudTests
         Assert.Empty(ListFiles<CloudMeasurementItem>(account, FileType.Measurement));
         Assert.Equal(0L, (await GetUsedSpace(account)).sizeList.Single(x => x.Item1 == "Measurement").Item2);
         Assert.Empty(await GetSharedFiles(appLink));
+
+        // a token the service refuses gives no link
+        account.Token.AccessToken = "refused";
+        Assert.Null(await GetShareLink(account, new[] { new ShareInfo { Name = "Site A", Time = time, UniqueId = id, Type = FileType.Measurement } }));
     }
 
     [Fact]

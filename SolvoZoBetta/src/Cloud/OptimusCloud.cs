@@ -539,6 +539,10 @@ namespace SolvoZo.Betta.Cloud {
             }
 
             var (sasCredentials, sasExpiry) = await GetBlobShareSasTokens(account, blobNames);
+            // A failed token request gives no link.
+            if (sasCredentials == null) {
+                return null;
+            }
             var jArr = new List<Object>();
             // The tokens are matched to measurements by position, so the service must return them
             // in the same order as blobNames and with the same count.
