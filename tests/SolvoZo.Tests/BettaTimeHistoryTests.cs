@@ -99,6 +99,10 @@ public class BettaTimeHistoryTests
         var summary = Graph.GetMarkerSummaryValues(DIGGER, graph.Series, 0, ref overlap).Single();
         Assert.Equal(("LAeq", 77.03), (summary.Name, (double)summary.Value)); // 80 and 60 dB
         Assert.False(overlap);
+        // an L90 series with no time history given to recalculate it from
+        var l90 = new SeriesBase[] { new OverallSeries("LAF90", GraphLineStyle.Stepped, 1, System.Drawing.Color.Red) };
+        Assert.Null(Graph.GetMarkerSummaryValues(DIGGER, l90, 0, ref overlap).Single());
+        Assert.Null(Graph.GetMarkerGroupSummaryValues(new List<Marker> { DIGGER }, l90, false, 0, ref overlap).Single());
 
         // a TWA series over its last four samples
         graph.AddSeries("TWA", T0, LEVELS.ToList(), 1);

@@ -1425,8 +1425,7 @@ namespace SolvoZo.Betta.Drawing
         /// <summary>
         /// Returns one entry per input series, in input order, with null where no value can be
         /// produced. Callers can then line results up against series by index. Ln, takt-max and LAE
-        /// series need extraRecalculationData keyed by data type; without it they get null, or
-        /// throw when it is null.
+        /// series need extraRecalculationData keyed by data type; without it they get null.
         /// </summary>
         public static IList<AcousticValue> GetMarkerSummaryValues(Marker mark, IEnumerable<SeriesBase> series, float emptyValue, ref bool overlapError, out bool displayAccuracyWarning, Dictionary<string, TimeHistorySeries>? extraRecalculationData)
         {
@@ -1555,7 +1554,7 @@ namespace SolvoZo.Betta.Drawing
 
         public static IList<AcousticValue> GetMarkerSummaryValues(Marker mark, IEnumerable<SeriesBase> series, float emptyValue, ref bool overlapError)
         {
-            return GetMarkerSummaryValues(mark, series, emptyValue, ref overlapError, out bool acc, null);
+            return GetMarkerSummaryValues(mark, series, emptyValue, ref overlapError, out bool acc, new Dictionary<string, TimeHistorySeries>());
         }
 
         /// <summary>
@@ -1753,7 +1752,7 @@ namespace SolvoZo.Betta.Drawing
 
         public static IList<AcousticValue> GetMarkerGroupSummaryValues(List<Marker> markers, IEnumerable<SeriesBase> series, bool allowExclude, float emptyValue, ref bool overlapError)
         {
-            return GetMarkerGroupSummaryValues(markers, series, allowExclude, emptyValue, ref overlapError, out bool acc, null, out double dur);
+            return GetMarkerGroupSummaryValues(markers, series, allowExclude, emptyValue, ref overlapError, out bool acc, new Dictionary<string, TimeHistorySeries>(), out double dur);
         }
 
         public string GetMarkerShortSummary(Marker mark)
