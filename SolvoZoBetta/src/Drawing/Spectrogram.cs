@@ -590,11 +590,11 @@ namespace SolvoZo.Betta.Drawing
 
         public Bitmap DrawBitmap()
         {
-            // With no data or a zero size, returns a blank bitmap without drawing. A zero Width or
-            // Height still reaches new Bitmap here.
+            // With no data or a zero size, returns a blank bitmap, at least one pixel each way,
+            // without drawing.
             if (SourceData == null || SourceData.Blocks.Count == 0 || Width == 0 || Height == 0)
             {
-                return new Bitmap(Width, Height);
+                return new Bitmap(Math.Max(Width, 1), Math.Max(Height, 1));
             }
 
             // Recomputes the approximated (thinned) tables only when the view window or the
