@@ -123,6 +123,12 @@ public class BettaGuiTriggerTests
 
         Assert.True(ToneDetection.DetectTone(spectrum, 20, settings));
         Assert.False(ToneDetection.DetectTone(spectrum, 21, settings));
+
+        // the standard method's fixed 6 dB above 160 Hz, unweighted
+        settings.method = ToneDetectionMethod.Standard;
+        Assert.True(ToneDetection.DetectTone(spectrum, 20, settings));
+        spectrum[20] = 55;
+        Assert.False(ToneDetection.DetectTone(spectrum, 20, settings));
     }
 }
 

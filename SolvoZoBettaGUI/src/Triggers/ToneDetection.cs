@@ -109,7 +109,7 @@ namespace SolvoZo.Betta.GUI.Triggers
                 }
 
             }
-            else if (toneSettings.weighting == ToneWeighting.A_WEIGHTING)
+            else if (toneSettings.method == ToneDetectionMethod.Standard)
             {
                 int firstBand = 0;
                 int band10Hz = 6;
