@@ -328,9 +328,10 @@ namespace SolvoZo.Betta.GUI
                             Graph.GetDrawingParameters(block, start, end, out int index, out int sampleCount);
 
                             // DateTime.MinValue marks that no block of this series has been seen
-                            // yet. The first block is then measured from the view start.
+                            // yet. The first block is then measured from the view start, or from
+                            // its first visible sample when it begins before the view.
                             if (prevStartDate == DateTime.MinValue)
-                                prevStartDate = start;
+                                prevStartDate = block.StartTime < start ? Converter.AddSecondsAccurately(block.StartTime, Math.Round(1.0 / block.SampleRate, 4) * index) : start;
 
                             // A gap before a block is filled with one row per whole second. This
                             // keeps the dates list continuous between blocks.

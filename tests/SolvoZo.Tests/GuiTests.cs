@@ -47,6 +47,10 @@ public class GuiExportTests
         {
             "60,,", "61,,", "62,70,", "63,71," + Goldfish.Pause, "64,72," + Goldfish.Pause, ",73,", ",74,", ",75," + Squid.Overload,
         }, rows.Skip(1).Select(r => string.Join(",", r.Skip(2).SkipLast(1))));
+
+        // a series that began before the view, between its whole seconds, keeps its samples at their own times
+        var early = ExportHelper.GetTimeHistoryExportData(new List<SeriesBase> { Series("LAeq", T0.AddSeconds(-1.5), 60, 61, 62) }, new List<Marker>(), T0, T0.AddSeconds(2));
+        Assert.Equal(new[] { "61", "62" }, early.Skip(1).Select(r => r[2]));
     }
 }
 
