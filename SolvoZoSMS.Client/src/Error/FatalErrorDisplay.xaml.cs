@@ -137,6 +137,7 @@ namespace SolvoZo.SMS.Error
 				Id = id,
                 Name = (string.IsNullOrEmpty(UserName)==true? "Unknown":UserName),
 				Email = (string.IsNullOrEmpty(Email)==true? "Unknown":Email),
+				Notes = notes,
 				Application = software!=null ? software.Name+" "+software.Version : "QuanoVia", 
 				Time = date, 
 				Message = exception?.Message, 
