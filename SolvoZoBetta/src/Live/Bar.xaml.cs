@@ -37,9 +37,9 @@ namespace SolvoZo.Betta.Live
             {
                 base.Data = value;
 
-                // A value replaces the stored band with the same Name and moves it to the end of
-                // the list, so the bar order changes on each update. A name not already stored is
-                // ignored, so only bands given to SetAllData are shown.
+                // A value replaces the stored band with the same Name in its place, so the bars
+                // keep their order. A name not already stored is ignored, so only bands given to
+                // SetAllData are shown.
                 if (value != null)
                 {
                     AcousticValue toRemove = null;
@@ -54,8 +54,7 @@ namespace SolvoZo.Betta.Live
 
                     if (toRemove != null)
                     {
-                        this.data.Remove(toRemove);
-                        this.data.Add(value);
+                        this.data[this.data.IndexOf(toRemove)] = value;
                     }
                 }
 
