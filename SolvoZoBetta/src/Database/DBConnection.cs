@@ -79,7 +79,7 @@ public class DBConnection : IDisposable
                 connectionString += ((string.IsNullOrEmpty(username) && string.IsNullOrEmpty(password))
                     ? " Integrated Security=True;"
                     : $" User ID={username}; Password={password};");
-                connectionString += " MultipleActiveResultSets=True; Encrypt=True; TrustServerCertificate=True; Connection Timeout=60; ConnectRetryCount=3; ConnectRetryInterval=5; Min Pool Size=5; Pooling=True;";
+                connectionString += " MultipleActiveResultSets=True; Encrypt=True; TrustServerCertificate=False; Connection Timeout=60; ConnectRetryCount=3; ConnectRetryInterval=5; Min Pool Size=5; Pooling=True;";
                 SqlConnection sqlConn = new SqlConnection(connectionString);
 
                 // Retry provider: up to 3 tries with exponential delay starting at 3 seconds,
